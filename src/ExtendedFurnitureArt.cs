@@ -13,9 +13,9 @@ namespace RiftSurvivor
     {
         internal static void Attach(Transform root, FurnitureKind kind)
         {
-            // None and Sofa are passed to WeiFurnitureArt with a flag for Sofa, and nothing is
+            // Chair and Sofa are passed to WeiFurnitureArt with a flag for Sofa, and nothing is
             // cached here for them.
-            if (kind == FurnitureKind.None || kind == FurnitureKind.Sofa)
+            if (kind == FurnitureKind.Chair || kind == FurnitureKind.Sofa)
             {
                 WeiFurnitureArt.Attach(root, kind == FurnitureKind.Sofa);
                 return;

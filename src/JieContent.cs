@@ -22,7 +22,7 @@ namespace RiftSurvivor {
       chart.subtitleNameToken = "JIEGE_SUBTITLE";
       chart.bodyColor = new Color32(137, 225, 194, 255);
       chart.portraitIcon = JieModel.Portrait;
-      SurvivorContent.ConfigureRangedStats(chart, damage: 100f, armor: 30f, regen: 7f);
+      SurvivorContent.ConfigureRangedStats(chart, 100f, 30f, 7f);
       JieSwords.Install(body);
       body.AddComponent<DirectSkillKillReset>();
       JieFlight.Install(body);

@@ -1,4 +1,5 @@
 using RoR2;
+using EntityStates;
 using System;
 using R2API;
 using UnityEngine;

@@ -19,17 +19,12 @@ namespace RiftSurvivor {
     BledOut
   }
 
-  enum SpectacleKind {
-    Punch, Uppercut, Impact, Slam, Buff, Furniture, Lightning, Seeker, Replay, Supply,
-    SelectAll, SelectionLink
-  }
-
   /// <summary>
   /// None is zero, the default of an unset field. Inserting a name shifts every later value.
   /// </summary>
   enum NarutoEffect : uint {
     None, HitSpark, Impact, Rasengan, TailedBeastBomb, Crater, Slam, Roar, Chidori, Kirin,
     BoltImpact, SasukeSpark, MinatoSpark, SenkoSlash, SixPathsSpark, IndraBurst, GoldBurst, Shatter,
-    Cut, ClawHit, RasenShuriken
+    Cut, ClawHit, RasenShuriken, Boom
   }
 }

@@ -112,7 +112,7 @@ internal sealed class RadiantGeometry : MonoBehaviour
 /// <summary>
 /// Each value gets its own registered prefab named "Spectacle" plus the value name.
 /// </summary>
-internal enum SpectacleKind : byte { Fist, Uppercut, Furniture, Wing, Sword, Blink, Lightning, Eraser, SelectionLink, SelectAll, Impact, Buff, Seeker, Replay, Supply }
+internal enum SpectacleKind : byte { Fist, Uppercut, Furniture, Wing, Sword, Blink, Lightning, Eraser, SelectionLink, SelectAll, Impact, Buff, Seeker, Replay, Supply, Slam, RisingSlash }
 
 internal sealed class SkillBurst : MonoBehaviour
 {
@@ -153,7 +153,7 @@ internal sealed class SkillBurst : MonoBehaviour
             seal.Ring("AdminWhiteSeal", new(.75f,1.6f,2f,.8f), size*.88f, .045f, Quaternion.Euler(90,0,0), Vector3.zero, 64);
             for (int i = 0; i < 8; i++)
             {
-                float a = i * Mathf.PI / 4f; Vector3 p = new(Mathf.Cos(a),0,Mathf.Sin(a))*size*.8f;
+                float a = i * Mathf.PI / 4f; Vector3 p = new Vector3(Mathf.Cos(a),0,Mathf.Sin(a))*size*.8f;
                 // Pillars alternate 4 and 2.7 units tall, and each tapers to zero width at the
                 // top.
                 seal.Stroke("AdminRisingPillar", new(.25f,.8f,2f,.5f), .22f, p, p + Vector3.up*(i%2 == 0 ? 4f : 2.7f)).widthCurve = AnimationCurve.Linear(0,1,1,0);

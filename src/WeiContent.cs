@@ -245,7 +245,7 @@ namespace RiftSurvivor
                 {
                     int a = (axis + 1) % 3, b = (axis + 2) % 3;
                     // Each face is inset by the bevel on its two other axes.
-                    foreach (int sa in new[] { -1, 1 }) { var n = Cube(axis, half[axis] * sa), d1 = Cube(a, half[a] - max), d2 = Cube(b, half[b] - max);
+                    foreach (int sa in new[] { -1, 1 }) { Vector3 n = Cube(axis, half[axis] * sa), d1 = Cube(a, half[a] - max), d2 = Cube(b, half[b] - max);
                         Add(new[] { n - d1 - d2, n + d1 - d2, n + d1 + d2, n - d1 + d2 }); }
                 }
                 for (int axis = 0; axis < 3; axis++)

@@ -29,7 +29,7 @@ namespace RiftSurvivor
         public override void OnEnter()
         {
             base.OnEnter();
-            Accepted = AcceptSlot(skillLocator ? skillLocator.primary : null);
+            Accepted = AcceptSlot(skillLocator ? skillLocator.primary : null, false);
             // This branch runs only on the server for a body owned by another client. A host's own
             // body predicts locally like any owner.
             if (Accepted && NetworkServer.active && !isAuthority)

@@ -139,7 +139,7 @@ public sealed class XiaoheiModel : MonoBehaviour
         {
             // The square root lifts dark swatches: grayscale 0.25 maps halfway between teal and
             // mint.
-            float luma = Mathf.Sqrt(swatch.grayscale);
+            float luma = Mathf.Sqrt(((Color)swatch).grayscale);
             return (Color32)Color.Lerp(new Color(0.02f, 0.32f, 0.4f), new Color(0.77f, 1f, 0.91f), luma);
         });
         echoPalette = FriendSkin.Palette("XiaoheiEchoPalette", swatches);

@@ -1,0 +1,41 @@
+// Stand-in for KinematicCharacterController (not that library): the motor holds the capsule and places the body;
+// RoR2.CharacterMotor does the moving.
+using UnityEngine;
+
+namespace KinematicCharacterController
+{
+    public struct CharacterGroundingReport
+    {
+        public bool FoundAnyGround, IsStableOnGround;
+        public Vector3 GroundNormal, GroundPoint;
+    }
+
+    [RequireComponent(typeof(CapsuleCollider))]
+    public class KinematicCharacterMotor : MonoBehaviour
+    {
+        [SerializeField] CapsuleCollider capsule;
+        public CharacterGroundingReport GroundingStatus, LastGroundingStatus;
+        public Vector3 BaseVelocity;
+        float ungroundUntil = -1f;
+
+        public CapsuleCollider Capsule
+        {
+            get => capsule ? capsule : (capsule = GetComponent<CapsuleCollider>() ?? gameObject.AddComponent<CapsuleCollider>());
+            set => capsule = value;
+        }
+        public Vector3 TransientPosition => transform.position;
+        public Vector3 CharacterUp => transform.up;
+        public Vector3 CharacterForward => transform.forward;
+
+        public void SetPosition(Vector3 position, bool bypassInterpolation = true) => transform.position = position;
+        public void SetRotation(Quaternion rotation, bool bypassInterpolation = true) => transform.rotation = rotation;
+
+        // Keeps the motor from snapping to the ground for the given time.
+        public void ForceUnground(float time = 0.1f)
+        {
+            ungroundUntil = Time.fixedTime + time;
+            GroundingStatus.IsStableOnGround = false;
+        }
+        public bool MustUnground() => Time.fixedTime < ungroundUntil;
+    }
+}

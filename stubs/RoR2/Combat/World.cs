@@ -1,0 +1,125 @@
+// Stand-in for the game (not the game): the run and its clock, application ticks, orbs, teleports.
+using System;
+using System.Collections.Generic;
+using StandIn;
+using UnityEngine;
+
+namespace RoR2
+{
+    public class Run : MonoBehaviour
+    {
+        public struct FixedTimeStamp
+        {
+            public readonly float t;
+            public FixedTimeStamp(float t) { this.t = t; }
+            public static FixedTimeStamp now => new FixedTimeStamp(instance ? instance.fixedTime : Time.fixedTime);
+        }
+
+        public static Run instance { get; private set; }
+        public static event Action<Run> onRunStartGlobal;
+        public static event Action<Run> onRunDestroyGlobal;
+
+        float startFixedTime, startTime;
+        public float fixedTime => Time.fixedTime - startFixedTime;
+        public float time => Time.time - startTime;
+
+        void OnEnable()
+        {
+            instance = this;
+            startFixedTime = Time.fixedTime;
+            startTime = Time.time;
+        }
+
+        void OnDisable() { if (instance == this) instance = null; }
+
+        void Start()
+        {
+            Engine.Log("run started");
+            onRunStartGlobal?.Invoke(this);
+        }
+
+        void OnDestroy() => onRunDestroyGlobal?.Invoke(this);
+    }
+
+    public class RoR2Application : MonoBehaviour
+    {
+        public static event Action onUpdate, onFixedUpdate;
+        public static bool isInSinglePlayer => true;
+
+        static RoR2Application()
+        {
+            Engine.OnFixedStep += () => onFixedUpdate?.Invoke();
+            Engine.OnFrame += () => onUpdate?.Invoke();
+        }
+    }
+
+    public static class TeleportHelper
+    {
+        // Puts the body's feet (or the object's pivot) at the position.
+        public static void TeleportGameObject(GameObject gameObject, Vector3 newPosition)
+        {
+            var body = gameObject.GetComponent<CharacterBody>();
+            Vector3 target = body ? newPosition + (body.transform.position - body.footPosition) : newPosition;
+            var motor = gameObject.GetComponent<CharacterMotor>();
+            if (motor && motor.Motor) motor.Motor.SetPosition(target);
+            gameObject.transform.position = target;
+            Engine.Log($"{gameObject.name} teleported to ({newPosition.x:0.##}, {newPosition.y:0.##}, {newPosition.z:0.##})");
+        }
+    }
+}
+
+namespace RoR2.Orbs
+{
+    public abstract class Orb
+    {
+        public Vector3 origin;
+        public HurtBox target;
+        public float duration;
+        internal float arrivalTime;
+
+        public float distanceToTarget => target ? Vector3.Distance(origin, target.transform.position) : 0f;
+        public float timeUntilArrival => arrivalTime - Time.fixedTime;
+
+        public virtual void Begin() { }
+        public virtual void OnArrival() { }
+    }
+
+    public class OrbManager
+    {
+        public static OrbManager instance { get; } = new OrbManager();
+        readonly List<Orb> travelling = new List<Orb>();
+
+        OrbManager() => Engine.OnFixedStep += Tick;
+
+        public void AddOrb(Orb orb)
+        {
+            orb.Begin();
+            orb.arrivalTime = Time.fixedTime + orb.duration;
+            travelling.Add(orb);
+        }
+
+        void Tick()
+        {
+            foreach (Orb orb in travelling.ToArray())
+            {
+                if (Time.fixedTime < orb.arrivalTime) continue;
+                travelling.Remove(orb);
+                try { orb.OnArrival(); }
+                catch (Exception e) { Debug.LogException(e); }
+            }
+        }
+    }
+}
+
+namespace RoR2.Projectile
+{
+    public class ProjectileController : MonoBehaviour
+    {
+        public GameObject owner;
+    }
+}
+
+namespace RoR2.Networking
+{
+    public class NetworkManagerSystem : MonoBehaviour { }
+}
