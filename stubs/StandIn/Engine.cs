@@ -132,6 +132,9 @@ namespace StandIn
             InFixedStep = true;
             Clock += Time.fixedDeltaTime;
             Frame++;
+            // As Unity does, every Start pending from the last frame runs before this frame's first FixedUpdate.
+            foreach (Component c in components.Where(c => !c.destroyed && c.enabledNow && !c.started).OrderBy(c => Order(c.GetType())).ToArray())
+                if (!c.destroyed && c.enabledNow && !c.started) { c.started = true; Call(c, "Start"); }
             Broadcast("FixedUpdate");
             OnFixedStep?.Invoke();
             Resume(w => w is WaitForFixedUpdate);
@@ -158,6 +161,10 @@ namespace StandIn
 
         static void Broadcast(string message)
         {
+            // As in Unity, every pending Start runs before the first message of the phase (a body spawned since the
+            // last step has its stats before an AI or an attack reads them).
+            foreach (Component c in components.Where(c => !c.destroyed && c.enabledNow && !c.started).OrderBy(c => Order(c.GetType())).ToArray())
+                if (!c.destroyed && c.enabledNow && !c.started) { c.started = true; Call(c, "Start"); }
             foreach (Component c in components.Where(c => !c.destroyed && c.enabledNow).OrderBy(c => Order(c.GetType())).ToArray())
             {
                 if (c.destroyed || !c.enabledNow) continue;

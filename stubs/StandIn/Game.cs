@@ -40,6 +40,7 @@ namespace StandIn
             Players.Clear();
             controls.Clear();
             Acting = 0;
+            UnityEngine.Random.InitState(1);
             Physics.floorEnabled = true;
             Physics.floorLayer = LayerIndex.world.intVal;
             new GameObject("Run").AddComponent<Run>();
@@ -131,8 +132,15 @@ namespace StandIn
 
         static bool Held(Controls c, string button) => c.held.ContainsKey(button);
 
-        /// Runs one of the example's steps; an unknown or malformed step is reported and skipped.
+        /// Runs one of the example's steps; an unknown or malformed step is reported and skipped. Holds joined
+        /// with '+' (press:utility+move:1,0) start together and run as long as the longest.
         public static void Do(string step)
+        {
+            int run = step.Split('+').Max(Hold);
+            if (run > 0) Step(run);
+        }
+
+        static int Hold(string step)
         {
             string[] parts = step.Split(':');
             try
@@ -151,21 +159,17 @@ namespace StandIn
                     case "press" when Buttons.Contains(parts[1]) && c != null:
                         int steps = parts.Length > 2 ? int.Parse(parts[2]) : 1;
                         c.held[parts[1]] = steps;
-                        Step(steps);
-                        break;
+                        return steps;
                     case "move" when c != null:
                         float[] xz = Floats(parts[1], 2);
                         c.move = new Vector2(xz[0], xz[1]);
-                        c.moveSteps = parts.Length > 2 ? int.Parse(parts[2]) : 1;
-                        Step(c.moveSteps);
-                        break;
+                        return c.moveSteps = parts.Length > 2 ? int.Parse(parts[2]) : 1;
                     case "aim" when c != null: c.aim = Vec(parts[1]).normalized; break;
                     case "key":
                         Input.TapKey((KeyCode)Enum.Parse(typeof(KeyCode), parts[1], true));
-                        Step();
-                        break;
+                        return 1;
                     case "hurt" when PlayerBody: Hurt(PlayerBody, float.Parse(parts[1], CultureInfo.InvariantCulture)); break;
-                    case "wait": Step(int.Parse(parts[1])); break;
+                    case "wait": return int.Parse(parts[1]);
                     case "hud": PrintHud(); break;
                     case "status": PrintStatus(); break;
                     default: Engine.Log($"unknown step '{step}'"); break;
@@ -176,6 +180,7 @@ namespace StandIn
             {
                 Engine.Log($"bad step '{step}': {error.Message}");
             }
+            return 0;
         }
 
         static float[] Floats(string text, int count)

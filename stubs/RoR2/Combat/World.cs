@@ -55,11 +55,10 @@ namespace RoR2
 
     public static class TeleportHelper
     {
-        // Puts the body's feet (or the object's pivot) at the position.
+        // Puts the object's pivot (a body's transform position, as src/ passes it) at the position.
         public static void TeleportGameObject(GameObject gameObject, Vector3 newPosition)
         {
-            var body = gameObject.GetComponent<CharacterBody>();
-            Vector3 target = body ? newPosition + (body.transform.position - body.footPosition) : newPosition;
+            Vector3 target = newPosition;
             var motor = gameObject.GetComponent<CharacterMotor>();
             if (motor && motor.Motor) motor.Motor.SetPosition(target);
             gameObject.transform.position = target;

@@ -121,7 +121,8 @@ namespace RoR2
             body.AddComponent<EquipmentSlot>();
             body.AddComponent<CameraTargetParams>();
 
-            EntityStateMachine main = Machine(body, "Body", typeof(GenericCharacterMain), typeof(GenericCharacterMain));
+            // No initial state: the body starts in its main state (a clone's own main type), as it ends up after spawning.
+            EntityStateMachine main = Machine(body, "Body", null, typeof(GenericCharacterMain));
             EntityStateMachine weapon = Machine(body, "Weapon", typeof(Idle), typeof(Idle));
             EntityStateMachine slide = Machine(body, "Slide", typeof(Idle), typeof(Idle));
             body.AddComponent<NetworkStateMachine>().stateMachines = new[] { main, weapon, slide };

@@ -23,6 +23,8 @@ namespace RoR2
         {
             GameObject bodyObject = Instantiate(bodyPrefab, position, rotation);
             CharacterBody body = bodyObject.GetComponent<CharacterBody>();
+            // The position is where the body stands: its feet go there, not its centre.
+            bodyObject.transform.position += position - body.footPosition;
             body.masterObject = gameObject;
             TeamComponent team = bodyObject.GetComponent<TeamComponent>();
             if (team) team.teamIndex = teamIndex;

@@ -46,7 +46,9 @@ namespace RoR2
         public CharacterFlightParameters flightParameters { get; set; }
         CharacterBody body;
 
-        public bool isGrounded { get; private set; }
+        // ForceUnground on the motor lifts the body off the ground at once, until this motor's next step finds ground.
+        public bool isGrounded { get => grounded && (!Motor || Motor.GroundingStatus.IsStableOnGround); private set => grounded = value; }
+        bool grounded;
         public bool useGravity => gravityParameters.CheckShouldUseGravity();
         public bool isFlying => flightParameters.CheckShouldUseFlight();
         public float walkSpeed => (body ? body : body = GetComponent<CharacterBody>()) ? body.moveSpeed : 7f;
@@ -111,6 +113,7 @@ namespace RoR2
                     disableAirControlUntilCollision = false;
                 }
             }
+            if (Motor) Motor.GroundingStatus.IsStableOnGround = grounded;
             netIsGrounded = isGrounded;
             transform.position = next;
         }
