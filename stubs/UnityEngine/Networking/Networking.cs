@@ -101,6 +101,7 @@ namespace UnityEngine.Networking
             _ = identity.netId;
             if (identity.started) return;
             identity.started = true;
+            StandIn.Engine.Log($"network spawn {obj.name} (netId {identity.netId.Value})");
             foreach (var b in obj.GetComponents<NetworkBehaviour>()) b.OnStartServer();
             if (NetworkClient.active) foreach (var b in obj.GetComponents<NetworkBehaviour>()) b.OnStartClient();
         }
