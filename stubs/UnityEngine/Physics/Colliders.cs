@@ -69,21 +69,10 @@ namespace UnityEngine
         internal override bool Bounding(out Vector3 c, out float r) { c = WorldCenter; r = WorldRadius; return true; }
     }
 
-    public class CapsuleCollider : Collider
+    // What capsule-shaped colliders share: the closest point, bounds and sweep of a segment with a radius.
+    public abstract class CapsuleShape : Collider
     {
-        public Vector3 center;
-        public float radius = 0.5f, height = 2f;
-        public int direction = 1; // 0 x, 1 y, 2 z
-
-        internal void Segment(out Vector3 a, out Vector3 b, out float r)
-        {
-            Vector3 s = transform.lossyScale, axis = direction == 0 ? Vector3.right : direction == 2 ? Vector3.forward : Vector3.up;
-            float along = direction == 0 ? Mathf.Abs(s.x) : direction == 2 ? Mathf.Abs(s.z) : Mathf.Abs(s.y);
-            r = radius * (direction == 0 ? MaxAbs(s.y, s.z) : direction == 2 ? MaxAbs(s.x, s.y) : MaxAbs(s.x, s.z));
-            float half = Mathf.Max(0f, height * along * 0.5f - r);
-            Vector3 c = transform.TransformPoint(center), w = transform.TransformDirection(axis) * half;
-            a = c + w; b = c - w;
-        }
+        internal abstract void Segment(out Vector3 a, out Vector3 b, out float r);
 
         public override Vector3 ClosestPoint(Vector3 position)
         {
@@ -99,6 +88,23 @@ namespace UnityEngine
         }
 
         internal override bool SweepShape(out Vector3 a, out Vector3 b, out float r) { Segment(out a, out b, out r); return true; }
+    }
+
+    public class CapsuleCollider : CapsuleShape
+    {
+        public Vector3 center;
+        public float radius = 0.5f, height = 2f;
+        public int direction = 1; // 0 x, 1 y, 2 z
+
+        internal override void Segment(out Vector3 a, out Vector3 b, out float r)
+        {
+            Vector3 s = transform.lossyScale, axis = direction == 0 ? Vector3.right : direction == 2 ? Vector3.forward : Vector3.up;
+            float along = direction == 0 ? Mathf.Abs(s.x) : direction == 2 ? Mathf.Abs(s.z) : Mathf.Abs(s.y);
+            r = radius * (direction == 0 ? MaxAbs(s.y, s.z) : direction == 2 ? MaxAbs(s.x, s.y) : MaxAbs(s.x, s.z));
+            float half = Mathf.Max(0f, height * along * 0.5f - r);
+            Vector3 c = transform.TransformPoint(center), w = transform.TransformDirection(axis) * half;
+            a = c + w; b = c - w;
+        }
     }
 
     public class BoxCollider : Collider
@@ -121,13 +127,13 @@ namespace UnityEngine
     }
 
     // A capsule standing along y; Move slides the transform and stops at what it would hit.
-    public class CharacterController : Collider
+    public class CharacterController : CapsuleShape
     {
         public Vector3 center = Vector3.up;
         public float radius = 0.5f, height = 2f, skinWidth = 0.08f;
         public bool isGrounded { get; private set; }
 
-        internal void Segment(out Vector3 a, out Vector3 b, out float r)
+        internal override void Segment(out Vector3 a, out Vector3 b, out float r)
         {
             var s = transform.lossyScale;
             r = radius * MaxAbs(s.x, s.z);
@@ -135,21 +141,6 @@ namespace UnityEngine
             Vector3 c = transform.TransformPoint(center);
             a = c + Vector3.up * half; b = c - Vector3.up * half;
         }
-
-        public override Vector3 ClosestPoint(Vector3 position)
-        {
-            Segment(out var a, out var b, out float r);
-            Vector3 s = Physics.ClosestOnSegment(a, b, position), d = position - s;
-            return d.magnitude <= r ? position : s + d.normalized * r;
-        }
-
-        internal override bool Bounding(out Vector3 c, out float r)
-        {
-            Segment(out var a, out var b, out float rad);
-            c = (a + b) * 0.5f; r = (a - b).magnitude * 0.5f + rad; return true;
-        }
-
-        internal override bool SweepShape(out Vector3 a, out Vector3 b, out float r) { Segment(out a, out b, out r); return true; }
 
         public CollisionFlags Move(Vector3 motion)
         {
