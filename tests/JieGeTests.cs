@@ -20,16 +20,7 @@ namespace RiftSurvivor.Tests
             Game.Step(5);
         }
 
-        static CharacterBody Enemy(float x, float z, float health = 110f)
-        {
-            CharacterBody enemy = Game.SpawnEnemy(new Vector3(x, 0f, z));
-            enemy.baseMaxHealth = health;
-            enemy.baseRegen = enemy.levelRegen = 0f;
-            return enemy;
-        }
-
         static void Aim(float x, float y, float z) => Game.Do($"aim:{x},{y},{z}");
-        static float Lost(CharacterBody body) => body.healthComponent.fullHealth - body.healthComponent.health;
         bool Hovering => EntityStateMachine.FindByCustomName(jie.gameObject, "JieFlight").state is JieHover;
         int Planted => jie.GetBuffCount(BuffCatalog.FindBuffIndex("JiePlantedSwords"));
         static JieAzureSword[] Blades => Engine.LiveComponents().OfType<JieAzureSword>().ToArray();
@@ -46,7 +37,7 @@ namespace RiftSurvivor.Tests
             Assert.Equal("JieGeMonsterMaster", MasterCatalog.FindMasterForBody(def.bodyPrefab).name);
             Assert.Equal("JieGeDisplay", def.displayPrefab.name);
             Assert.NotNull(def.displayPrefab.GetComponentInChildren<JieModel>(true));
-            Assert.Equal((100f, 7f * 2.7f), (jie.healthComponent.health, jie.moveSpeed), new TupleTolerance());
+            Assert.Equal((100f, 7f * 2.7f), (jie.healthComponent.health, jie.moveSpeed), new Near(0.01f));
         }
 
         [Fact]
@@ -108,7 +99,7 @@ namespace RiftSurvivor.Tests
             Game.Do("press:primary");
             Game.Step(20);
             Vector3 blade = Assert.Single(Blades).transform.position;
-            Assert.Equal((start.x, start.y), (blade.x, blade.y), new TupleTolerance());
+            Assert.Equal((start.x, start.y), (blade.x, blade.y), new Near(0.01f));
             Assert.True(blade.z > 15f);
         }
 
@@ -221,11 +212,13 @@ namespace RiftSurvivor.Tests
         [Fact]
         public void StormStopsWhenTheCasterGoesDown()
         {
+            Game.SpawnPlayer("RiftRunner", new Vector3(20f, 0f, 0f));
             CharacterBody enemy = Enemy(0f, 20f);
             Game.Step();
             Game.Do("press:special");
             Game.Step(15);
             Game.Hurt(jie, 1000f);
+            Assert.True(DownedRescue.IsDowned(jie) && jie.healthComponent.alive);
             Game.Step(330);
             Assert.Equal(0f, Lost(enemy));
             Assert.Empty(jie.GetComponents<JieGoldVolley>());
@@ -267,13 +260,6 @@ namespace RiftSurvivor.Tests
                 Assert.DoesNotContain(lines, l => l.Contains("Exception"));
             }
             finally { Engine.Logged -= lines.Add; }
-        }
-
-        sealed class TupleTolerance : IEqualityComparer<(float, float)>
-        {
-            public bool Equals((float, float) a, (float, float) b) =>
-                Mathf.Abs(a.Item1 - b.Item1) < 0.01f && Mathf.Abs(a.Item2 - b.Item2) < 0.01f;
-            public int GetHashCode((float, float) value) => 0;
         }
     }
 }

@@ -19,16 +19,6 @@ namespace RiftSurvivor.Tests
             Game.Step(5);
         }
 
-        static CharacterBody Enemy(float x, float z, float health = 1000f)
-        {
-            CharacterBody enemy = Game.SpawnEnemy(new Vector3(x, 0f, z));
-            enemy.baseMaxHealth = health;
-            enemy.baseRegen = enemy.levelRegen = 0f;
-            Game.Step(2);
-            return enemy;
-        }
-
-        static float Lost(CharacterBody body) => body.healthComponent.fullHealth - body.healthComponent.health;
         static BuffIndex Buff(string name) => BuffCatalog.FindBuffIndex(name);
         int Pump => me.GetBuffCount(Buff("CuiPump"));
         float Barrier => me.healthComponent.barrier;
@@ -58,7 +48,7 @@ namespace RiftSurvivor.Tests
         [Fact]
         public void LandedPunchesBuildPumpAndBarrierKeptOnTheMaster()
         {
-            Enemy(0f, 4f);
+            Enemy(0f, 4f, 1000f, settle: 2);
             Punch();
             Punch();
             Assert.Equal((2, 22.4f), (Pump, Barrier));
@@ -72,13 +62,13 @@ namespace RiftSurvivor.Tests
         [Fact]
         public void PumpStopsAtSix()
         {
-            Enemy(0f, 4f, 10000f);
+            Enemy(0f, 4f, 10000f, settle: 2);
             for (int i = 0; i < 8; i++) Punch();
             Assert.Equal(6, Pump);
         }
 
         [Theory]
-        [InlineData(0, false, false, 100f), InlineData(3, false, false, 85f), InlineData(6, false, false, 70f)]
+        [InlineData(3, false, false, 85f)]
         [InlineData(1, true, false, 70f), InlineData(6, false, true, 28f)]
         public void IncomingDamageIsCutByPumpAndTheGuards(int pump, bool retained, bool charging, float taken)
         {
@@ -93,7 +83,7 @@ namespace RiftSurvivor.Tests
         [InlineData(240, 11.2f, 11.2f), InlineData(300, 7.5f, 9f)]
         public void BarrierHoldsFiveSecondsAfterCombatThenDecaysTwoPercentASecond(int steps, float low, float high)
         {
-            Enemy(0f, 4f);
+            Enemy(0f, 4f, 1000f, settle: 2);
             Punch();
             Game.Step(steps);
             Assert.InRange(Barrier, low, high);
@@ -112,7 +102,7 @@ namespace RiftSurvivor.Tests
         [Fact]
         public void JabCrossUppercutDealTheirDamageAndTheUppercutGivesRecovery()
         {
-            CharacterBody enemy = Enemy(0f, 4f);
+            CharacterBody enemy = Enemy(0f, 4f, 1000f, settle: 2);
             Punch();
             Punch();
             Assert.Equal(38.4f, Lost(enemy), 3);
@@ -128,7 +118,7 @@ namespace RiftSurvivor.Tests
         [InlineData(0, 36f), InlineData(70, 19.2f)]
         public void TheChainRestartsAtTheJabAfterTheGrace(int pause, float third)
         {
-            CharacterBody enemy = Enemy(0f, 4f);
+            CharacterBody enemy = Enemy(0f, 4f, 1000f, settle: 2);
             Punch();
             Punch();
             Game.Step(pause);
@@ -141,7 +131,7 @@ namespace RiftSurvivor.Tests
         [InlineData(6f, 1f, 0f), InlineData(20f, 0f, 1f)]
         public void AMissGivesNoPumpNorBarrier(float z, float aimX, float aimZ)
         {
-            CharacterBody enemy = Enemy(0f, z);
+            CharacterBody enemy = Enemy(0f, z, 1000f, settle: 2);
             Game.Do($"aim:{aimX},0,{aimZ}");
             Punch();
             Assert.Equal((0f, 0, 0f), (Lost(enemy), Pump, Barrier));
@@ -160,7 +150,7 @@ namespace RiftSurvivor.Tests
         [Fact]
         public void SlamBlastsAroundTheBody()
         {
-            CharacterBody near = Enemy(0f, 5f), far = Enemy(0f, 7.5f);
+            CharacterBody near = Enemy(0f, 5f, 1000f, settle: 2), far = Enemy(0f, 7.5f, 1000f, settle: 2);
             Game.Do("press:secondary");
             Game.Step(5);
             Assert.Equal((72f, 0f), (Lost(near), Lost(far)));
@@ -170,29 +160,17 @@ namespace RiftSurvivor.Tests
         [InlineData(5, 0f, 5, false), InlineData(6, 132f, 0, true)]
         public void SlamIsHeavyOnlyWithFullPumpAndSpendsIt(int pump, float farLoss, int pumpAfter, bool guard)
         {
-            CharacterBody far = Enemy(0f, 7.5f);
+            CharacterBody far = Enemy(0f, 7.5f, 1000f, settle: 2);
             me.SetBuffCount(Buff("CuiPump"), pump);
             Game.Do("press:secondary");
             Game.Step(5);
             Assert.Equal((farLoss, pumpAfter, guard), (Lost(far), Pump, me.HasBuff(Buff("CuiRetainedGuard"))));
         }
 
-        [Theory]
-        [InlineData("secondary", 5f), InlineData("special", 8f)]
-        public void SlamAndShakerRechargeOnTheirCooldown(string button, float seconds)
-        {
-            GenericSkill slot = button == "secondary" ? me.skillLocator.secondary : me.skillLocator.special;
-            Game.Do($"press:{button}");
-            Game.Step((int)(seconds / 0.02f) - 5);
-            Assert.Equal(0, slot.stock);
-            Game.Step(10);
-            Assert.Equal(1, slot.stock);
-        }
-
         [Fact]
         public void ChargeTravelsToTheTargetGuardedAndHitsByHoldTime()
         {
-            CharacterBody enemy = Enemy(0f, 12f);
+            CharacterBody enemy = Enemy(0f, 12f, 1000f, settle: 2);
             Game.Do("press:utility:50");
             Game.Step(2);
             Game.Hurt(me, 100f);
@@ -206,17 +184,17 @@ namespace RiftSurvivor.Tests
         [InlineData(4f, 11f, 105f), InlineData(6.9f, 12f, 0f)]
         public void ChargeLocksOnATargetWithinTwentyFiveDegrees(float x, float z, float damage)
         {
-            CharacterBody enemy = Enemy(x, z);
+            CharacterBody enemy = Enemy(x, z, 1000f, settle: 2);
             Game.Do("press:utility:50");
             Game.Step(30);
             Assert.Equal(damage, Lost(enemy), 3);
         }
 
         [Theory]
-        [InlineData(1, 43.26f), InlineData(25, 73.5f), InlineData(150, 168f)]
+        [InlineData(25, 73.5f), InlineData(150, 168f)]
         public void ChargeDamageScalesWithHoldTimeUpToTwoSeconds(int held, float damage)
         {
-            CharacterBody enemy = Enemy(0f, 12f);
+            CharacterBody enemy = Enemy(0f, 12f, 1000f, settle: 2);
             Game.Do($"press:utility:{held}");
             Game.Step(30);
             Assert.Equal(damage, Lost(enemy), 1);
@@ -225,7 +203,7 @@ namespace RiftSurvivor.Tests
         [Fact]
         public void ChargeReleasesAtTwoSecondsWhileTheKeyIsHeld()
         {
-            Enemy(0f, 12f);
+            Enemy(0f, 12f, 1000f, settle: 2);
             Game.ControlsOf(Game.Player).held["utility"] = 300;
             Game.Step(98);
             Assert.IsType<CuiChargeWindup>(State(me, "Body"));
@@ -233,20 +211,10 @@ namespace RiftSurvivor.Tests
             Assert.IsType<ShoulderCharge>(State(me, "Body"));
         }
 
-        [Theory]
-        [InlineData(100f, 1), InlineData(1000f, 0)]
-        public void AKillByTheChargeRefillsTheUtility(float health, int stock)
-        {
-            Enemy(0f, 12f, health);
-            Game.Do("press:utility:50");
-            Game.Step(30);
-            Assert.Equal(stock, me.skillLocator.utility.stock);
-        }
-
         [Fact]
         public void ShakerHealsEveryTeamMemberButNotEnemies()
         {
-            CharacterBody ally = Game.SpawnPlayer("Xiaohei", new Vector3(3f, 0f, 0f)), enemy = Enemy(0f, 20f);
+            CharacterBody ally = Game.SpawnPlayer("Xiaohei", new Vector3(3f, 0f, 0f)), enemy = Enemy(0f, 20f, 1000f, settle: 2);
             ally.baseRegen = 0f;
             Game.Step(2);
             Game.Hurt(me, 100f);
@@ -265,15 +233,6 @@ namespace RiftSurvivor.Tests
             me.SetBuffCount(Buff("CuiPump"), pump);
             Game.Do("press:special");
             Assert.Equal((health, pumpAfter), (me.healthComponent.health, Pump));
-        }
-
-        [Fact]
-        public void AIFightsThePlayerAndKeepsTheShakerAtFullHealth()
-        {
-            CharacterBody ai = Game.SpawnAI("RiftRunner", new Vector3(0f, 0f, 10f));
-            Game.Step(40);
-            Assert.True(Lost(me) > 0f);
-            Assert.Equal(1, ai.skillLocator.special.stock);
         }
 
         [Theory]

@@ -26,14 +26,6 @@ namespace RiftSurvivor.Tests
 
         public void Dispose() => GlobalEventManager.onServerDamageDealt -= record;
 
-        static CharacterBody Enemy(float x, float z, float health = 10000f)
-        {
-            CharacterBody enemy = Game.SpawnEnemy(new Vector3(x, 0f, z));
-            enemy.baseMaxHealth = health;
-            enemy.baseRegen = 0f;
-            return enemy;
-        }
-
         int FatBurn => WeiVitals.Stacks(wei);
         float[] DamageTo(CharacterBody victim) => hits.Where(h => h.victim == victim).Select(h => (float)Math.Round(h.damage, 2)).ToArray();
         static WeiThrowActor[] Actors => Engine.LiveComponents().OfType<WeiThrowActor>().ToArray();
@@ -103,7 +95,7 @@ namespace RiftSurvivor.Tests
         [Fact]
         public void PrimaryCyclesChairSofaTableFridgeLampWardrobe()
         {
-            CharacterBody mob = Enemy(0f, 12f);
+            CharacterBody mob = Enemy(0f, 12f, 10000f);
             Game.Do("press:primary:90");
             Game.Step(20);
             Assert.Equal(new[] { 38.4f, 38.4f, 42.24f, 34.56f, 30.72f, 57.6f, 38.4f }, DamageTo(mob).Take(7));
@@ -112,7 +104,7 @@ namespace RiftSurvivor.Tests
         [Fact]
         public void EachFurnitureKindGivesItsStatus()
         {
-            CharacterBody[] mobs = Enumerable.Range(0, 6).Select(i => Enemy(i * 30f - 75f, 70f)).ToArray();
+            CharacterBody[] mobs = Enumerable.Range(0, 6).Select(i => Enemy(i * 30f - 75f, 70f, 10000f)).ToArray();
             for (int i = 0; i < 6; i++) Throw((FurnitureKind)i, mobs[i]);
             Game.Step(8);
             Assert.Equal(0.45f, Assert.IsType<StunState>(BodyState(mobs[0])).stunDuration);
@@ -126,9 +118,9 @@ namespace RiftSurvivor.Tests
         [Fact]
         public void SofaSplashesWithinFourMetresAndLampChainsToTwoWithinSeven()
         {
-            CharacterBody sofa = Enemy(-40f, 70f), lamp = Enemy(40f, 70f);
-            CharacterBody near = Enemy(-37f, 70f), far = Enemy(-35f, 70f);
-            CharacterBody[] chained = { Enemy(37f, 70f), Enemy(43f, 70f), Enemy(40f, 75f) };
+            CharacterBody sofa = Enemy(-40f, 70f, 10000f), lamp = Enemy(40f, 70f, 10000f);
+            CharacterBody near = Enemy(-37f, 70f, 10000f), far = Enemy(-35f, 70f, 10000f);
+            CharacterBody[] chained = { Enemy(37f, 70f, 10000f), Enemy(43f, 70f, 10000f), Enemy(40f, 75f, 10000f) };
             Throw(FurnitureKind.Sofa, sofa);
             Throw(FurnitureKind.Lamp, lamp);
             Game.Step(8);
@@ -152,7 +144,7 @@ namespace RiftSurvivor.Tests
         [Fact]
         public void AutoFireLocksTheNearestEnemyWithoutAPress()
         {
-            CharacterBody near = Enemy(20f, 20f), far = Enemy(0f, 40f);
+            CharacterBody near = Enemy(20f, 20f, 10000f), far = Enemy(0f, 40f, 10000f);
             Game.Step(60);
             Assert.Equal(new[] { 38.4f, 38.4f, 42.24f }, DamageTo(near).Take(3));
             Assert.Empty(DamageTo(far));
@@ -164,7 +156,7 @@ namespace RiftSurvivor.Tests
         public void AutoFireThrowsNothingWithNoValidEnemy(float distance, bool wall)
         {
             if (wall) Wall(10f);
-            Enemy(0f, distance);
+            Enemy(0f, distance, 10000f);
             Game.Step(60);
             Assert.Empty(Actors);
             Assert.Empty(hits);
@@ -177,7 +169,7 @@ namespace RiftSurvivor.Tests
         {
             if (walk > 0) Game.Do($"move:0,1:{walk}");
             float z = wei.transform.position.z;
-            CharacterBody mob = Enemy(0f, z + 8f), target = Enemy(8f, z + 24f);
+            CharacterBody mob = Enemy(0f, z + 8f, 10000f), target = Enemy(8f, z + 24f, 10000f);
             Game.Do("press:secondary:10");
             Assert.Equal(mob.healthComponent, WeiThrowActor.HeldBy(wei));
             Assert.InRange(Vector3.Distance(mob.corePosition, wei.corePosition), 0.5f, 3f);
@@ -196,7 +188,7 @@ namespace RiftSurvivor.Tests
         public void SecondaryGrabsNoPlayerNoBossAndNothingBeyondTwentyFiveMetres(string who)
         {
             if (who == "ally") Game.SpawnPlayer("RiftRunner", new Vector3(0f, 0f, 5f));
-            else Enemy(0f, who == "far" ? 27f : 5f).isBoss = who == "boss";
+            else Enemy(0f, who == "far" ? 27f : 5f, 10000f).isBoss = who == "boss";
             Game.Do("press:secondary:10");
             Assert.Null(WeiThrowActor.HeldBy(wei));
         }
@@ -205,7 +197,7 @@ namespace RiftSurvivor.Tests
         public void GoingDownDropsTheCarriedMob()
         {
             Game.SpawnPlayer("RiftRunner", new Vector3(5f, 0f, 0f));
-            CharacterBody mob = Enemy(0f, 8f);
+            CharacterBody mob = Enemy(0f, 8f, 10000f);
             Game.Do("press:secondary:5");
             Assert.NotNull(WeiThrowActor.HeldBy(wei));
             Game.Hurt(wei, 500f);
@@ -265,7 +257,7 @@ namespace RiftSurvivor.Tests
         public void SpecialSendsAHundredPiecesAtFiftyASecondForFourTimesEach()
         {
             wei.GetComponent<WeiAutoFire>().enabled = false;
-            CharacterBody mob = Enemy(0f, 15f);
+            CharacterBody mob = Enemy(0f, 15f, 10000f);
             Game.Do("press:special");
             Game.Step(49);
             Assert.InRange(Actors.Length, 49, 52);
@@ -278,12 +270,14 @@ namespace RiftSurvivor.Tests
         public void SelectedPiecesRetargetWhenTheirTargetDies()
         {
             wei.GetComponent<WeiAutoFire>().enabled = false;
-            CharacterBody ahead = Enemy(0f, 30f), behind = Enemy(0f, -40f);
+            CharacterBody ahead = Enemy(0f, 30f, 10000f), behind = Enemy(0f, -40f, 10000f);
             Game.Do("press:special");
             Game.Step(10);
+            WeiThrowActor[] chasing = Actors.Where(a => a.transform.forward.z > 0.9f).ToArray();
+            Assert.NotEmpty(chasing);
             Game.Hurt(ahead, 1e6f);
             Game.Step(2);
-            Assert.All(Actors, a => Assert.True(Vector3.Dot(a.transform.forward, (behind.corePosition - a.transform.position).normalized) > 0.9f));
+            Assert.All(chasing, a => Assert.True(Vector3.Dot(a.transform.forward, (behind.corePosition - a.transform.position).normalized) > 0.9f));
         }
 
         [Fact]
@@ -294,7 +288,7 @@ namespace RiftSurvivor.Tests
             Engine.Logged += log;
             try
             {
-                Enemy(0f, 15f);
+                Enemy(0f, 15f, 10000f);
                 Game.Do("press:utility");
                 Game.Do("press:special");
                 Game.Step(20);

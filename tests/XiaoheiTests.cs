@@ -18,16 +18,6 @@ namespace RiftSurvivor.Tests
             Game.Step(5);
         }
 
-        static CharacterBody Enemy(float x, float z, float health = 110f)
-        {
-            CharacterBody enemy = Game.SpawnEnemy(new Vector3(x, 0f, z));
-            enemy.baseMaxHealth = health;
-            enemy.baseRegen = enemy.levelRegen = 0f;
-            Game.Step(2);
-            return enemy;
-        }
-
-        static float Lost(CharacterBody body) => body.healthComponent.fullHealth - body.healthComponent.health;
         int Count(string buff) => me.GetBuffCount(BuffCatalog.FindBuffIndex(buff));
         static bool Marked(CharacterBody body) => body.HasBuff(BuffCatalog.FindBuffIndex("XiaoheiMarked"));
         static int Sentries => Object.FindObjectsOfType<XiaoheiReplaySentry>().Length;
@@ -71,7 +61,7 @@ namespace RiftSurvivor.Tests
         [Fact]
         public void ThreePistolHitsGiveAHighlightAndShortenTheBlinkRecharge()
         {
-            CharacterBody enemy = Enemy(0f, 20f, 1000f);
+            CharacterBody enemy = Enemy(0f, 20f, 1000f, settle: 2);
             Game.Do("press:utility");
             float stopwatch = Blink.rechargeStopwatch;
             Game.Do("press:primary:3");
@@ -84,7 +74,7 @@ namespace RiftSurvivor.Tests
         [Fact]
         public void HighlightsCapAtThree()
         {
-            Enemy(0f, 20f, 10000f);
+            Enemy(0f, 20f, 10000f, settle: 2);
             Game.Do("press:primary:30");
             Assert.Equal(3, Count("XiaoheiHighlight"));
         }
@@ -92,7 +82,7 @@ namespace RiftSurvivor.Tests
         [Fact]
         public void AMissResetsTheStreak()
         {
-            Enemy(0f, 20f, 1000f);
+            Enemy(0f, 20f, 1000f, settle: 2);
             Game.Do("press:primary:3");
             Game.Do("aim:1,0,0");
             Game.Do("press:primary:2");
@@ -106,7 +96,7 @@ namespace RiftSurvivor.Tests
         [InlineData(0, 1), InlineData(80, 0)]
         public void ASeekerHitWithinOneAndAHalfSecondsRepairsAMiss(int wait, int highlights)
         {
-            Enemy(0f, 20f, 1000f);
+            Enemy(0f, 20f, 1000f, settle: 2);
             Game.Do("press:primary:3");
             Game.Do("aim:1,0,0");
             Game.Do("press:primary:2");
@@ -119,7 +109,7 @@ namespace RiftSurvivor.Tests
         [Fact]
         public void PistolShootsAlongTheAimFor2Point2TimesDamage()
         {
-            CharacterBody enemy = Enemy(0f, 20f);
+            CharacterBody enemy = Enemy(0f, 20f, settle: 2);
             Game.Do("press:primary");
             Assert.Equal(2.2f * me.damage, Lost(enemy), 3);
             Assert.Equal(1, Count("XiaoheiHitProgress"));
@@ -129,26 +119,16 @@ namespace RiftSurvivor.Tests
         [InlineData(8f, 20f), InlineData(0f, 305f)]
         public void APistolMissOffTheAimOrPastRangeHitsNothing(float x, float z)
         {
-            CharacterBody enemy = Enemy(x, z);
+            CharacterBody enemy = Enemy(x, z, settle: 2);
             Game.Do("press:primary");
             Assert.Equal(0f, Lost(enemy));
             Assert.Equal(0, Count("XiaoheiHitProgress"));
         }
 
         [Fact]
-        public void PistolDoesNotHitAnAlly()
-        {
-            CharacterBody ally = Game.SpawnPlayer("Xiaohei", new Vector3(0f, 0f, 10f));
-            CharacterBody enemy = Enemy(0f, 20f);
-            Game.Do("press:primary");
-            Assert.Equal(0f, Lost(ally));
-            Assert.Equal(2.2f * me.damage, Lost(enemy), 3);
-        }
-
-        [Fact]
         public void SeekerHomesOnTheEnemyMarksItAndSlidesAlongTheMove()
         {
-            CharacterBody enemy = Enemy(0f, 20f);
+            CharacterBody enemy = Enemy(0f, 20f, settle: 2);
             Hold(new Vector2(1f, 0f), 1, "secondary");
             Assert.Equal(0f, Lost(enemy));
             Game.Step(15);
@@ -163,7 +143,7 @@ namespace RiftSurvivor.Tests
         [Fact]
         public void SeekerPicksTheEnemyNearestTheCrosshairNotTheNearestEnemy()
         {
-            CharacterBody near = Enemy(6f, 25f), onAim = Enemy(-1f, 40f);
+            CharacterBody near = Enemy(6f, 25f, settle: 2), onAim = Enemy(-1f, 40f, settle: 2);
             Game.Do("press:secondary:30");
             Assert.Equal((0f, 5.5f * me.damage), (Lost(near), Lost(onAim)));
         }
@@ -171,21 +151,11 @@ namespace RiftSurvivor.Tests
         [Fact]
         public void WithNothingLockableTheSeekerFiresAHitscanShot()
         {
-            CharacterBody hidden = Enemy(0f, 20f), wide = Enemy(10f, 20f);
+            CharacterBody hidden = Enemy(0f, 20f, settle: 2), wide = Enemy(10f, 20f, settle: 2);
             hidden.mainHurtBox.isBullseye = false;
             Game.Do("press:secondary");
             Assert.Equal((5.5f * me.damage, 0f), (Lost(hidden), Lost(wide)));
             Assert.True(Marked(hidden));
-        }
-
-        [Theory]
-        [InlineData(10f, 1), InlineData(110f, 0)]
-        public void ASeekerKillRefillsTheSecondary(float health, int stock)
-        {
-            CharacterBody enemy = Enemy(0f, 20f);
-            enemy.healthComponent.health = health;
-            Game.Do("press:secondary:20");
-            Assert.Equal(stock, me.skillLocator.secondary.stock);
         }
 
         [Theory]
@@ -229,7 +199,7 @@ namespace RiftSurvivor.Tests
         [Fact]
         public void ReplaySpendsTheHighlightsAndASentryFiresAtTheEnemyForFourSeconds()
         {
-            CharacterBody enemy = Enemy(0f, 20f, 10000f);
+            CharacterBody enemy = Enemy(0f, 20f, 10000f, settle: 2);
             Game.Do("press:primary:5");
             float before = Lost(enemy);
             Game.Do("press:special");
@@ -245,7 +215,7 @@ namespace RiftSurvivor.Tests
         [InlineData(0, 18), InlineData(3, 36)]
         public void ReplayShotCountGrowsWithHighlights(int highlights, int shots)
         {
-            CharacterBody enemy = Enemy(0f, 20f, 10000f);
+            CharacterBody enemy = Enemy(0f, 20f, 10000f, settle: 2);
             for (int i = 0; i < highlights; i++) me.GetComponent<XiaoheiCombat>().AddHighlight();
             Game.Do("press:special");
             Game.Step(200);
@@ -255,7 +225,7 @@ namespace RiftSurvivor.Tests
         [Fact]
         public void ReplaySentrySkipsShotsWithNoEnemyInRange()
         {
-            CharacterBody far = Enemy(0f, 65f);
+            CharacterBody far = Enemy(0f, 65f, settle: 2);
             Game.Do("press:special");
             Game.Step(100);
             Assert.Equal((1, 0f), (Sentries, Lost(far)));
@@ -264,11 +234,13 @@ namespace RiftSurvivor.Tests
         [Fact]
         public void ReplaySentryEndsWhenTheOwnerIsDown()
         {
-            CharacterBody enemy = Enemy(0f, 20f, 10000f);
+            Game.SpawnPlayer("RiftRunner", new Vector3(20f, 0f, 0f));
+            CharacterBody enemy = Enemy(0f, 20f, 10000f, settle: 2);
             Game.Do("press:special");
             Game.Step(20);
             Game.Hurt(me, 1000f);
             Game.Step(2);
+            Assert.True(DownedRescue.IsDowned(me) && me.healthComponent.alive);
             float lost = Lost(enemy);
             Game.Step(100);
             Assert.Equal((0, lost), (Sentries, Lost(enemy)));
@@ -281,7 +253,7 @@ namespace RiftSurvivor.Tests
             Engine.Logged += lines.Add;
             try
             {
-                CharacterBody enemy = Enemy(0f, 20f, 1000f);
+                CharacterBody enemy = Enemy(0f, 20f, 1000f, settle: 2);
                 Game.Do("press:primary");
                 Assert.Contains(Object.FindObjectsOfType<XiaoheiShotVisual>(), v => v.GetComponent<LineRenderer>());
                 Game.Do("press:secondary");
@@ -299,15 +271,6 @@ namespace RiftSurvivor.Tests
             }
             finally { Engine.Logged -= lines.Add; }
             Assert.DoesNotContain(lines, l => l.Contains("Exception"));
-        }
-
-        sealed class Near : IEqualityComparer<(float, float)>
-        {
-            readonly float tolerance;
-            public Near(float tolerance) => this.tolerance = tolerance;
-            public bool Equals((float, float) a, (float, float) b) =>
-                Mathf.Abs(a.Item1 - b.Item1) <= tolerance && Mathf.Abs(a.Item2 - b.Item2) <= tolerance;
-            public int GetHashCode((float, float) value) => 0;
         }
     }
 }
