@@ -12,5 +12,7 @@ if (args.Length == 0)
 new GameObject("BepInEx_Manager").AddComponent<Plugin>();
 Game.StartRun();
 Game.SpawnPlayer(args[0], Vector3.zero);
+// As in the game, a fixed step passes before the player can act: the run hands the new body what it gives players.
+Game.Step();
 foreach (string step in args[1..]) Game.Do(step);
 return 0;

@@ -89,6 +89,18 @@ namespace RiftSurvivor.Tests
             Assert.InRange(Barrier, low, high);
         }
 
+        [Fact]
+        public void TheShakerDoesNotHoldTheBarrierDecay()
+        {
+            Enemy(0f, 4f, 1000f, settle: 2);
+            Punch();
+            Game.Step(300);
+            float before = Barrier;
+            Game.Do("press:special");
+            Game.Step(100);
+            Assert.InRange(before - Barrier, 5.4f, 5.8f);
+        }
+
         [Theory]
         [InlineData(false, 5.6f), InlineData(true, 11.2f)]
         public void RegeneratesTwoPercentASecondFourUnderPunchRecovery(bool recovery, float gained)
@@ -258,6 +270,16 @@ namespace RiftSurvivor.Tests
             Game.Player.SpawnBody(Vector3.zero, Quaternion.identity);
             Game.Step(2);
             Assert.Equal(stock, ai.skillLocator.special.stock);
+        }
+
+        [Fact]
+        public void AIDrinksTheShakerItChoseDuringItsCharge()
+        {
+            CharacterBody ai = Game.SpawnAI("RiftRunner", new Vector3(0f, 0f, 25f));
+            Game.Step(2);
+            Game.Do("press:utility:100");
+            Game.Step(100);
+            Assert.Equal(0, ai.skillLocator.special.stock);
         }
 
         [Fact]

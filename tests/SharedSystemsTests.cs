@@ -47,8 +47,9 @@ namespace RiftSurvivor.Tests
         public void LethalHitDownsThePlayerAndAlliesInRangeRaiseThemToFortyPercent(int rescuers, int before, int after)
         {
             Game.SpawnPlayer("RiftRunner", Vector3.zero);
-            for (int i = 0; i < rescuers; i++) Game.SpawnPlayer("Xiaohei", new Vector3(2f + i, 0f, 0f));
-            Run("wait:1 hurt:5000");
+            Run("wait:1");
+            for (int i = 0; i < rescuers; i++) Run($"ally:Xiaohei:{2 + i},0,0");
+            Run("hurt:5000");
             CharacterBody cui = P(1);
             Assert.True(DownedRescue.IsDowned(cui) && cui.healthComponent.alive && Said("RIFT_DOWNED", cui.GetUserName()));
             Game.Step(before);
@@ -69,10 +70,21 @@ namespace RiftSurvivor.Tests
             Run("wait:1");
             CharacterBody cui = P(1);
             float speed = cui.moveSpeed;
-            Run("hurt:5000 wait:1 press:primary:5 press:utility:5");
+            Run("hurt:5000 wait:1 press:primary:5 press:utility:5 press:jump:3");
             Assert.Equal(speed * DownedRescue.CrawlSpeed, cui.moveSpeed, 3);
+            Assert.True(cui.characterMotor.isGrounded);
             Assert.Equal(1, cui.skillLocator.utility.stock);
             Assert.True(EntityStateMachine.FindByCustomName(cui.gameObject, "Body").IsInMainState());
+        }
+
+        [Fact]
+        public void TheRescuersHudTellsHowFarTheDownedPlayerIs()
+        {
+            Game.SpawnPlayer("RiftRunner", Vector3.zero);
+            Game.SpawnPlayer("JieGe", new Vector3(20f, 0f, 0f));
+            Run("wait:1 hurt:100000 wait:10");
+            HUD hud = HUD.instancesList.Single(h => h.targetBodyObject == P(2).gameObject);
+            Assert.Contains(hud.GetComponentsInChildren<Text>(), t => t.text.EndsWith("Cui Ge · 20 米"));
         }
 
         [Fact]

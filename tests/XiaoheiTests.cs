@@ -109,6 +109,7 @@ namespace RiftSurvivor.Tests
         [Fact]
         public void PistolShootsAlongTheAimFor2Point2TimesDamage()
         {
+            Game.Hurt(Enemy(0f, 10f, settle: 2), 1e6f);
             CharacterBody enemy = Enemy(0f, 20f, settle: 2);
             Game.Do("press:primary");
             Assert.Equal(2.2f * me.damage, Lost(enemy), 3);

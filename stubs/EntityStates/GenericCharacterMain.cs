@@ -32,8 +32,7 @@ namespace EntityStates
             CharacterBody body = characterBody;
             if (!motor || !inputBank.jump.justPressed) return;
             int maxJumps = body ? body.maxJumpCount : 1;
-            if (!motor.isGrounded && motor.jumpCount >= maxJumps) return;
-            if (motor.isGrounded) motor.jumpCount = 0;
+            if (motor.jumpCount >= maxJumps) return;
             Vector3 velocity = motor.velocity;
             velocity.y = body ? body.jumpPower : 15f;
             motor.velocity = velocity;
@@ -61,9 +60,11 @@ namespace EntityStates
 
         static void HandleSkill(GenericSkill skill, InputBankTest.ButtonState button)
         {
-            if (!skill || !button.down || !skill.skillDef) return;
-            if (skill.skillDef.mustKeyPress && !button.justPressed) return;
-            skill.ExecuteIfReady();
+            if (!skill || !skill.skillDef) return;
+            // A key press waits until the skill takes it; the skill fires again only on a new press.
+            if (!button.down || button.justPressed) skill.keyPressTaken = false;
+            if (!button.down || skill.skillDef.mustKeyPress && skill.keyPressTaken) return;
+            if (skill.ExecuteIfReady()) skill.keyPressTaken = true;
         }
     }
 }

@@ -159,12 +159,18 @@ namespace StandIn
             return order;
         }
 
+        /// Runs every pending Start, in execution order.
+        public static void StartPending()
+        {
+            foreach (Component c in components.Where(c => !c.destroyed && c.enabledNow && !c.started).OrderBy(c => Order(c.GetType())).ToArray())
+                if (!c.destroyed && c.enabledNow && !c.started) { c.started = true; Call(c, "Start"); }
+        }
+
         static void Broadcast(string message)
         {
             // As in Unity, every pending Start runs before the first message of the phase (a body spawned since the
             // last step has its stats before an AI or an attack reads them).
-            foreach (Component c in components.Where(c => !c.destroyed && c.enabledNow && !c.started).OrderBy(c => Order(c.GetType())).ToArray())
-                if (!c.destroyed && c.enabledNow && !c.started) { c.started = true; Call(c, "Start"); }
+            StartPending();
             foreach (Component c in components.Where(c => !c.destroyed && c.enabledNow).OrderBy(c => Order(c.GetType())).ToArray())
             {
                 if (c.destroyed || !c.enabledNow) continue;

@@ -39,6 +39,7 @@ namespace StandIn
             LocalUserManager.ClearUsers();
             Players.Clear();
             controls.Clear();
+            RoR2.Orbs.OrbManager.instance.Clear();
             Acting = 0;
             UnityEngine.Random.InitState(1);
             Physics.floorEnabled = true;
@@ -146,6 +147,8 @@ namespace StandIn
             try
             {
                 Controls c = Player ? controls[Player] : null;
+                // A body spawned by an earlier step has its stats before this step reads or hurts it.
+                if (parts[0] is "hurt" or "status" or "hud") Engine.StartPending();
                 switch (parts[0])
                 {
                     case "enemy": SpawnEnemy(Vec(parts[1])); break;

@@ -154,7 +154,7 @@ namespace RoR2
             foreach (HurtBox hurtBox in HurtBox.live.ToArray())
             {
                 HealthComponent health = hurtBox.healthComponent;
-                if (!hurtBox.isActiveAndEnabled || !health || health.gameObject == owner) continue;
+                if (!hurtBox.isActiveAndEnabled || !health || !health.alive || health.gameObject == owner) continue;
                 if (team != TeamIndex.None && hurtBox.teamIndex == team) continue;
                 // Nearest approach of the ray to the hurt box, refined once against its surface.
                 Vector3 point = hurtBox.ClosestPoint(origin + direction * Mathf.Clamp(Vector3.Dot(hurtBox.transform.position - origin, direction), 0f, maxDistance));

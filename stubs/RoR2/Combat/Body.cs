@@ -148,7 +148,7 @@ namespace RoR2
         // Called by GenericSkill when a skill is activated.
         public void OnSkillActivated(GenericSkill skill)
         {
-            outOfCombatStopwatch = 0f;
+            if (skill.isCombatSkill) outOfCombatStopwatch = 0f;
             onSkillActivatedAuthority?.Invoke(skill);
         }
 

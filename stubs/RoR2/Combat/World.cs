@@ -90,6 +90,9 @@ namespace RoR2.Orbs
 
         OrbManager() => Engine.OnFixedStep += Tick;
 
+        // Orbs in flight belong to the run that fired them.
+        internal void Clear() => travelling.Clear();
+
         public void AddOrb(Orb orb)
         {
             orb.Begin();

@@ -102,6 +102,15 @@ namespace RoR2
         public bool isControlAllowed = true;
         public bool isCutscene;
         public GameObject target;
+
+        // Follows its target as the game's camera does: at the body's eyes, looking along its aim.
+        void LateUpdate()
+        {
+            CharacterBody body = target ? target.GetComponent<CharacterBody>() : null;
+            if (!body) return;
+            transform.position = body.aimOrigin;
+            if (body.inputBank) transform.rotation = Quaternion.LookRotation(body.inputBank.aimDirection);
+        }
     }
 
     public class CameraTargetParams : MonoBehaviour

@@ -109,7 +109,7 @@ namespace RoR2
                     velocity.y = 0f;
                     isGrounded = true;
                     estimatedGroundNormal = hit.normal;
-                    jumpCount = 0;
+                    if (!wasGrounded) jumpCount = 0;
                     disableAirControlUntilCollision = false;
                 }
             }

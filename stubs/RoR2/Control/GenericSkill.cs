@@ -17,6 +17,7 @@ namespace RoR2
         public SkillDef.BaseSkillInstanceData skillInstanceData;
         public float cooldownScale = 1f;
         public float flatCooldownReduction;
+        internal bool keyPressTaken;
 
         SkillDef assigned;
         SkillDef baseOverride;
