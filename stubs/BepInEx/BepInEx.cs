@@ -33,7 +33,7 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class BepInDependency : Attribute
     {
-        [Flags] public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
+        [Flags] public enum DependencyFlags { HardDependency = 1 }
         public string DependencyGUID { get; }
         public DependencyFlags Flags { get; }
         public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
@@ -57,10 +57,7 @@ namespace BepInEx.Logging
 
         void Write(string level, object data) => Engine.Log($"[{level,-7}:{SourceName}] {data}");
         public void LogInfo(object data) => Write("Info", data);
-        public void LogMessage(object data) => Write("Message", data);
-        public void LogWarning(object data) => Write("Warning", data);
         public void LogError(object data) => Write("Error", data);
-        public void LogDebug(object data) => Write("Debug", data);
     }
 }
 

@@ -14,8 +14,6 @@ namespace EntityStates
     {
         [SerializeField] private string _typeName;
         public SerializableEntityStateType(Type stateType) { _typeName = stateType?.AssemblyQualifiedName; }
-        public SerializableEntityStateType(string typeName) { _typeName = typeName; }
-        public string typeName => _typeName;
         public Type stateType
         {
             get
@@ -29,7 +27,6 @@ namespace EntityStates
 
     public interface ISkillState
     {
-        GenericSkill activatorSkillSlot { get; set; }
     }
 
     public class EntityState
@@ -41,15 +38,12 @@ namespace EntityStates
         protected GameObject gameObject => outer.gameObject;
         protected Transform transform => outer.transform;
         protected bool isAuthority => true;
-        protected bool isServer => NetworkServer.active;
         protected CharacterBody characterBody => GetComponent<CharacterBody>();
         protected HealthComponent healthComponent => GetComponent<HealthComponent>();
         protected SkillLocator skillLocator => GetComponent<SkillLocator>();
         protected InputBankTest inputBank => GetComponent<InputBankTest>();
         protected CharacterMotor characterMotor => GetComponent<CharacterMotor>();
         protected CharacterDirection characterDirection => GetComponent<CharacterDirection>();
-        protected RigidbodyMotor rigidbodyMotor => GetComponent<RigidbodyMotor>();
-        protected ModelLocator modelLocator => GetComponent<ModelLocator>();
 
         protected T GetComponent<T>() => outer ? outer.GetComponent<T>() : default;
 
@@ -62,9 +56,6 @@ namespace EntityStates
         public virtual InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.Any;
 
         protected Ray GetAimRay() => inputBank ? inputBank.GetAimRay() : new Ray(transform.position, transform.forward);
-        protected void PlayAnimation(string layerName, string animationStateName) { }
-        protected void PlayAnimation(string layerName, string animationStateName, string playbackRateParam, float duration) { }
-        protected void PlayCrossfade(string layerName, string animationStateName, float crossfadeDuration) { }
     }
 
     public class BaseState : EntityState
@@ -73,8 +64,6 @@ namespace EntityStates
         protected float damageStat;
         protected float critStat;
         protected float moveSpeedStat;
-
-        protected bool isGrounded => characterMotor && characterMotor.isGrounded;
 
         public override void OnEnter()
         {

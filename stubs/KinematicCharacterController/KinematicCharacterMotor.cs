@@ -6,16 +6,14 @@ namespace KinematicCharacterController
 {
     public struct CharacterGroundingReport
     {
-        public bool FoundAnyGround, IsStableOnGround;
-        public Vector3 GroundNormal, GroundPoint;
+        public bool IsStableOnGround;
     }
 
     [RequireComponent(typeof(CapsuleCollider))]
     public class KinematicCharacterMotor : MonoBehaviour
     {
         [SerializeField] CapsuleCollider capsule;
-        public CharacterGroundingReport GroundingStatus, LastGroundingStatus;
-        public Vector3 BaseVelocity;
+        public CharacterGroundingReport GroundingStatus;
         float ungroundUntil = -1f;
 
         public CapsuleCollider Capsule
@@ -23,12 +21,8 @@ namespace KinematicCharacterController
             get => capsule ? capsule : (capsule = GetComponent<CapsuleCollider>() ?? gameObject.AddComponent<CapsuleCollider>());
             set => capsule = value;
         }
-        public Vector3 TransientPosition => transform.position;
-        public Vector3 CharacterUp => transform.up;
-        public Vector3 CharacterForward => transform.forward;
 
         public void SetPosition(Vector3 position, bool bypassInterpolation = true) => transform.position = position;
-        public void SetRotation(Quaternion rotation, bool bypassInterpolation = true) => transform.rotation = rotation;
 
         // Keeps the motor from snapping to the ground for the given time.
         public void ForceUnground(float time = 0.1f)
@@ -36,6 +30,5 @@ namespace KinematicCharacterController
             ungroundUntil = Time.fixedTime + time;
             GroundingStatus.IsStableOnGround = false;
         }
-        public bool MustUnground() => Time.fixedTime < ungroundUntil;
     }
 }

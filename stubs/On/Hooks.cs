@@ -75,8 +75,5 @@ namespace On.RoR2
         public delegate void orig_PerformInteraction(global::RoR2.Interactor self, GameObject interactableObject);
         public delegate void hook_PerformInteraction(orig_PerformInteraction orig, global::RoR2.Interactor self, GameObject interactableObject);
         public static event hook_PerformInteraction PerformInteraction;
-
-        public static void InvokePerformInteraction(global::RoR2.Interactor self, GameObject interactableObject, orig_PerformInteraction orig) =>
-            Chain.Build(PerformInteraction, orig, (h, next) => (s, o) => ((hook_PerformInteraction)h)(next, s, o))(self, interactableObject);
     }
 }

@@ -215,9 +215,6 @@ namespace StandIn
             return coroutine;
         }
 
-        internal static void StopCoroutines(MonoBehaviour owner, Coroutine only) =>
-            coroutines.RemoveAll(c => c.owner == owner && (only == null || c == only));
-
         static void Advance(Coroutine coroutine)
         {
             try

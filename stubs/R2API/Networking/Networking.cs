@@ -1,24 +1,15 @@
-// Stand-in for R2API (not that library): the networking namespaces; messages are handled in place on the host.
-using UnityEngine.Networking;
-
+// Stand-in for R2API (not that library): the networking namespaces that src/ imports; messages are handled in place
+// on the host.
 namespace R2API.Networking
 {
     public static class NetworkingAPI
     {
-        public static bool RegisterMessageType<TMessage>() where TMessage : Interfaces.INetMessage, new() => true;
     }
 }
 
 namespace R2API.Networking.Interfaces
 {
-    public interface ISerializableObject
+    public interface INetMessage
     {
-        void Serialize(NetworkWriter writer);
-        void Deserialize(NetworkReader reader);
-    }
-
-    public interface INetMessage : ISerializableObject
-    {
-        void OnReceived();
     }
 }

@@ -117,9 +117,9 @@ namespace RoR2
 
         public static readonly HitCallback defaultHitCallback = DefaultHitCallbackImplementation;
 
-        public GameObject owner, weapon, hitEffectPrefab, tracerEffectPrefab;
+        public GameObject owner, weapon, hitEffectPrefab;
         public Vector3 origin, aimVector;
-        public float maxDistance = 200f, radius, damage, procCoefficient = 1f, force, minSpread, maxSpread;
+        public float maxDistance = 200f, radius, damage, procCoefficient = 1f, force;
         public uint bulletCount = 1;
         public DamageTypeCombo damageType;
         public ProcChainMask procChainMask;
@@ -127,7 +127,6 @@ namespace RoR2
         public FalloffModel falloffModel = FalloffModel.DefaultBullet;
         public LayerMask stopperMask = LayerIndex.world.mask | LayerIndex.entityPrecise.mask;
         public QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal;
-        public string muzzleName = "";
         public HitCallback hitCallback { get; set; } = defaultHitCallback;
         public ModifyOutgoingDamageCallback modifyOutgoingDamageCallback;
 
@@ -235,9 +234,6 @@ namespace RoR2
             else if (sortMode == SortMode.Angle) candidates = candidates.OrderBy(c => c.angle).ToList();
             else if (sortMode == SortMode.DistanceAndAngle) candidates = candidates.OrderBy(c => c.distance * c.angle).ToList();
         }
-
-        public void FilterOutGameObject(GameObject gameObject) =>
-            candidates.RemoveAll(c => c.hurtBox.healthComponent && c.hurtBox.healthComponent.gameObject == gameObject);
 
         public IEnumerable<HurtBox> GetResults() => candidates.Select(c => c.hurtBox).ToList();
     }

@@ -206,9 +206,7 @@ namespace RoR2
         }
 
         public void AddBuff(BuffIndex index) => SetBuffCount(index, GetBuffCount(index) + 1);
-        public void AddBuff(BuffDef def) { if (def) AddBuff(def.buffIndex); }
         public void RemoveBuff(BuffIndex index) => SetBuffCount(index, GetBuffCount(index) - 1);
-        public void RemoveBuff(BuffDef def) { if (def) RemoveBuff(def.buffIndex); }
 
         public void AddTimedBuff(BuffDef def, float duration)
         {
@@ -236,15 +234,5 @@ namespace RoR2
                 if (timedBuffs[i].index == def.buffIndex && (oldest < 0 || timedBuffs[i].timer < timedBuffs[oldest].timer)) oldest = i;
             if (oldest >= 0) timedBuffs[oldest] = (def.buffIndex, duration);
         }
-
-        public void AddTimedBuff(BuffIndex index, float duration) => AddTimedBuff(Def(index), duration);
-
-        public void ClearTimedBuffs(BuffIndex index)
-        {
-            for (int i = timedBuffs.Count - 1; i >= 0; i--)
-                if (timedBuffs[i].index == index) { timedBuffs.RemoveAt(i); RemoveBuff(index); }
-        }
-
-        public void ClearTimedBuffs(BuffDef def) { if (def) ClearTimedBuffs(def.buffIndex); }
     }
 }

@@ -10,12 +10,11 @@ namespace RoR2
     [Flags]
     public enum DamageType : uint
     {
-        Generic = 0, NonLethal = 1 << 0, BypassArmor = 1 << 1, BypassOneShotProtection = 1 << 2,
-        Stun1s = 1 << 3, DoT = 1 << 4, WeakPointHit = 1 << 5, BypassBlock = 1 << 6, Silent = 1 << 7,
+        Generic = 0, NonLethal = 1 << 0, BypassArmor = 1 << 1, DoT = 1 << 4, WeakPointHit = 1 << 5,
     }
 
     [Flags]
-    public enum DamageSource : byte { NoneSpecified = 0, Primary = 1, Secondary = 2, Utility = 4, Special = 8, Equipment = 16 }
+    public enum DamageSource : byte { NoneSpecified = 0, Primary = 1, Secondary = 2, Utility = 4, Special = 8 }
 
     public struct DamageTypeCombo
     {
@@ -36,7 +35,7 @@ namespace RoR2
         public bool Has(DamageType type) => (damageType & type) != 0;
     }
 
-    public struct ProcChainMask { ulong mask; }
+    public struct ProcChainMask { }
 
     public interface IOnIncomingDamageServerReceiver { void OnIncomingDamageServer(DamageInfo damageInfo); }
 
@@ -46,7 +45,7 @@ namespace RoR2
         public bool crit;
         public GameObject attacker, inflictor;
         public Vector3 position, force;
-        public bool rejected, canRejectForce = true;
+        public bool rejected;
         public float procCoefficient = 1f;
         public DamageTypeCombo damageType;
         public ProcChainMask procChainMask;
@@ -101,9 +100,7 @@ namespace RoR2
         public float fullCombinedHealth => fullHealth + fullShield;
         public float combinedHealth => health + shield + barrier;
         public float combinedHealthFraction => fullCombinedHealth > 0f ? combinedHealth / fullCombinedHealth : 0f;
-        public float missingCombinedHealth => fullCombinedHealth - (health + shield);
         public float Networkhealth { get => health; set => health = value; }
-        public float Networkshield { get => shield; set => shield = value; }
         public float Networkbarrier { get => barrier; set => barrier = value; }
 
         void Awake() => body = GetComponent<CharacterBody>();
@@ -227,7 +224,7 @@ namespace RoR2
 
     public class DotController : MonoBehaviour
     {
-        public enum DotIndex { None = -1, Bleed, Burn, Helfire, PercentBurn, Poison, Blight }
+        public enum DotIndex { None = -1, Bleed }
 
         const float Interval = 0.25f, Coefficient = 0.2f;
         readonly List<(GameObject attacker, float damage, float remaining)> stacks = new List<(GameObject, float, float)>();
@@ -268,8 +265,7 @@ namespace RoR2
     {
         public EntityStateMachine targetStateMachine;
         public EntityStateMachine[] idleStateMachine = new EntityStateMachine[0];
-        public bool canBeStunned = true, canBeHitStunned = true, canBeFrozen = true;
-        public float hitThreshold = 0.1f;
+        public bool canBeStunned = true;
 
         public void SetStun(float duration)
         {

@@ -15,12 +15,9 @@ namespace RoR2
     {
         public byte a;
 
-        public static readonly TeamMask none = default;
         public static readonly TeamMask all = new TeamMask { a = (1 << (int)TeamIndex.Count) - 1 };
-        public static readonly TeamMask allButNeutral = GetEnemyTeams(TeamIndex.Neutral);
 
         public bool HasTeam(TeamIndex team) => team >= 0 && team < TeamIndex.Count && (a & (1 << (int)team)) != 0;
-        public void AddTeam(TeamIndex team) { if (team >= 0 && team < TeamIndex.Count) a |= (byte)(1 << (int)team); }
         public void RemoveTeam(TeamIndex team) { if (team >= 0 && team < TeamIndex.Count) a &= (byte)~(1 << (int)team); }
 
         public static TeamMask GetEnemyTeams(TeamIndex team) { var mask = all; mask.RemoveTeam(team); return mask; }
@@ -42,7 +39,7 @@ namespace RoR2
 
     public class HurtBox : MonoBehaviour
     {
-        public enum DamageModifier { Normal, SniperTarget, Weak, Barrier }
+        public enum DamageModifier { Normal, SniperTarget, Weak }
 
         static readonly List<HurtBox> enabledList = new List<HurtBox>();
         internal static List<HurtBox> live { get { enabledList.RemoveAll(h => !h); return enabledList; } }
@@ -50,7 +47,7 @@ namespace RoR2
 
         public HealthComponent healthComponent;
         public HurtBoxGroup hurtBoxGroup;
-        public bool isBullseye, isSniperTarget;
+        public bool isBullseye;
         public DamageModifier damageModifier;
         public short indexInGroup = -1;
         TeamIndex ownTeam = TeamIndex.None;
@@ -79,7 +76,6 @@ namespace RoR2
     {
         public HurtBox[] hurtBoxes;
         public HurtBox mainHurtBox;
-        public int bullseyeCount;
 
         void Awake()
         {

@@ -21,7 +21,6 @@ namespace RoR2
 
         float startFixedTime, startTime;
         public float fixedTime => Time.fixedTime - startFixedTime;
-        public float time => Time.time - startTime;
 
         void OnEnable()
         {
@@ -44,7 +43,6 @@ namespace RoR2
     public class RoR2Application : MonoBehaviour
     {
         public static event Action onUpdate, onFixedUpdate;
-        public static bool isInSinglePlayer => true;
 
         static RoR2Application()
         {
@@ -77,7 +75,6 @@ namespace RoR2.Orbs
         internal float arrivalTime;
 
         public float distanceToTarget => target ? Vector3.Distance(origin, target.transform.position) : 0f;
-        public float timeUntilArrival => arrivalTime - Time.fixedTime;
 
         public virtual void Begin() { }
         public virtual void OnArrival() { }
@@ -117,7 +114,6 @@ namespace RoR2.Projectile
 {
     public class ProjectileController : MonoBehaviour
     {
-        public GameObject owner;
     }
 }
 

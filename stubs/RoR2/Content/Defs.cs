@@ -14,7 +14,6 @@ namespace RoR2
         public Color buffColor = Color.white;
         public bool canStack;
         public bool isDebuff;
-        public bool isCooldown;
         public bool isHidden;
         public bool ignoreGrowthNectar;
         public BuffIndex buffIndex = BuffIndex.None;
@@ -63,7 +62,6 @@ namespace RoR2
         public string outroFlavorToken;
         public string mainEndingEscapeFailureFlavorToken;
         public float desiredSortPosition;
-        public bool hidden;
     }
 
     public static class SurvivorCatalog
@@ -77,14 +75,11 @@ namespace RoR2
     {
         internal static readonly List<GameObject> prefabs = new List<GameObject>();
         public static IEnumerable<GameObject> allBodyPrefabs => prefabs;
-        public static GameObject FindBodyPrefab(string name) => prefabs.FirstOrDefault(p => p.name == name);
     }
 
     public static class MasterCatalog
     {
         internal static readonly List<GameObject> prefabs = new List<GameObject>();
-        public static IEnumerable<GameObject> allMasters => prefabs;
-        public static GameObject FindMasterPrefab(string name) => prefabs.FirstOrDefault(p => p.name == name);
         // The monster master whose bodyPrefab is the given body.
         public static GameObject FindMasterForBody(GameObject body) =>
             prefabs.FirstOrDefault(p => p.GetComponent<CharacterMaster>() is var m && m && m.bodyPrefab == body);
@@ -94,13 +89,11 @@ namespace RoR2
     {
         internal static readonly List<Skills.SkillDef> skills = new List<Skills.SkillDef>();
         internal static readonly List<Skills.SkillFamily> families = new List<Skills.SkillFamily>();
-        public static IEnumerable<Skills.SkillDef> allSkillDefs => skills;
     }
 
     public static class EntityStateCatalog
     {
         internal static readonly HashSet<Type> states = new HashSet<Type>();
-        public static bool IsRegistered(Type type) => states.Contains(type);
     }
 
     public static class Language
@@ -113,7 +106,6 @@ namespace RoR2
         public static string GetString(string token, string language) =>
             token != null && (strings.TryGetValue((language, token), out var text) || strings.TryGetValue(("en", token), out text))
                 ? text : token;
-        public static string GetStringFormatted(string token, params object[] args) => string.Format(GetString(token), args);
     }
 
     public static class ViewablesCatalog

@@ -12,8 +12,6 @@ namespace RoR2
         public GameObject prefab;
         public EffectIndex index = EffectIndex.Invalid;
         public string prefabName => prefab ? prefab.name : null;
-        public EffectComponent prefabEffectComponent => prefab ? prefab.GetComponent<EffectComponent>() : null;
-        public VFXAttributes prefabVfxAttributes => prefab ? prefab.GetComponent<VFXAttributes>() : null;
         public EffectDef() { }
         public EffectDef(GameObject prefab) { this.prefab = prefab; }
     }
@@ -42,14 +40,11 @@ namespace RoR2
         public Vector3 origin;
         public Quaternion rotation = Quaternion.identity;
         public float scale = 1f;
-        public Color32 color = new Color32(255, 255, 255, 255);
         public Vector3 start;
         public uint genericUInt;
         public float genericFloat;
         public bool genericBool;
-        public int modelChildIndex = -1;
         public GameObject rootObject;
-        public NetworkSoundEventIndex networkSoundEventIndex = NetworkSoundEventIndex.Invalid;
         GameObject hurtBoxObject;
 
         // Host loop-back: references are kept as the objects themselves.
@@ -68,8 +63,6 @@ namespace RoR2
     {
         public EffectIndex effectIndex = EffectIndex.Invalid;
         public EffectData effectData;
-        public bool positionAtReferencedTransform;
-        public bool parentToReferencedTransform;
         public bool applyScale;
         public string soundName;
 
@@ -84,9 +77,7 @@ namespace RoR2
     public class VFXAttributes : MonoBehaviour
     {
         public enum VFXPriority { Low, Medium, High, Always }
-        public enum VFXIntensity { Low, Medium, High }
         public VFXPriority vfxPriority;
-        public VFXIntensity vfxIntensity;
         public bool DoNotPool;
     }
 
@@ -101,12 +92,6 @@ namespace RoR2
             Vector3 p = effectData.origin;
             Engine.Log($"effect {effectPrefab.name} at ({p.x:0.##}, {p.y:0.##}, {p.z:0.##})");
         }
-
-        public static void SpawnEffect(EffectIndex effectIndex, EffectData effectData, bool transmit) =>
-            SpawnEffect(EffectCatalog.GetEffectDef(effectIndex)?.prefab, effectData, transmit);
-
-        public static void SimpleEffect(GameObject effectPrefab, Vector3 position, Quaternion rotation, bool transmit) =>
-            SpawnEffect(effectPrefab, new EffectData { origin = position, rotation = rotation }, transmit);
 
         public static void SimpleImpactEffect(GameObject effectPrefab, Vector3 hitPos, Vector3 normal, bool transmit) =>
             SpawnEffect(effectPrefab, new EffectData { origin = hitPos, rotation = normal == Vector3.zero ? Quaternion.identity : Util.QuaternionSafeLookRotation(normal) }, transmit);

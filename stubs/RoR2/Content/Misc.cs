@@ -11,8 +11,6 @@ namespace RoR2
 
         public static Quaternion QuaternionSafeLookRotation(Vector3 forward) =>
             forward.sqrMagnitude > Mathf.Epsilon ? Quaternion.LookRotation(forward) : Quaternion.identity;
-        public static Quaternion QuaternionSafeLookRotation(Vector3 forward, Vector3 upwards) =>
-            forward.sqrMagnitude > Mathf.Epsilon && upwards.sqrMagnitude > Mathf.Epsilon ? Quaternion.LookRotation(forward, upwards) : Quaternion.identity;
 
         // The nearest hit that is not part of bodyObject.
         public static bool CharacterRaycast(GameObject bodyObject, Ray ray, out RaycastHit hitInfo, float maxDistance,
@@ -66,7 +64,6 @@ namespace RoR2
         public float amplitude;
         public float frequency;
         public float cycleOffset;
-        public float Evaluate(float t) => Mathf.Sin(2f * Mathf.PI * (frequency * t + cycleOffset)) * amplitude;
     }
 
     public class ShakeEmitter : MonoBehaviour
@@ -75,7 +72,6 @@ namespace RoR2
         public float duration;
         public float radius;
         public bool scaleShakeRadiusWithLocalScale;
-        public bool amplitudeTimeDecay = true;
 
         public static ShakeEmitter CreateSimpleShakeEmitter(Vector3 position, Wave wave, float duration, float radius,
             bool scaleShakeRadiusWithLocalScale)
@@ -115,7 +111,6 @@ namespace RoR2
 
     public class CameraTargetParams : MonoBehaviour
     {
-        public enum AimType { Standard, FirstPerson, Aura, Sprinting, OverTheShoulder }
     }
 
     // Turns its object to face the main camera each frame.
@@ -134,16 +129,12 @@ namespace RoR2
     {
         public ContentManagement.AssetOrDirectReference<RuntimeAnimatorController> animatorControllerRef;
         public ContentManagement.AssetOrDirectReference<Avatar> avatarRef;
-        public int currentSkinIndex = -1;
     }
 
     public class ModelLocator : MonoBehaviour
     {
         public Transform modelTransform;
         public Transform modelBaseTransform;
-        public bool autoUpdateModelTransform = true;
-        public bool dontDetatchFromParent;
-        public bool noCorpse;
     }
 
     // Applies each listed renderer's default material and shadow mode when the materials are marked dirty.
@@ -192,7 +183,7 @@ namespace RoR2.UI
 }
 
 // Namespaces that src/ imports without using a type from them.
-namespace RoR2.Audio { public class LoopSoundDef : UnityEngine.ScriptableObject { public string startSoundName, stopSoundName; } }
+namespace RoR2.Audio { public class LoopSoundDef : UnityEngine.ScriptableObject { } }
 namespace RoR2.EntityLogic { public class DelayedEvent : UnityEngine.MonoBehaviour { } }
 namespace RoR2.ConVar { public abstract class BaseConVar { } }
 namespace RoR2.HudOverlay { public static class HudOverlayManager { } }

@@ -24,11 +24,8 @@ namespace RoR2.Skills
         public int stockToConsume = 1;
         public bool resetCooldownTimerOnUse;
         public bool fullRestockOnAssign = true;
-        public bool dontAllowPastMaxStocks;
         public bool beginSkillCooldownOnSkillEnd;
         public bool cancelSprintingOnActivation = true;
-        public bool forceSprintDuringState;
-        public bool canceledFromSprinting;
         public bool isCombatSkill = true;
         public bool mustKeyPress;
         public int skillIndex = -1;
@@ -115,7 +112,6 @@ namespace RoR2.Skills
         {
             public SkillDef skillDef;
             public ViewablesCatalog.Node viewableNode;
-            public string unlockableName;
         }
 
         public Variant[] variants = Array.Empty<Variant>();

@@ -13,7 +13,6 @@ namespace RoR2
         GameObject bodyInstanceObject;
 
         public PlayerCharacterMasterController playerCharacterMasterController => GetComponent<PlayerCharacterMasterController>();
-        public bool hasBody => bodyInstanceObject;
 
         public CharacterBody GetBody() => bodyInstanceObject ? bodyInstanceObject.GetComponent<CharacterBody>() : null;
         public GameObject GetBodyObject() => bodyInstanceObject ? bodyInstanceObject : null;
@@ -47,7 +46,6 @@ namespace RoR2
         public static readonly ReadOnlyCollection<PlayerCharacterMasterController> instances = list.AsReadOnly();
 
         public CharacterMaster master => GetComponent<CharacterMaster>();
-        public CharacterBody body => master ? master.GetBody() : null;
 
         void OnEnable() => list.Add(this);
         void OnDisable() => list.Remove(this);
@@ -63,17 +61,13 @@ namespace RoR2
         public bool isUIFocused;
 
         public CharacterMaster cachedMaster => cachedMasterController ? cachedMasterController.master : null;
-        public GameObject cachedMasterObject => cachedMaster ? cachedMaster.gameObject : null;
         public CharacterBody cachedBody => cachedMaster ? cachedMaster.GetBody() : null;
-        public GameObject cachedBodyObject => cachedBody ? cachedBody.gameObject : null;
     }
 
     public static class LocalUserManager
     {
         static readonly List<LocalUser> localUsersList = new List<LocalUser>();
         public static readonly ReadOnlyCollection<LocalUser> readOnlyLocalUsersList = localUsersList.AsReadOnly();
-
-        public static LocalUser GetFirstLocalUser() => localUsersList.Count > 0 ? localUsersList[0] : null;
 
         // Host: adds a local (split-screen) user driving the given player master.
         public static LocalUser AddUser(PlayerCharacterMasterController controller, Rewired.Player inputPlayer = null)

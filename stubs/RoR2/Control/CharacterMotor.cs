@@ -6,9 +6,7 @@ namespace RoR2
 {
     public interface IPhysMotor
     {
-        Vector3 velocity { get; }
         Vector3 velocityAuthority { get; set; }
-        float mass { get; }
     }
 
     public struct CharacterGravityParameters
@@ -52,8 +50,6 @@ namespace RoR2
         public bool useGravity => gravityParameters.CheckShouldUseGravity();
         public bool isFlying => flightParameters.CheckShouldUseFlight();
         public float walkSpeed => (body ? body : body = GetComponent<CharacterBody>()) ? body.moveSpeed : 7f;
-        Vector3 IPhysMotor.velocity => velocity;
-        float IPhysMotor.mass => mass;
         public Vector3 velocityAuthority { get => velocity; set => velocity = value; }
 
         void Awake()
@@ -123,9 +119,7 @@ namespace RoR2
     {
         public Vector3 moveVector;
         public Vector3 rootMotion;
-        public float mass = 100f;
         public Vector3 velocity { get; set; }
-        float IPhysMotor.mass => mass;
         public Vector3 velocityAuthority { get => velocity; set => velocity = value; }
 
         void FixedUpdate()
@@ -138,8 +132,6 @@ namespace RoR2
     public class CharacterDirection : MonoBehaviour
     {
         public Transform targetTransform;
-        public Vector3 moveVector;
-        public float turnSpeed = 360f;
         Vector3 facing = Vector3.forward;
 
         void Awake() => forward = (targetTransform ? targetTransform : transform).forward;
@@ -156,7 +148,5 @@ namespace RoR2
                 if (targetTransform) targetTransform.rotation = Quaternion.LookRotation(facing, Vector3.up);
             }
         }
-
-        public float yaw => Mathf.Atan2(facing.x, facing.z) * Mathf.Rad2Deg;
     }
 }

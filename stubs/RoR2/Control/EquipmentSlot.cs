@@ -1,4 +1,4 @@
-// Stand-in for the game's RoR2 (not the game): the equipment slot and the interactor, both run through their hooks.
+// Stand-in for the game's RoR2 (not the game): the equipment slot, run through its hook, and the interactor.
 using UnityEngine;
 using UnityEngine.Networking;
 
@@ -14,14 +14,5 @@ namespace RoR2
 
     public class Interactor : MonoBehaviour
     {
-        public float maxInteractionDistance = 1f;
-
-        public void AttemptInteraction(GameObject interactableObject) => PerformInteraction(interactableObject);
-
-        public void PerformInteraction(GameObject interactableObject) =>
-            On.RoR2.Interactor.InvokePerformInteraction(this, interactableObject, (self, target) =>
-            {
-                if (target) StandIn.Engine.Log($"{self.name} interacts with {target.name}");
-            });
     }
 }

@@ -13,7 +13,6 @@ namespace RoR2
     {
         public string skillName;
         [SerializeField] private SkillFamily _skillFamily;
-        public bool hideInCharacterSelect;
         public SkillDef.BaseSkillInstanceData skillInstanceData;
         public float cooldownScale = 1f;
         public float flatCooldownReduction;
@@ -24,7 +23,6 @@ namespace RoR2
         readonly List<(object source, SkillDef def)> overrides = new List<(object, SkillDef)>();
         CharacterBody body;
 
-        public SkillFamily skillFamily => _skillFamily;
         public SkillDef defaultSkillDef => _skillFamily ? _skillFamily.defaultSkillDef : null;
         public SkillDef baseSkill => baseOverride ? baseOverride : defaultSkillDef;
         public SkillDef skillDef => overrides.Count > 0 ? overrides[overrides.Count - 1].def : baseSkill;
@@ -36,13 +34,8 @@ namespace RoR2
         public float baseRechargeInterval => skillDef ? skillDef.GetRechargeInterval(this) : 0f;
         public float finalRechargeInterval => Mathf.Max(0.5f, baseRechargeInterval * cooldownScale - flatCooldownReduction);
         public int rechargeStock => skillDef ? skillDef.GetRechargeStock(this) : 1;
-        public float cooldownRemaining => stock >= maxStock ? 0f : finalRechargeInterval - rechargeStopwatch;
         public SerializableEntityStateType activationState => skillDef ? skillDef.activationState : default;
-        public InterruptPriority interruptPriority => skillDef ? skillDef.interruptPriority : InterruptPriority.Any;
         public bool isCombatSkill => skillDef && skillDef.isCombatSkill;
-        public bool mustKeyPress => skillDef && skillDef.mustKeyPress;
-        public string skillNameToken => skillDef ? skillDef.skillNameToken : "";
-        public string skillDescriptionToken => skillDef ? skillDef.skillDescriptionToken : "";
         public Sprite icon => skillDef ? skillDef.GetCurrentIcon(this) : null;
 
         void Awake() => Refresh();
@@ -65,7 +58,6 @@ namespace RoR2
         }
 
         public void RecalculateMaxStock() => maxStock = skillDef ? skillDef.GetMaxStock(this) : 0;
-        public void RecalculateValues() { Refresh(); RecalculateMaxStock(); }
 
         void FixedUpdate()
         {
@@ -111,21 +103,6 @@ namespace RoR2
 
         public void DeductStock(int count) => stock = Math.Max(0, stock - count);
         public void AddOneStock() => stock++;
-        public void Reset() { stock = maxStock; rechargeStopwatch = 0f; }
-
-        public void SetBaseSkill(SkillDef def) { baseOverride = def; Refresh(); }
-        public void SetSkillOverride(object source, SkillDef def, SkillOverridePriority priority)
-        {
-            overrides.Add((source, def));
-            Refresh();
-        }
-        public void UnsetSkillOverride(object source, SkillDef def, SkillOverridePriority priority)
-        {
-            overrides.RemoveAll(o => o.source == source && o.def == def);
-            Refresh();
-        }
-
-        public enum SkillOverridePriority { Default, Loadout, Upgrade, Replacement, Contextual, Network }
     }
 
     public class SkillLocator : MonoBehaviour
@@ -136,7 +113,6 @@ namespace RoR2
             public bool enabled;
             public string skillNameToken;
             public string skillDescriptionToken;
-            public string keywordToken;
             public Sprite icon;
         }
 
@@ -145,8 +121,6 @@ namespace RoR2
         public GenericSkill utility;
         public GenericSkill special;
         public PassiveSkill passiveSkill;
-
-        public GenericSkill[] allSkills => GetComponents<GenericSkill>();
 
         public GenericSkill GetSkill(SkillSlot slot)
         {
@@ -168,11 +142,6 @@ namespace RoR2
             if (skill == utility) return SkillSlot.Utility;
             if (skill == special) return SkillSlot.Special;
             return SkillSlot.None;
-        }
-
-        public void ResetSkills()
-        {
-            foreach (GenericSkill skill in allSkills) skill.Reset();
         }
     }
 }

@@ -10,7 +10,6 @@ namespace RoR2
             public bool down;
             public bool wasDown;
             public bool justPressed => down && !wasDown;
-            public bool justReleased => !down && wasDown;
             public void PushState(bool newState)
             {
                 wasDown = down;
@@ -18,7 +17,7 @@ namespace RoR2
             }
         }
 
-        public ButtonState skill1, skill2, skill3, skill4, jump, sprint, interact, activateEquipment, ping;
+        public ButtonState skill1, skill2, skill3, skill4, jump, sprint, activateEquipment;
         public Vector2 rawMoveData;
         Vector3 move;
         Vector3 aim = Vector3.forward;

@@ -28,23 +28,17 @@ namespace UnityEngine.AddressableAssets
     {
         [SerializeField] string m_AssetGUID;
         public AssetReference() { }
-        public AssetReference(string guid) { m_AssetGUID = guid; }
         public virtual object RuntimeKey => m_AssetGUID ?? "";
         public virtual bool RuntimeKeyIsValid() => !string.IsNullOrEmpty(m_AssetGUID);
-        public string AssetGUID => m_AssetGUID;
     }
 }
 
 namespace UnityEngine.ResourceManagement.AsyncOperations
 {
-    public enum AsyncOperationStatus { None, Succeeded, Failed }
-
     public struct AsyncOperationHandle<TObject>
     {
         public AsyncOperationHandle(TObject result) { Result = result; }
         public TObject Result { get; }
-        public bool IsDone => true;
-        public AsyncOperationStatus Status => Result == null ? AsyncOperationStatus.Failed : AsyncOperationStatus.Succeeded;
         public TObject WaitForCompletion() => Result;
     }
 }

@@ -12,8 +12,6 @@ namespace UnityEngine
         { this.time = time; this.value = value; this.inTangent = inTangent; this.outTangent = outTangent; }
     }
 
-    public enum WrapMode { Once = 1, Loop = 2, PingPong = 4, Default = 0, ClampForever = 8, Clamp = 1 }
-
     [Serializable]
     public class AnimationCurve
     {
@@ -25,12 +23,6 @@ namespace UnityEngine
             get => (Keyframe[])k.Clone();
             set { k = (Keyframe[])(value ?? Array.Empty<Keyframe>()).Clone(); Array.Sort(k, (a, b) => a.time.CompareTo(b.time)); }
         }
-        public int length => k.Length;
-        public Keyframe this[int i] => k[i];
-        public WrapMode preWrapMode { get; set; }
-        public WrapMode postWrapMode { get; set; }
-        public int AddKey(float time, float value) => AddKey(new Keyframe(time, value));
-        public int AddKey(Keyframe key) { var l = keys; Array.Resize(ref l, l.Length + 1); l[^1] = key; keys = l; return Array.IndexOf(k, key); }
 
         // Cubic Hermite between the two keys around t; clamped outside.
         public float Evaluate(float t)
@@ -55,7 +47,6 @@ namespace UnityEngine
         }
         public static AnimationCurve EaseInOut(float t0, float v0, float t1, float v1)
             => new(new Keyframe(t0, v0), new Keyframe(t1, v1));
-        public static AnimationCurve Constant(float t0, float t1, float v) => new(new Keyframe(t0, v), new Keyframe(t1, v));
     }
 
     [Serializable]

@@ -39,8 +39,5 @@ namespace UnityEngine
 
         public static T FromJson<T>(string json) => (T)FromJson(json, typeof(T));
         public static object FromJson(string json, Type type) => JsonConvert.DeserializeObject(json, type, settings);
-        public static void FromJsonOverwrite(string json, object target) => JsonConvert.PopulateObject(json, target, settings);
-        public static string ToJson(object obj) => ToJson(obj, false);
-        public static string ToJson(object obj, bool pretty) => JsonConvert.SerializeObject(obj, pretty ? Formatting.Indented : Formatting.None, settings);
     }
 }

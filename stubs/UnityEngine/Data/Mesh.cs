@@ -44,9 +44,7 @@ namespace UnityEngine
         // Arrays come back as copies, as Unity's do.
         public Vector3[] vertices { get => (Vector3[])verts.Clone(); set => verts = Copy(value); }
         public Vector3[] normals { get => (Vector3[])norms.Clone(); set => norms = Copy(value); }
-        public Vector4[] tangents { get => (Vector4[])tans.Clone(); set => tans = Copy(value); }
         public Vector2[] uv { get => (Vector2[])uv0.Clone(); set => uv0 = Copy(value); }
-        public Vector2[] uv2 { get => (Vector2[])uv1.Clone(); set => uv1 = Copy(value); }
         public Color[] colors { get => (Color[])cols.Clone(); set => cols = Copy(value); }
         public Color32[] colors32
         {
@@ -68,7 +66,6 @@ namespace UnityEngine
         static T[] Copy<T>(T[] a) => a == null ? Array.Empty<T>() : (T[])a.Clone();
 
         public void SetVertices(List<Vector3> v) => verts = v.ToArray();
-        public void SetVertices(Vector3[] v) => verts = Copy(v);
         public void SetNormals(List<Vector3> v) => norms = v.ToArray();
         public void SetColors(List<Color> v) => cols = v.ToArray();
         public void SetColors(List<Color32> v) => cols = v.Select(c => (Color)c).ToArray();
@@ -80,7 +77,6 @@ namespace UnityEngine
             subs[submesh] = Copy(t);
             RecalculateBounds();
         }
-        public int[] GetTriangles(int submesh) => (int[])subs[submesh].Clone();
 
         public void RecalculateBounds()
         {

@@ -4,9 +4,9 @@ using StbImageSharp;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGBAFloat = 20 }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum TextureWrapMode { Repeat, Clamp }
+    public enum FilterMode { Point, Bilinear }
 
     public class Texture : Object
     {
@@ -14,7 +14,6 @@ namespace UnityEngine
         public virtual int height => 0;
         public TextureWrapMode wrapMode { get; set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
-        public int anisoLevel { get; set; } = 1;
     }
 
     public sealed class Texture2D : Texture
@@ -23,7 +22,6 @@ namespace UnityEngine
         int w, h;
         public TextureFormat format { get; private set; }
         public bool isReadable { get; private set; } = true;
-        public int mipmapCount => 1;
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
@@ -41,18 +39,13 @@ namespace UnityEngine
             w = width; h = height;
             px = pixels ?? new Color32[w * h];
         }
-        public bool Reinitialize(int width, int height) { Resize(width, height); return true; }
 
         // Row 0 is the bottom row, as in Unity.
         public Color32[] GetPixels32() => (Color32[])px.Clone();
-        public Color[] GetPixels() => Array.ConvertAll(px, c => (Color)c);
         public void SetPixels32(Color32[] colors) => px = (Color32[])colors.Clone();
         public void SetPixels(Color[] colors) => px = Array.ConvertAll(colors, c => (Color32)c);
         public Color GetPixel(int x, int y) => px[Mathf.Clamp(y, 0, h - 1) * w + Mathf.Clamp(x, 0, w - 1)];
-        public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < w && y < h) px[y * w + x] = c; }
-        public Color GetPixelBilinear(float u, float v) => GetPixel((int)(u * w), (int)(v * h));
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { if (makeNoLongerReadable) isReadable = false; }
-        public void Apply() => Apply(true, false);
 
         static Texture2D white;
         public static Texture2D whiteTexture

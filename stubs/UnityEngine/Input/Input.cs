@@ -8,11 +8,6 @@ namespace UnityEngine
     {
         static readonly HashSet<KeyCode> wanted = new(), held = new(), down = new(), up = new();
 
-        // Host side: the key is held (or released) from the next step on.
-        public static void SetKey(KeyCode key, bool isHeld)
-        {
-            if (isHeld) wanted.Add(key); else wanted.Remove(key);
-        }
         // Host side: a press lasting one step.
         public static void TapKey(KeyCode key) { wanted.Add(key); taps.Add(key); }
         static readonly HashSet<KeyCode> taps = new();
@@ -29,11 +24,7 @@ namespace UnityEngine
             taps.Clear();
         }
 
-        public static bool GetKey(KeyCode key) => held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => up.Contains(key);
-        public static bool anyKey => held.Count > 0;
-        public static bool anyKeyDown => down.Count > 0;
     }
 
     public enum KeyCode

@@ -15,22 +15,10 @@ namespace UnityEngine
         public Vector3 max { get => center + ext; set => SetMinMax(min, value); }
         public void SetMinMax(Vector3 mn, Vector3 mx) { ext = (mx - mn) * 0.5f; center = mn + ext; }
         public void Encapsulate(Vector3 p) => SetMinMax(Vector3.Min(min, p), Vector3.Max(max, p));
-        public void Encapsulate(Bounds b) { Encapsulate(b.min); Encapsulate(b.max); }
-        public void Expand(float amount) => ext += new Vector3(amount, amount, amount) * 0.5f;
         public bool Contains(Vector3 p)
         {
             Vector3 a = min, b = max;
             return p.x >= a.x && p.x <= b.x && p.y >= a.y && p.y <= b.y && p.z >= a.z && p.z <= b.z;
-        }
-        public bool Intersects(Bounds o)
-        {
-            Vector3 a = min, b = max, c = o.min, d = o.max;
-            return a.x <= d.x && b.x >= c.x && a.y <= d.y && b.y >= c.y && a.z <= d.z && b.z >= c.z;
-        }
-        public Vector3 ClosestPoint(Vector3 p)
-        {
-            Vector3 a = min, b = max;
-            return new Vector3(Mathf.Clamp(p.x, a.x, b.x), Mathf.Clamp(p.y, a.y, b.y), Mathf.Clamp(p.z, a.z, b.z));
         }
         // Slab test; distance is 0 when the origin is inside.
         public bool IntersectRay(Ray ray, out float distance)
@@ -52,9 +40,6 @@ namespace UnityEngine
             distance = Math.Max(tmin, 0f);
             return true;
         }
-        public bool IntersectRay(Ray ray) => IntersectRay(ray, out _);
-        public static bool operator ==(Bounds x, Bounds y) => x.center == y.center && x.ext == y.ext;
-        public static bool operator !=(Bounds x, Bounds y) => !(x == y);
         public bool Equals(Bounds o) => center.Equals(o.center) && ext.Equals(o.ext);
         public override bool Equals(object o) => o is Bounds b && Equals(b);
         public override int GetHashCode() => HashCode.Combine(center, ext);
@@ -76,13 +61,6 @@ namespace UnityEngine
     {
         public float x, y, width, height;
         public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
-        public Rect(Vector2 position, Vector2 size) : this(position.x, position.y, size.x, size.y) { }
-        public Vector2 position => new(x, y);
-        public Vector2 size => new(width, height);
-        public Vector2 center => new(x + width / 2, y + height / 2);
-        public float xMin => x; public float yMin => y;
-        public float xMax => x + width; public float yMax => y + height;
-        public bool Contains(Vector2 p) => p.x >= x && p.x < xMax && p.y >= y && p.y < yMax;
         public bool Equals(Rect o) => x == o.x && y == o.y && width == o.width && height == o.height;
         public override bool Equals(object o) => o is Rect r && Equals(r);
         public override int GetHashCode() => HashCode.Combine(x, y, width, height);
@@ -92,7 +70,6 @@ namespace UnityEngine
     public struct LayerMask
     {
         int m_Mask;
-        public int value { get => m_Mask; set => m_Mask = value; }
         public static implicit operator int(LayerMask m) => m.m_Mask;
         public static implicit operator LayerMask(int i) => new() { m_Mask = i };
         public override string ToString() => m_Mask.ToString();

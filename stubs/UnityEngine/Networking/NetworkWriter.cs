@@ -10,28 +10,16 @@ namespace UnityEngine.Networking
         readonly BinaryWriter w;
 
         public NetworkWriter() { w = new BinaryWriter(stream, Encoding.UTF8); }
-        public short Position => (short)stream.Position;
         public byte[] ToArray() => stream.ToArray();
-        public byte[] AsArray() => stream.ToArray();
-        public void SeekZero() { stream.SetLength(0); }
 
         public void Write(byte value) => w.Write(value);
-        public void Write(sbyte value) => w.Write(value);
         public void Write(bool value) => w.Write(value);
         public void Write(short value) => w.Write(value);
-        public void Write(ushort value) => w.Write(value);
         public void Write(int value) => w.Write(value);
         public void Write(uint value) => w.Write(value);
-        public void Write(long value) => w.Write(value);
-        public void Write(ulong value) => w.Write(value);
         public void Write(float value) => w.Write(value);
-        public void Write(double value) => w.Write(value);
-        public void Write(string value) => w.Write(value ?? "");
-        public void Write(Vector2 value) { Write(value.x); Write(value.y); }
         public void Write(Vector3 value) { Write(value.x); Write(value.y); Write(value.z); }
-        public void Write(Vector4 value) { Write(value.x); Write(value.y); Write(value.z); Write(value.w); }
         public void Write(Quaternion value) { Write(value.x); Write(value.y); Write(value.z); Write(value.w); }
-        public void Write(Color value) { Write(value.r); Write(value.g); Write(value.b); Write(value.a); }
         public void Write(NetworkInstanceId value) => WritePackedUInt32(value.Value);
         public void Write(GameObject value)
         {
@@ -39,7 +27,6 @@ namespace UnityEngine.Networking
             Write(identity ? identity.netId : NetworkInstanceId.Zero);
         }
         public void WritePackedUInt32(uint value) { do { byte b = (byte)(value & 0x7F); value >>= 7; w.Write((byte)(value != 0 ? b | 0x80 : b)); } while (value != 0); }
-        public void WritePackedUInt64(ulong value) { do { byte b = (byte)(value & 0x7F); value >>= 7; w.Write((byte)(value != 0 ? b | 0x80 : b)); } while (value != 0); }
     }
 
     public class NetworkReader
@@ -48,28 +35,15 @@ namespace UnityEngine.Networking
 
         public NetworkReader() : this(new byte[0]) { }
         public NetworkReader(byte[] buffer) { r = new BinaryReader(new MemoryStream(buffer), Encoding.UTF8); }
-        public NetworkReader(NetworkWriter writer) : this(writer.ToArray()) { }
-        public uint Position => (uint)r.BaseStream.Position;
-        public int Length => (int)r.BaseStream.Length;
-        public void SeekZero() => r.BaseStream.Position = 0;
 
         public byte ReadByte() => r.ReadByte();
-        public sbyte ReadSByte() => r.ReadSByte();
         public bool ReadBoolean() => r.ReadBoolean();
         public short ReadInt16() => r.ReadInt16();
-        public ushort ReadUInt16() => r.ReadUInt16();
         public int ReadInt32() => r.ReadInt32();
         public uint ReadUInt32() => r.ReadUInt32();
-        public long ReadInt64() => r.ReadInt64();
-        public ulong ReadUInt64() => r.ReadUInt64();
         public float ReadSingle() => r.ReadSingle();
-        public double ReadDouble() => r.ReadDouble();
-        public string ReadString() => r.ReadString();
-        public Vector2 ReadVector2() => new Vector2(ReadSingle(), ReadSingle());
         public Vector3 ReadVector3() => new Vector3(ReadSingle(), ReadSingle(), ReadSingle());
-        public Vector4 ReadVector4() => new Vector4(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle());
         public Quaternion ReadQuaternion() => new Quaternion(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle());
-        public Color ReadColor() => new Color(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle());
         public NetworkInstanceId ReadNetworkId() => new NetworkInstanceId(ReadPackedUInt32());
         public GameObject ReadGameObject() => ClientScene.FindLocalObject(ReadNetworkId());
         public uint ReadPackedUInt32() => (uint)ReadPackedUInt64();

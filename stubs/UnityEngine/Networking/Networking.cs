@@ -8,8 +8,6 @@ namespace UnityEngine.Networking
         readonly uint value;
         public NetworkInstanceId(uint value) { this.value = value; }
         public uint Value => value;
-        public bool IsEmpty() => value == 0;
-        public static NetworkInstanceId Invalid => new NetworkInstanceId(uint.MaxValue);
         public static NetworkInstanceId Zero => default;
         public bool Equals(NetworkInstanceId other) => value == other.value;
         public override bool Equals(object obj) => obj is NetworkInstanceId other && Equals(other);
@@ -19,12 +17,6 @@ namespace UnityEngine.Networking
         public static bool operator !=(NetworkInstanceId a, NetworkInstanceId b) => a.value != b.value;
     }
 
-    public class NetworkConnection
-    {
-        public int connectionId, hostId;
-        public bool isReady = true;
-    }
-
     [DisallowMultipleComponent]
     public sealed class NetworkIdentity : MonoBehaviour
     {
@@ -32,7 +24,6 @@ namespace UnityEngine.Networking
         internal static readonly Dictionary<uint, NetworkIdentity> live = new Dictionary<uint, NetworkIdentity>();
         [System.NonSerialized] uint id;
         [System.NonSerialized] internal bool started;
-        public bool localPlayerAuthority, serverOnly;
 
         // Objects in the scene get an id on first need (Awake or first read); prefabs keep none.
         public NetworkInstanceId netId
@@ -43,11 +34,6 @@ namespace UnityEngine.Networking
                 return new NetworkInstanceId(id);
             }
         }
-        public bool isServer => NetworkServer.active;
-        public bool isClient => NetworkClient.active;
-        public bool hasAuthority => true;
-        public bool isLocalPlayer => false;
-        public NetworkConnection connectionToClient => null;
 
         void Awake() => _ = netId;
         void OnDestroy() { if (id != 0) live.Remove(id); }
@@ -67,31 +53,20 @@ namespace UnityEngine.Networking
             }
         }
         public NetworkInstanceId netId => netIdentity.netId;
-        public bool isServer => NetworkServer.active;
-        public bool isClient => NetworkClient.active;
-        public bool hasAuthority => true;
-        public bool isLocalPlayer => false;
-        public bool localPlayerAuthority => netIdentity.localPlayerAuthority;
-        public NetworkConnection connectionToClient => null;
-        public NetworkConnection connectionToServer => null;
 
         public void SetDirtyBit(uint dirtyBit) => syncVarDirtyBits |= dirtyBit;
-        public void ClearAllDirtyBits() => syncVarDirtyBits = 0;
 
         public virtual bool OnSerialize(NetworkWriter writer, bool initialState) => false;
         public virtual void OnDeserialize(NetworkReader reader, bool initialState) { }
         public virtual void OnStartServer() { }
         public virtual void OnStartClient() { }
-        public virtual void OnStartAuthority() { }
-        public virtual void OnStartLocalPlayer() { }
         public virtual void OnNetworkDestroy() { }
         public virtual float GetNetworkSendInterval() => 0.1f;
-        public virtual int GetNetworkChannel() => 0;
     }
 
     public static class NetworkServer
     {
-        public static bool active = true, localClientActive = true;
+        public static bool active = true;
 
         // Gives the object a netId and runs OnStartServer, then OnStartClient (the host is also a client).
         public static void Spawn(GameObject obj)
@@ -105,8 +80,6 @@ namespace UnityEngine.Networking
             foreach (var b in obj.GetComponents<NetworkBehaviour>()) b.OnStartServer();
             if (NetworkClient.active) foreach (var b in obj.GetComponents<NetworkBehaviour>()) b.OnStartClient();
         }
-        public static bool SpawnWithClientAuthority(GameObject obj, GameObject player) { Spawn(obj); return true; }
-        public static bool SpawnWithClientAuthority(GameObject obj, NetworkConnection conn) { Spawn(obj); return true; }
 
         public static void Destroy(GameObject obj)
         {
@@ -114,7 +87,6 @@ namespace UnityEngine.Networking
             foreach (var b in obj.GetComponents<NetworkBehaviour>()) b.OnNetworkDestroy();
             Object.Destroy(obj);
         }
-        public static void UnSpawn(GameObject obj) { }
 
         public static GameObject FindLocalObject(NetworkInstanceId netId)
             => NetworkIdentity.live.TryGetValue(netId.Value, out var identity) && identity ? identity.gameObject : null;

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine (not Unity): colliders (sphere, capsule, box, character controller, the host floor) with exact closest points.
+// Stand-in for UnityEngine (not Unity): colliders (capsule, box, character controller, the host floor) with exact closest points.
 namespace UnityEngine
 {
     public class Collider : Component
@@ -6,7 +6,6 @@ namespace UnityEngine
         [SerializeField] bool enabledField = true;
         public bool enabled { get => enabledField; set => enabledField = value; }
         public bool isTrigger;
-        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
 
         // The point of the collider nearest to position; position itself when inside.
         public virtual Vector3 ClosestPoint(Vector3 position) => transform.position;
@@ -42,31 +41,6 @@ namespace UnityEngine
         }
 
         internal static float MaxAbs(float x, float y) => Mathf.Max(Mathf.Abs(x), Mathf.Abs(y));
-    }
-
-    public class SphereCollider : Collider
-    {
-        public Vector3 center;
-        public float radius = 0.5f;
-
-        Vector3 WorldCenter => transform.TransformPoint(center);
-        float WorldRadius { get { var s = transform.lossyScale; return radius * MaxAbs(MaxAbs(s.x, s.y), s.z); } }
-
-        public override Vector3 ClosestPoint(Vector3 position)
-        {
-            Vector3 c = WorldCenter, d = position - c;
-            float r = WorldRadius;
-            return d.magnitude <= r ? position : c + d.normalized * r;
-        }
-
-        internal override float SegmentDistance(Vector3 a, Vector3 b, out Vector3 q, out Vector3 p)
-        {
-            q = Physics.ClosestOnSegment(a, b, WorldCenter);
-            p = ClosestPoint(q);
-            return Mathf.Max(0f, (q - WorldCenter).magnitude - WorldRadius);
-        }
-
-        internal override bool Bounding(out Vector3 c, out float r) { c = WorldCenter; r = WorldRadius; return true; }
     }
 
     // What capsule-shaped colliders share: the closest point, bounds and sweep of a segment with a radius.

@@ -6,10 +6,6 @@ namespace UnityEngine
     {
         [field: SerializeField] public float fieldOfView { get; set; } = 60f;
         [field: SerializeField] public float aspect { get; set; } = 16f / 9f;
-        [field: SerializeField] public float nearClipPlane { get; set; } = 0.3f;
-        [field: SerializeField] public float farClipPlane { get; set; } = 1000f;
-        [field: SerializeField] public int cullingMask { get; set; } = -1;
-        [field: SerializeField] public float depth { get; set; }
 
         // Set by whoever renders; null outside a render, as in Unity.
         public static Camera current { get; set; }

@@ -14,11 +14,8 @@ namespace UnityEngine
         [field: SerializeField] public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
         [field: SerializeField] public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
         [field: SerializeField] public bool allowOcclusionWhenDynamic { get; set; } = true;
-        [field: SerializeField] public int sortingOrder { get; set; }
         [SerializeField] Material[] mats = Array.Empty<Material>();
         [SerializeField] MaterialPropertyBlock block;
-
-        public bool isVisible => enabled && !forceRenderingOff && gameObject.activeInHierarchy;
 
         public Material sharedMaterial
         {
@@ -27,31 +24,12 @@ namespace UnityEngine
         }
         public Material[] sharedMaterials { get => (Material[])mats.Clone(); set => mats = (Material[])(value ?? Array.Empty<Material>()).Clone(); }
 
-        // As in Unity, reading material gives this renderer its own copy of the shared one.
-        public Material material
-        {
-            get
-            {
-                var m = sharedMaterial;
-                if (m && !owned.Contains(m)) { m = new Material(m) { name = m.name + " (Instance)" }; owned.Add(m); sharedMaterial = m; }
-                return m;
-            }
-            set => sharedMaterial = value;
-        }
-        public Material[] materials
-        {
-            get { for (int i = 0; i < mats.Length; i++) if (mats[i] && !owned.Contains(mats[i])) { mats[i] = new Material(mats[i]); owned.Add(mats[i]); } return sharedMaterials; }
-            set => sharedMaterials = value;
-        }
-        readonly HashSet<Material> owned = new();
-
         public void SetPropertyBlock(MaterialPropertyBlock properties)
         {
             block ??= new MaterialPropertyBlock();
             if (properties == null) block.Clear(); else properties.CopyTo(block);
         }
         public void GetPropertyBlock(MaterialPropertyBlock dest) { if (block != null) block.CopyTo(dest); else dest.Clear(); }
-        public bool HasPropertyBlock() => block != null && !block.isEmpty;
 
         // World-space axis-aligned box of the drawn geometry.
         public Bounds bounds
@@ -75,12 +53,6 @@ namespace UnityEngine
     public sealed class MeshFilter : Component
     {
         [field: SerializeField] public Mesh sharedMesh { get; set; }
-        public Mesh mesh
-        {
-            get { if (sharedMesh && !own) { sharedMesh = (Mesh)Object.Instantiate(sharedMesh); own = true; } return sharedMesh; }
-            set { sharedMesh = value; own = true; }
-        }
-        bool own;
     }
 
     public class MeshRenderer : Renderer
@@ -93,14 +65,11 @@ namespace UnityEngine
         }
     }
 
-    public enum SkinQuality { Auto = 0, Bone1 = 1, Bone2 = 2, Bone4 = 4 }
-
     public class SkinnedMeshRenderer : Renderer
     {
         [field: SerializeField] public Mesh sharedMesh { get; set; }
         [field: SerializeField] public Transform rootBone { get; set; }
         [field: SerializeField] public bool updateWhenOffscreen { get; set; }
-        [field: SerializeField] public SkinQuality quality { get; set; }
         [SerializeField] Transform[] boneList = Array.Empty<Transform>();
         [SerializeField] Bounds ownBounds;
         [SerializeField] bool hasOwnBounds;
@@ -147,9 +116,6 @@ namespace UnityEngine
         }
     }
 
-    public enum LineTextureMode { Stretch, Tile, DistributePerSegment, RepeatPerSegment }
-    public enum LineAlignment { View, TransformZ }
-
     // Shared width/colour settings of lines and trails.
     public abstract class LineLikeRenderer : Renderer
     {
@@ -158,8 +124,6 @@ namespace UnityEngine
         [field: SerializeField] public Gradient colorGradient { get; set; } = new();
         [field: SerializeField] public int numCapVertices { get; set; }
         [field: SerializeField] public int numCornerVertices { get; set; }
-        [field: SerializeField] public LineTextureMode textureMode { get; set; }
-        [field: SerializeField] public LineAlignment alignment { get; set; }
 
         public float startWidth { get => widthCurve.Evaluate(0f) * widthMultiplier; set => SetWidth(value, endWidth); }
         public float endWidth { get => widthCurve.Evaluate(1f) * widthMultiplier; set => SetWidth(startWidth, value); }
@@ -192,7 +156,6 @@ namespace UnityEngine
         public void SetPosition(int index, Vector3 p) => points[index] = p;
         public Vector3 GetPosition(int index) => points[index];
         public void SetPositions(Vector3[] ps) { positionCount = ps.Length; for (int i = 0; i < ps.Length; i++) points[i] = ps[i]; }
-        public int GetPositions(Vector3[] into) { int n = Math.Min(into.Length, points.Count); points.CopyTo(0, into, 0, n); return n; }
 
         internal override Bounds LocalBounds(out Transform space)
         {
@@ -211,13 +174,9 @@ namespace UnityEngine
         [field: SerializeField] public float time { get; set; } = 5f;
         [field: SerializeField] public float minVertexDistance { get; set; } = 0.1f;
         [field: SerializeField] public bool emitting { get; set; } = true;
-        [field: SerializeField] public bool autodestruct { get; set; }
         readonly List<(Vector3 p, float t)> points = new();
 
-        public int positionCount => points.Count;
-        public Vector3 GetPosition(int index) => points[index].p;
         public void Clear() => points.Clear();
-        public void AddPosition(Vector3 p) => points.Add((p, Time.time));
 
         void LateUpdate()
         {

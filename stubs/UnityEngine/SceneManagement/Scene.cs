@@ -1,9 +1,7 @@
-// Stand-in for UnityEngine.SceneManagement (not Unity): the one scene the stand-in runs.
+// Stand-in for UnityEngine.SceneManagement (not Unity): the namespace that src/ imports.
 namespace UnityEngine.SceneManagement
 {
     public struct Scene
     {
-        public string name => "stand-in";
-        public bool isLoaded => true;
     }
 }
