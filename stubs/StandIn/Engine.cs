@@ -132,9 +132,9 @@ namespace StandIn
             InFixedStep = true;
             Clock += Time.fixedDeltaTime;
             Frame++;
-            // As Unity does, every Start pending from the last frame runs before this frame's first FixedUpdate.
-            foreach (Component c in components.Where(c => !c.destroyed && c.enabledNow && !c.started).OrderBy(c => Order(c.GetType())).ToArray())
-                if (!c.destroyed && c.enabledNow && !c.started) { c.started = true; Call(c, "Start"); }
+            // As Unity does, every Start pending from the last frame runs before this frame's first FixedUpdate; the
+            // pass that Broadcast makes next starts what those Starts added.
+            StartPending();
             Broadcast("FixedUpdate");
             OnFixedStep?.Invoke();
             Resume(w => w is WaitForFixedUpdate);

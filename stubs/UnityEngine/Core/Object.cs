@@ -177,7 +177,7 @@ namespace UnityEngine
                 if (!typeof(Delegate).IsAssignableFrom(f.FieldType))
                 {
                     object v = CopyValue(f.GetValue(value), map);
-                    if (type.IsValueType) { f.SetValue(copy, v); } else f.SetValue(copy, v);
+                    f.SetValue(copy, v);
                 }
             return copy;
         }

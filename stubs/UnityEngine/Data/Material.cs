@@ -26,13 +26,11 @@ namespace UnityEngine
             return id;
         }
         internal static string NameOf(int id) => id >= 0 && id < idNames.Count ? idNames[id] : "#" + id;
-        public static void EnableKeyword(string keyword) { }
-        public static void DisableKeyword(string keyword) { }
     }
 
     public class Material : Object
     {
-        readonly Dictionary<string, object> values = new();
+        readonly MaterialPropertyBlock values = new();
         readonly HashSet<string> keywords = new();
         int queue = -1;
 
@@ -41,56 +39,36 @@ namespace UnityEngine
         {
             shader = source.shader;
             name = source.name;
-            foreach (var kv in source.values) values[kv.Key] = kv.Value;
+            source.values.CopyTo(values);
             keywords.UnionWith(source.keywords);
             queue = source.queue;
         }
 
         public Shader shader { get; set; }
         public int renderQueue { get => queue >= 0 ? queue : shader ? shader.renderQueue : 2000; set => queue = value; }
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public string[] shaderKeywords { get => new List<string>(keywords).ToArray(); set { keywords.Clear(); keywords.UnionWith(value); } }
 
-        public bool HasProperty(string name) => values.ContainsKey(name) || (shader && (shader.properties == null || shader.properties.Contains(name)));
-        public bool HasProperty(int id) => HasProperty(Shader.NameOf(id));
+        public bool HasProperty(string name) => values.Has(name) || (shader && (shader.properties == null || shader.properties.Contains(name)));
 
-        public void SetColor(string name, Color c) => values[name] = c;
-        public void SetColor(int id, Color c) => SetColor(Shader.NameOf(id), c);
-        public Color GetColor(string name) => values.TryGetValue(name, out var v) && v is Color c ? c : default;
-        public Color GetColor(int id) => GetColor(Shader.NameOf(id));
-        public void SetFloat(string name, float f) => values[name] = f;
-        public void SetFloat(int id, float f) => SetFloat(Shader.NameOf(id), f);
-        public float GetFloat(string name) => values.TryGetValue(name, out var v) && v is float f ? f : 0f;
-        public float GetFloat(int id) => GetFloat(Shader.NameOf(id));
-        public void SetInt(string name, int i) => SetFloat(name, i);
-        public int GetInt(string name) => (int)GetFloat(name);
-        public void SetVector(string name, Vector4 v) => values[name] = v;
-        public Vector4 GetVector(string name) => values.TryGetValue(name, out var v) && v is Vector4 x ? x : default;
-        public void SetTexture(string name, Texture t) => values[name] = t;
-        public void SetTexture(int id, Texture t) => SetTexture(Shader.NameOf(id), t);
-        public Texture GetTexture(string name) => values.TryGetValue(name, out var v) ? v as Texture : null;
-        public Texture GetTexture(int id) => GetTexture(Shader.NameOf(id));
+        public void SetColor(string name, Color c) => values.SetColor(name, c);
+        public void SetFloat(string name, float f) => values.Set(name, f);
+        public float GetFloat(string name) => values.Get<float>(name);
+        public void SetTexture(string name, Texture t) => values.Set(name, t);
+        public Texture GetTexture(string name) => values.Get<Texture>(name);
 
         public void EnableKeyword(string k) => keywords.Add(k);
-        public void DisableKeyword(string k) => keywords.Remove(k);
-        public bool IsKeywordEnabled(string k) => keywords.Contains(k);
-        public void CopyPropertiesFromMaterial(Material m) { foreach (var kv in m.values) values[kv.Key] = kv.Value; }
     }
 
+    // The property store; a Material keeps its values in one as well.
     public sealed class MaterialPropertyBlock
     {
         readonly Dictionary<string, object> values = new();
-        public bool isEmpty => values.Count == 0;
         public void Clear() => values.Clear();
         public void SetColor(string name, Color c) => values[name] = c;
         public void SetColor(int id, Color c) => SetColor(Shader.NameOf(id), c);
-        public Color GetColor(string name) => values.TryGetValue(name, out var v) && v is Color c ? c : default;
-        public Color GetColor(int id) => GetColor(Shader.NameOf(id));
-        public void SetFloat(string name, float f) => values[name] = f;
-        public void SetFloat(int id, float f) => SetFloat(Shader.NameOf(id), f);
-        public float GetFloat(string name) => values.TryGetValue(name, out var v) && v is float f ? f : 0f;
-        public void SetTexture(string name, Texture t) => values[name] = t;
+        internal void Set(string name, object value) => values[name] = value;
+        internal T Get<T>(string name) => values.TryGetValue(name, out var v) && v is T t ? t : default;
+        internal bool Has(string name) => values.ContainsKey(name);
         internal void CopyTo(MaterialPropertyBlock o) { o.values.Clear(); foreach (var kv in values) o.values[kv.Key] = kv.Value; }
     }
 }
