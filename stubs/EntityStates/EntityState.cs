@@ -61,7 +61,6 @@ namespace EntityStates
     public class BaseState : EntityState
     {
         protected float attackSpeedStat = 1f;
-        protected float damageStat;
         protected float critStat;
         protected float moveSpeedStat;
 
@@ -71,7 +70,6 @@ namespace EntityStates
             CharacterBody body = characterBody;
             if (!body) return;
             attackSpeedStat = body.attackSpeed;
-            damageStat = body.damage;
             critStat = body.crit;
             moveSpeedStat = body.moveSpeed;
         }

@@ -14,7 +14,6 @@ namespace KinematicCharacterController
     {
         [SerializeField] CapsuleCollider capsule;
         public CharacterGroundingReport GroundingStatus;
-        float ungroundUntil = -1f;
 
         public CapsuleCollider Capsule
         {
@@ -24,11 +23,7 @@ namespace KinematicCharacterController
 
         public void SetPosition(Vector3 position, bool bypassInterpolation = true) => transform.position = position;
 
-        // Keeps the motor from snapping to the ground for the given time.
-        public void ForceUnground(float time = 0.1f)
-        {
-            ungroundUntil = Time.fixedTime + time;
-            GroundingStatus.IsStableOnGround = false;
-        }
+        // Lifts the motor off the ground: it is not stable on it until it lands again.
+        public void ForceUnground(float time = 0.1f) => GroundingStatus.IsStableOnGround = false;
     }
 }

@@ -24,7 +24,6 @@ namespace R2API
         public static bool AddSkillDef(SkillDef skillDef)
         {
             if (!skillDef || SkillCatalog.skills.Contains(skillDef)) return false;
-            skillDef.skillIndex = SkillCatalog.skills.Count;
             SkillCatalog.skills.Add(skillDef);
             return true;
         }
@@ -32,7 +31,6 @@ namespace R2API
         public static bool AddSkillFamily(SkillFamily skillFamily)
         {
             if (!skillFamily || SkillCatalog.families.Contains(skillFamily)) return false;
-            skillFamily.catalogIndex = SkillCatalog.families.Count;
             SkillCatalog.families.Add(skillFamily);
             return true;
         }

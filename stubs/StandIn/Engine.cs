@@ -20,7 +20,6 @@ namespace StandIn
 
         public static double Clock { get; private set; }
         public static int Frame { get; private set; }
-        public static bool InFixedStep { get; private set; }
         /// Raised once each fixed step, after the FixedUpdate messages: host systems tick here.
         public static event Action OnFixedStep;
         /// Raised once each frame, after the Update messages.
@@ -129,7 +128,6 @@ namespace StandIn
 
         public static void Step()
         {
-            InFixedStep = true;
             Clock += Time.fixedDeltaTime;
             Frame++;
             // As Unity does, every Start pending from the last frame runs before this frame's first FixedUpdate; the
@@ -138,7 +136,6 @@ namespace StandIn
             Broadcast("FixedUpdate");
             OnFixedStep?.Invoke();
             Resume(w => w is WaitForFixedUpdate);
-            InFixedStep = false;
             Broadcast("Update");
             OnFrame?.Invoke();
             Resume(w => w == null || w is WaitForSeconds s && Clock >= s.seconds - 1e-9 || w is Coroutine c && c.done);

@@ -107,7 +107,6 @@ namespace RoR2
             public float distance;
             public Collider collider;
             public HurtBox hitHurtBox;
-            public GameObject entityObject;
             public HurtBox.DamageModifier damageModifier;
             public HurtBox hurtBox => hitHurtBox;
         }
@@ -146,7 +145,7 @@ namespace RoR2
             foreach (RaycastHit hit in Physics.RaycastAll(ray, maxDistance, stopperMask, queryTriggerInteraction))
             {
                 if (!hit.collider || hit.collider.GetComponent<HurtBox>() || hit.collider.GetComponentInParent<CharacterBody>()) continue;
-                hits.Add(new BulletHit { direction = direction, point = hit.distance > 0f ? hit.point : origin, surfaceNormal = hit.normal, distance = hit.distance, collider = hit.collider, entityObject = hit.collider.gameObject });
+                hits.Add(new BulletHit { direction = direction, point = hit.distance > 0f ? hit.point : origin, surfaceNormal = hit.normal, distance = hit.distance, collider = hit.collider });
             }
             TeamIndex team = ownerTeam;
             var seen = new HashSet<HealthComponent>();
@@ -162,7 +161,7 @@ namespace RoR2
                 along = Mathf.Clamp(Vector3.Dot(point - origin, direction), 0f, maxDistance);
                 if ((point - (origin + direction * along)).magnitude > radius + 0.05f) continue;
                 if (!seen.Add(health)) continue;
-                hits.Add(new BulletHit { direction = direction, point = point, surfaceNormal = -direction, distance = along, collider = hurtBox.collider, hitHurtBox = hurtBox, entityObject = health.gameObject, damageModifier = hurtBox.damageModifier });
+                hits.Add(new BulletHit { direction = direction, point = point, surfaceNormal = -direction, distance = along, collider = hurtBox.collider, hitHurtBox = hurtBox, damageModifier = hurtBox.damageModifier });
             }
             foreach (BulletHit found in hits.OrderBy(h => h.distance))
             {

@@ -33,7 +33,7 @@ namespace RoR2
         public HurtBoxGroup hurtBoxGroup;
 
         public float baseMaxHealth = 100f, levelMaxHealth, baseRegen = 1f, levelRegen, baseMaxShield, levelMaxShield;
-        public float baseMoveSpeed = 7f, levelMoveSpeed, baseAcceleration = 80f, baseJumpPower = 15f, levelJumpPower;
+        public float baseMoveSpeed = 7f, levelMoveSpeed, baseJumpPower = 15f, levelJumpPower;
         public float baseDamage = 12f, levelDamage, baseAttackSpeed = 1f, levelAttackSpeed, baseCrit = 1f, levelCrit;
         public float baseArmor, levelArmor, sprintingSpeedMultiplier = 1.45f;
         public int baseJumpCount = 1;
@@ -43,7 +43,6 @@ namespace RoR2
         public float regen { get; private set; }
         public float maxShield { get; private set; }
         public float moveSpeed { get; set; }
-        public float acceleration { get; private set; }
         public float jumpPower { get; private set; }
         public int maxJumpCount { get; set; }
         public float damage { get; private set; }
@@ -163,7 +162,6 @@ namespace RoR2
             regen = baseRegen + levelRegen * lv;
             moveSpeed = (baseMoveSpeed + levelMoveSpeed * lv) * (isSprinting ? sprintingSpeedMultiplier : 1f);
             if (HasBuff(RoR2Content.Buffs.Slow80)) moveSpeed *= 0.2f;
-            acceleration = baseAcceleration;
             jumpPower = baseJumpPower + levelJumpPower * lv;
             maxJumpCount = baseJumpCount;
             damage = baseDamage + levelDamage * lv;

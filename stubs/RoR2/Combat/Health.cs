@@ -62,24 +62,21 @@ namespace RoR2
         public readonly DamageInfo damageInfo;
         public readonly HealthComponent victim;
         public readonly CharacterBody victimBody, attackerBody;
-        public readonly CharacterMaster victimMaster, attackerMaster;
+        public readonly CharacterMaster victimMaster;
         public readonly GameObject attacker;
-        public readonly TeamIndex victimTeamIndex, attackerTeamIndex = TeamIndex.None;
-        public readonly float damageDealt, combinedHealthBeforeDamage;
+        public readonly TeamIndex victimTeamIndex;
+        public readonly float damageDealt;
 
-        public DamageReport(DamageInfo damageInfo, HealthComponent victim, float damageDealt, float combinedHealthBeforeDamage)
+        public DamageReport(DamageInfo damageInfo, HealthComponent victim, float damageDealt)
         {
             this.damageInfo = damageInfo;
             this.victim = victim;
             this.damageDealt = damageDealt;
-            this.combinedHealthBeforeDamage = combinedHealthBeforeDamage;
             victimBody = victim ? victim.body : null;
             victimMaster = victimBody ? victimBody.master : null;
             victimTeamIndex = victimBody && victimBody.teamComponent ? victimBody.teamComponent.teamIndex : TeamIndex.None;
             attacker = damageInfo.attacker;
             attackerBody = attacker ? attacker.GetComponent<CharacterBody>() : null;
-            attackerMaster = attackerBody ? attackerBody.master : null;
-            if (attackerBody && attackerBody.teamComponent) attackerTeamIndex = attackerBody.teamComponent.teamIndex;
         }
     }
 
@@ -90,7 +87,6 @@ namespace RoR2
         public bool godMode;
         public float ospTimer;
         public Run.FixedTimeStamp lastHitTime;
-        public GameObject lastHitAttacker;
         public IOnIncomingDamageServerReceiver[] onIncomingDamageReceivers = new IOnIncomingDamageServerReceiver[0];
 
         public bool alive => health > 0f;
@@ -169,13 +165,12 @@ namespace RoR2
             if (info.damageType.Has(DamageType.NonLethal) && health < 1f) health = Mathf.Min(1f, before);
             if (health < 0f) health = 0f;
             lastHitTime = Run.FixedTimeStamp.now;
-            lastHitAttacker = info.attacker;
             if (body) body.OnTookDamage();
             if (attackerBody) attackerBody.OnDealtDamage();
             if (info.force != Vector3.zero && body && body.characterMotor) body.characterMotor.ApplyForce(info.force);
             Engine.Log($"{source} -> {name} {amount:0.#} damage{(info.crit ? " (crit)" : "")}, health {health:0.#}/{fullHealth:0.#}" +
                 (barrier > 0f ? $" barrier {barrier:0.#}" : ""));
-            var report = new DamageReport(info, this, amount, before);
+            var report = new DamageReport(info, this, amount);
             GlobalEventManager.ServerDamageDealt(report);
             if (!alive) Die(report);
         }
@@ -187,7 +182,7 @@ namespace RoR2
             var info = new DamageInfo { damage = before, attacker = killerOverride, inflictor = inflictorOverride, position = transform.position, damageType = damageType, procCoefficient = 0f };
             health = shield = barrier = 0f;
             Engine.Log($"{name} was killed");
-            Die(new DamageReport(info, this, before, before));
+            Die(new DamageReport(info, this, before));
         }
 
         void Die(DamageReport report)

@@ -19,14 +19,13 @@ namespace RoR2
         public static event Action<Run> onRunStartGlobal;
         public static event Action<Run> onRunDestroyGlobal;
 
-        float startFixedTime, startTime;
+        float startFixedTime;
         public float fixedTime => Time.fixedTime - startFixedTime;
 
         void OnEnable()
         {
             instance = this;
             startFixedTime = Time.fixedTime;
-            startTime = Time.time;
         }
 
         void OnDisable() { if (instance == this) instance = null; }

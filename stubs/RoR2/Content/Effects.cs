@@ -29,8 +29,6 @@ namespace RoR2
             if (!prefab || FindEffectIndexFromPrefab(prefab) != EffectIndex.Invalid) return false;
             var def = new EffectDef(prefab) { index = (EffectIndex)defs.Count };
             defs.Add(def);
-            var component = prefab.GetComponent<EffectComponent>();
-            if (component) component.effectIndex = def.index;
             return true;
         }
     }
@@ -61,7 +59,6 @@ namespace RoR2
 
     public class EffectComponent : MonoBehaviour
     {
-        public EffectIndex effectIndex = EffectIndex.Invalid;
         public EffectData effectData;
         public bool applyScale;
         public string soundName;

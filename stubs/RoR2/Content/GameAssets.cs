@@ -147,7 +147,6 @@ namespace RoR2
             body.AddComponent<CharacterDirection>().targetTransform = modelBase.transform;
             var modelLocator = body.AddComponent<ModelLocator>();
             modelLocator.modelTransform = model.transform;
-            modelLocator.modelBaseTransform = modelBase.transform;
             model.AddComponent<Animator>();
             var skin = model.AddComponent<ModelSkinController>();
             skin.animatorControllerRef = new ContentManagement.AssetOrDirectReference<RuntimeAnimatorController>();

@@ -134,7 +134,6 @@ namespace RoR2
     public class ModelLocator : MonoBehaviour
     {
         public Transform modelTransform;
-        public Transform modelBaseTransform;
     }
 
     // Applies each listed renderer's default material and shadow mode when the materials are marked dirty.

@@ -28,7 +28,6 @@ namespace RoR2.Skills
         public bool cancelSprintingOnActivation = true;
         public bool isCombatSkill = true;
         public bool mustKeyPress;
-        public int skillIndex = -1;
 
         public virtual BaseSkillInstanceData OnAssigned(GenericSkill skillSlot) => null;
         public virtual void OnUnassigned(GenericSkill skillSlot) { }
@@ -116,7 +115,6 @@ namespace RoR2.Skills
 
         public Variant[] variants = Array.Empty<Variant>();
         public uint defaultVariantIndex;
-        public int catalogIndex = -1;
         public SkillDef defaultSkillDef => variants.Length > (int)defaultVariantIndex ? variants[defaultVariantIndex].skillDef : null;
     }
 }

@@ -27,7 +27,6 @@ namespace RoR2.CharacterAI
         public CharacterBody body;
         public InputBankTest bodyInputBank;
         public AISkillDriver[] skillDrivers = new AISkillDriver[0];
-        public GameObject currentEnemy;
         public AISkillDriver selectedSkilldriver;
 
         void Awake()
@@ -42,7 +41,6 @@ namespace RoR2.CharacterAI
             bodyInputBank = body ? body.inputBank : null;
             if (!bodyInputBank) return;
             CharacterBody target = FindTarget();
-            currentEnemy = target ? target.gameObject : null;
             AISkillDriver driver = target ? Choose(target) : null;
             if (driver != selectedSkilldriver && driver)
                 StandIn.Engine.Log($"{body.name} AI: {driver.customName ?? driver.skillSlot.ToString()}");

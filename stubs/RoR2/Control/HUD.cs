@@ -12,7 +12,6 @@ namespace RoR2.UI
         public GameObject mainContainer;
         public CameraRigController cameraRigController;
         public CharacterMaster targetMaster;
-        public LocalUser localUser;
         public SkillIcon[] skillIcons = new SkillIcon[0];
 
         public GameObject targetBodyObject => targetMaster ? targetMaster.GetBodyObject() : null;
@@ -49,7 +48,6 @@ namespace RoR2.UI
             HUD hud = root.AddComponent<HUD>();
             hud.mainContainer = container;
             hud.targetMaster = target;
-            hud.localUser = user;
             hud.cameraRigController = cameraRig;
             hud.skillIcons = icons.ToArray();
             hud.Update();

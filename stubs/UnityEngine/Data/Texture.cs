@@ -20,14 +20,12 @@ namespace UnityEngine
     {
         Color32[] px;
         int w, h;
-        public TextureFormat format { get; private set; }
         public bool isReadable { get; private set; } = true;
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
         {
-            format = textureFormat;
             Resize(width, height);
         }
 
