@@ -1,6 +1,5 @@
 // Stand-in for the game's RoR2 (not the game): skill slots, the skill locator and the slot names.
 using System;
-using System.Collections.Generic;
 using EntityStates;
 using RoR2.Skills;
 using UnityEngine;
@@ -19,13 +18,10 @@ namespace RoR2
         internal bool keyPressTaken;
 
         SkillDef assigned;
-        SkillDef baseOverride;
-        readonly List<(object source, SkillDef def)> overrides = new List<(object, SkillDef)>();
         CharacterBody body;
 
         public SkillDef defaultSkillDef => _skillFamily ? _skillFamily.defaultSkillDef : null;
-        public SkillDef baseSkill => baseOverride ? baseOverride : defaultSkillDef;
-        public SkillDef skillDef => overrides.Count > 0 ? overrides[overrides.Count - 1].def : baseSkill;
+        public SkillDef skillDef => defaultSkillDef;
         public CharacterBody characterBody => body ? body : body = GetComponent<CharacterBody>();
         public EntityStateMachine stateMachine { get; private set; }
         public int maxStock { get; private set; }
@@ -40,7 +36,7 @@ namespace RoR2
 
         void Awake() => Refresh();
 
-        // Assigns the current skill def when it changed (family set by reflection, overrides).
+        // Assigns the current skill def when it changed (the family is set by reflection).
         void Refresh()
         {
             SkillDef def = skillDef;

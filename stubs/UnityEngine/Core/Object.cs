@@ -40,14 +40,14 @@ namespace UnityEngine
         public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
         public static T[] FindObjectsOfType<T>() where T : Object => Engine.LiveComponents().OfType<T>().ToArray();
 
-        public static Object Instantiate(Object original) => Clone(original, null, false, null);
+        public static Object Instantiate(Object original) => Clone(original, null);
         public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) =>
-            Clone(original, null, true, (position, rotation));
+            Clone(original, (position, rotation));
         public static T Instantiate<T>(T original) where T : Object => (T)Instantiate((Object)original);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
             (T)Instantiate((Object)original, position, rotation);
 
-        static Object Clone(Object original, Transform parent, bool worldStays, (Vector3 p, Quaternion r)? pose)
+        static Object Clone(Object original, (Vector3 p, Quaternion r)? pose)
         {
             if (IsNull(original)) throw new ArgumentException("The Object you want to instantiate is null.");
             GameObject source = original as GameObject ?? (original as Component)?.gameObject;
@@ -60,10 +60,7 @@ namespace UnityEngine
             var map = Cloner.CopyHierarchy(source, inScene: true);
             GameObject root = (GameObject)map[source];
             root.name = source.name + "(Clone)";
-            if (parent != null) root.transform.SetParent(parent, false);
             if (pose is var (p, r)) root.transform.SetPositionAndRotation(p, r);
-            else if (parent != null && worldStays)
-                root.transform.SetPositionAndRotation(source.transform.position, source.transform.rotation);
             Engine.Sync(root);
             return map[original];
         }

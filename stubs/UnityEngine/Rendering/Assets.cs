@@ -1,20 +1,15 @@
 // Stand-in for UnityEngine (not Unity): AssetBundle, Font, UnityEngine.Audio.
 using System.Collections.Generic;
-using System.Linq;
 
 namespace UnityEngine
 {
     public sealed class AssetBundle : Object
     {
-        static readonly List<AssetBundle> loaded = new();
-        readonly Dictionary<string, Object> assets = new();
-
         public bool isStreamedSceneAssetBundle { get; set; }
 
-        public static IEnumerable<AssetBundle> GetAllLoadedAssetBundles() => loaded.Where(b => b).ToArray();
-        public T LoadAsset<T>(string name) where T : Object
-            => assets.TryGetValue(name, out var a) ? a as T
-             : assets.FirstOrDefault(kv => kv.Key.EndsWith("/" + name + ".prefab") || kv.Value && kv.Value.name == name).Value as T;
+        // The stand-in loads no asset bundle.
+        public static IEnumerable<AssetBundle> GetAllLoadedAssetBundles() => new AssetBundle[0];
+        public T LoadAsset<T>(string name) where T : Object => null;
     }
 
     public sealed class Font : Object
