@@ -224,9 +224,9 @@ namespace RiftSurvivor
             {
                 if (nextM1 > now + 0.0001) return false;
                 // Carries leftover time forward so steady firing does not drift: last due 1.00,
-                // now 1.02, interval 0.5 gives 1.50. A stale due time is raised to now first, so
-                // idle time does not bank extra shots.
-                nextM1 = Math.Max(nextM1, now - 0.0001) + interval;
+                // now 1.02, interval 0.5 gives 1.50. A due time a whole interval stale is raised to
+                // now first, so idle time does not bank extra shots.
+                nextM1 = (nextM1 + interval > now ? nextM1 : now - 0.0001) + interval;
             }
             else if (!remoteM1.TryAccept(now, interval)) return false;
             WeiAim aim; Vector3 hand; float speed;

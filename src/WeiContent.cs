@@ -129,7 +129,7 @@ namespace RiftSurvivor
             shock.startColor = shock.endColor = new Color(0.35f, 0.85f, 1f, (1f - pulse) * (1f - pulse));
             // The door fades over the last 40% of the drop and is disabled when the drop
             // completes.
-            var c = new Color(0.25f, 0.83f, 1f, 1f - Mathf.SmoothStep(0.6f, 1f, door));
+            var c = new Color(0.25f, 0.83f, 1f, 1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.6f, 1f, door)));
             // The table shrinks to zero over shockTime 0.42 to 0.67, which is age 0.78 to 1.03,
             // just before the destroy at 1.05.
             this.door.startColor = this.door.endColor = c; table.localScale = Vector3.one * (1f - Mathf.Clamp01((shockTime - 0.42f) / 0.25f));
