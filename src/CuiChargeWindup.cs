@@ -30,9 +30,9 @@ namespace RiftSurvivor {
             if (NetworkClient.active) {
                 aura = new GameObject("CuiChargeWindupAura");
                 aura.transform.SetParent(characterBody.coreTransform, false);
-                var lifecycle = aura.AddComponent<RadiantGeometry>();
-                lifecycle.Arc("ChargeGatheringRing", new Color(1f, .65f, .08f, .65f), .7f, .065f, 20f, 135f);
-                lifecycle.Arc("ChargeGatheringOrbit", new Color(1f, .92f, .65f, .65f), .64f, .025f, 200f, 135f);
+                var geometry = aura.AddComponent<RadiantGeometry>();
+                geometry.Arc("ChargeGatheringRing", new Color(1f, .65f, .08f, .65f), .7f, .065f, 20f, 135f);
+                geometry.Arc("ChargeGatheringOrbit", new Color(1f, .92f, .65f, .65f), .64f, .025f, 200f, 135f);
             }
         }
         public override void FixedUpdate() {

@@ -101,9 +101,9 @@ internal sealed class CuiFistGlow : MonoBehaviour {
             float glow = active ? cueGlow : charge ? .3f : 0, pulse = .96f + .04f * Mathf.Sin(time * 2.5f + index * .4f);
             // The pulse stays within 0.92–1. With pump and glow at 0 the tint is about 0.48, and
             // with both at 1 it reaches about 2.85.
-            float value = (.48f + pump * .72f + glow * 1.65f) * pulse;
+            float brightness = (.48f + pump * .72f + glow * 1.65f) * pulse;
             hand.surface.GetPropertyBlock(hand.surfaceBlock);
-            hand.surfaceBlock.SetColor(Tint, new Color(value, value, value));
+            hand.surfaceBlock.SetColor(Tint, new Color(brightness, brightness, brightness));
             hand.surface.SetPropertyBlock(hand.surfaceBlock);
             hand.halo.GetPropertyBlock(hand.haloBlock);
             hand.haloBlock.SetColor(Tint, new Color(1, .56f + glow * .18f, .085f + glow * .15f, .075f + pump * .085f + glow * .15f));

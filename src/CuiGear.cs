@@ -141,9 +141,9 @@ internal sealed class CuiGear : MonoBehaviour {
   private MeshRenderer Prepare(MeshRenderer instance, Prop asset, string label) {
     if (!instance) {
       // The body's layer is copied so that cameras showing the body also show the props.
-      var gameObject = new GameObject(label) { layer = bodyRenderer.gameObject.layer };
-      gameObject.AddComponent<MeshFilter>().sharedMesh = asset.mesh;
-      instance = gameObject.AddComponent<MeshRenderer>();
+      var holder = new GameObject(label) { layer = bodyRenderer.gameObject.layer };
+      holder.AddComponent<MeshFilter>().sharedMesh = asset.mesh;
+      instance = holder.AddComponent<MeshRenderer>();
       instance.sharedMaterial = asset.material;
       instance.shadowCastingMode = bodyRenderer.shadowCastingMode;
       instance.receiveShadows = bodyRenderer.receiveShadows;

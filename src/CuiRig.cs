@@ -71,29 +71,29 @@ namespace RiftSurvivor
             }
             var bones = original.bones;
             int pelvis = Find(bones, "pelvis", "hips"), head = Find(bones, "head");
-            int lh = Find(bones, "thighl", "leftupperleg"), rh = Find(bones, "thighr", "rightupperleg");
+            int leftThigh = Find(bones, "thighl", "leftupperleg"), rightThigh = Find(bones, "thighr", "rightupperleg");
             var mesh = original.sharedMesh;
-            if (mesh && pelvis >= 0 && head >= 0 && lh >= 0 && rh >= 0)
+            if (mesh && pelvis >= 0 && head >= 0 && leftThigh >= 0 && rightThigh >= 0)
             {
                 var matrices = ReadBindposes(mesh);
                 // World position of bone i in bind pose: the origin of its inverse bind matrix,
                 // through the renderer transform.
                 Vector3 Rest(int i) => original.transform.TransformPoint(matrices[i].inverse.MultiplyPoint3x4(Vector3.zero));
-                int max = Mathf.Max(Mathf.Max(pelvis, head), Mathf.Max(lh, rh));
+                int max = Mathf.Max(Mathf.Max(pelvis, head), Mathf.Max(leftThigh, rightThigh));
                 // An empty bind-pose array fails this check and keeps the bounds placement.
                 if (max < matrices.Length)
                 {
                     var vertical = Rest(head) - Rest(pelvis);
-                    var side = Vector3.ProjectOnPlane(Rest(rh) - Rest(lh), vertical);
+                    var side = Vector3.ProjectOnPlane(Rest(rightThigh) - Rest(leftThigh), vertical);
                     // Degenerate poses (head on pelvis, or thighs in line with the spine) keep the
                     // fallback placement.
                     if (vertical.sqrMagnitude > 1e-4f && side.sqrMagnitude > 1e-5f)
                     {
                         var forward = Vector3.Cross(side, vertical).normalized;
                         int toe = Find(bones, "toel", "toesl", "toe1l", "lefttoes");
-                        int foott = Find(bones, "footl", "leftfoot");
-                        var heading = toe >= 0 && toe < matrices.Length && foott >= 0 && foott < matrices.Length
-                                      ? Rest(toe) - Rest(foott) : model.forward;
+                        int footBone = Find(bones, "footl", "leftfoot");
+                        var heading = toe >= 0 && toe < matrices.Length && footBone >= 0 && footBone < matrices.Length
+                                      ? Rest(toe) - Rest(footBone) : model.forward;
                         // The cross product's sign is fixed by the toe-to-foot direction, or
                         // model.forward when toes are missing.
                         if (Vector3.Dot(forward, heading) < 0f) forward = -forward;
