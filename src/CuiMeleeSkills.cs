@@ -34,24 +34,24 @@ namespace RiftSurvivor
             // body predicts locally like any owner.
             if (Accepted && NetworkServer.active && !isAuthority)
             {
-                var state = RemoteRhythms.GetValue(characterBody, _ => new Rhythm());
+                var rhythm = RemoteRhythms.GetValue(characterBody, _ => new Rhythm());
                 float now = Time.fixedTime;
                 // A step of 0 or a lapsed window restarts the chain. Otherwise the server's
                 // expected step replaces the one that was sent.
-                int stepToUse = step == 0 || now >= state.resetAt ? 0 : state.expected;
+                int stepToUse = step == 0 || now >= rhythm.resetAt ? 0 : rhythm.expected;
                 // Example: an uppercut at attack speed 2 needs 0.48 / 2 = 0.24 s. Attack speed is
                 // floored at 0.1, and the interval is never shorter than two fixed steps.
                 float interval = Mathf.Max(Time.fixedDeltaTime * 2f, (stepToUse == 2 ? 0.48f : 0.32f) / Mathf.Max(0.1f, attackSpeedStat));
                 // A press that comes too soon is rejected outright. The strike still plays
                 // locally, but no rhythm state advances.
-                if (!state.cadence.TryAccept(now, interval)) Accepted = false;
+                if (!rhythm.cadence.TryAccept(now, interval)) Accepted = false;
                 else
                 {
                     step = (byte)stepToUse;
-                    state.expected = (step + 1) % 3;
+                    rhythm.expected = (step + 1) % 3;
                     // The chain stays open 1.6 s after this hit; a later press starts again from
                     // the jab.
-                    state.resetAt = now + 1.25f + 0.35f;
+                    rhythm.resetAt = now + 1.25f + 0.35f;
                 }
             }
             if (step == 2) BeginStrike("uppercut", 0.48f, 0.33333334f); else BeginStrike(step == 0 ? "jab" : "cross", 0.32f, 0.28f);
@@ -124,15 +124,15 @@ namespace RiftSurvivor
         public override void OnEnter()
         {
             base.OnEnter();
-            var fill = characterBody ? characterBody.GetComponent<CuiVitals>() : null;
-            bool windowWasLive = fill && skillLocator && skillLocator.utility &&
+            var vitals = characterBody ? characterBody.GetComponent<CuiVitals>() : null;
+            bool windowWasLive = vitals && skillLocator && skillLocator.utility &&
                 ReferenceEquals(skillLocator.utility.stateMachine, outer) &&
                 skillLocator.utility.activationState.stateType == typeof(CuiChargeWindup) &&
                 healthComponent.alive;
             // If the windup was interrupted between its final fixed update and
             // this boundary, take the same fully updated, monotonic reading
             // that ended the source state. A no-longer-alive body rejects it.
-            if (NetworkServer.active && windowWasLive) windowWasLive = fill.ReleaseCharge(heldSeconds, out heldSeconds);
+            if (NetworkServer.active && windowWasLive) windowWasLive = vitals.ReleaseCharge(heldSeconds, out heldSeconds);
             // Only the authority may change state. Other peers just mark themselves stopped.
             if (!windowWasLive) { stopped = true; if (isAuthority) outer.SetNextStateToMain(); return; }
             // Example: move speed 7 gives 25.2 m/s, and speed is never below 4.
@@ -244,10 +244,10 @@ namespace RiftSurvivor
             {
                 // A remote owner's motor has not synchronously moved yet.
                 charge.portalEntry = traveler.corePosition;
-                float pair = (charge.previousCore - charge.portalEntry).magnitude;
+                float entryToExit = (charge.previousCore - charge.portalEntry).magnitude;
                 // Exclusion radius around the entry. Example: 20 m apart with radius 1 and speed
                 // 25 gives min(10, 3.5) = 3.5 m.
-                charge.entryRadius = Mathf.Min(pair * .5f, traveler.radius + charge.speed * .1f);
+                charge.entryRadius = Mathf.Min(entryToExit * .5f, traveler.radius + charge.speed * .1f);
                 charge.lastExitSampleAt = Time.fixedTime;
             }
         }
@@ -264,13 +264,13 @@ namespace RiftSurvivor
             bool progress = travelled <= speed * duration + 1f && Vector3.Dot(offset, chargeDirection) >= -.15f;
             if (lastExitSampleAt >= 0 && length > 1e-4f)
             {
-                float pairDistance = (core - portalEntry).magnitude;
+                float entryDistance = (core - portalEntry).magnitude;
                 // Allowed distance since the last accepted sample. Example: 0.12 s at 25 m/s gives
                 // 3 + 0.15 = 3.15 m.
-                float deadline = speed * (Time.fixedTime - lastExitSampleAt + Time.fixedDeltaTime) + .15f;
+                float allowedDistance = speed * (Time.fixedTime - lastExitSampleAt + Time.fixedDeltaTime) + .15f;
                 // Also rejects a sample still near the entry, which means the remote motor has not
                 // reached the exit yet.
-                if (!progress || length > deadline || (pairDistance < entryRadius && pairDistance < length))
+                if (!progress || length > allowedDistance || (entryDistance < entryRadius && entryDistance < length))
                     return false;
                 lastExitSampleAt = Time.fixedTime;
             }

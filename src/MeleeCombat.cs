@@ -78,15 +78,15 @@ namespace RiftSurvivor
                     return true;
                 // Health plus barrier before the hit, for example 100 + 20 = 120. A hit leaving 95
                 // + 0 counts as landed; one that takes nothing off does not.
-                float threat = health.combinedHealth + health.barrier;
+                float healthBefore = health.combinedHealth + health.barrier;
                 // With triggerCover the targets are handed to OnCuiImpact only after Fire, outside
                 // the hit callback.
                 if (!triggerCover) WeiBonds.DirectHit(body, health, point, DinnerStrike.Cui);
                 bool hitResult;
                 try { hitResult = nativeHit(shot, ref hit); }
                 finally { DirectSkillKillReset.Forget(directHit); directHit = null; }
-                bool removed = !health || !health.alive || health.combinedHealth + health.barrier < threat;
-                if (removed && !landed) firstContact = point; landed |= removed;
+                bool damaged = !health || !health.alive || health.combinedHealth + health.barrier < healthBefore;
+                if (damaged && !landed) firstContact = point; landed |= damaged;
                 if (triggerCover && health) (coverTargets ??= new List<HealthComponent>()).Add(health);
                 return hitResult;
             };
