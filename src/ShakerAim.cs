@@ -35,22 +35,22 @@ namespace RiftSurvivor
         public override void OnEnter()
         {
             base.OnEnter();
-            var fill = characterBody ? characterBody.GetComponent<CuiVitals>() : null;
-            var shake = fill ? skillLocator.special : null;
+            var vitals = characterBody ? characterBody.GetComponent<CuiVitals>() : null;
+            var special = vitals ? skillLocator.special : null;
             // On any failed check, accepted stays false and FixedUpdate leaves on the next tick.
-            if (!characterBody || !healthComponent || !healthComponent.alive || !fill || !Equipped(shake) ||
-                !ReferenceEquals(shake.stateMachine, outer) ||
+            if (!characterBody || !healthComponent || !healthComponent.alive || !vitals || !Equipped(special) ||
+                !ReferenceEquals(special.stateMachine, outer) ||
                 outer.customName != "Weapon") return;
             if (NetworkServer.active)
             {
                 // The charge is spent first. If that fails, nothing heals and the full meter is
                 // kept.
-                if (!CuiServerCharges.TrySpend(characterBody, shake, false)) return;
+                if (!CuiServerCharges.TrySpend(characterBody, special, false)) return;
                 bool empowered = CuiVitals.TrySpendFull(characterBody);
                 HealTeam(characterBody, empowered);
                 CuiVitals.ConfirmShaker(characterBody);
             }
-            else if (isAuthority) fill.AwaitShakerReceipt();
+            else if (isAuthority) vitals.AwaitShakerReceipt();
             accepted = true;
             CuiMotion.Play(characterBody, "drink", .65f);
             Util.PlaySound("Play_item_use_fruit", gameObject);
@@ -59,16 +59,16 @@ namespace RiftSurvivor
         {
             if (!NetworkServer.active || !caster || !caster.teamComponent ||
                 !caster.healthComponent || !caster.healthComponent.alive) return 0;
-            var ally = new List<CharacterBody>();
+            var allies = new List<CharacterBody>();
             foreach (var member in TeamComponent.GetTeamMembers(caster.teamComponent.teamIndex))
             {
                 var body = member.body;
-                if (DownedRescue.IsUp(body)) ally.Add(body);
+                if (DownedRescue.IsUp(body)) allies.Add(body);
             }
             // The caster is added if missing, but the loop still skips it unless IsUp holds.
-            if (!ally.Contains(caster)) ally.Add(caster);
+            if (!allies.Contains(caster)) allies.Add(caster);
             int healed = 0;
-            foreach (var body in ally)
+            foreach (var body in allies)
             {
                 if (!DownedRescue.IsUp(body)) continue;
                 // Example: 500 max health heals 150, or 250 when empowered.
