@@ -399,12 +399,12 @@ namespace RiftSurvivor
         // regeneration do not trigger a flinch.
         private void ObserveDamage(HealthComponent health, float now)
         {
-            float health_now = health.combinedHealth, max = health.fullCombinedHealth, barrier = health.barrier;
+            float currentHealth = health.combinedHealth, max = health.fullCombinedHealth, barrier = health.barrier;
             // A lower maximum scales the last health down so the drop is not read as damage.
             // Example: 80 of 100, then max 50, expects 40.
             float expectedHealth = lastMaxHealth > max && lastMaxHealth > 0f
                 ? lastHealth * max / lastMaxHealth : lastHealth;
-            float damage = Mathf.Min(expectedHealth, max) - health_now;
+            float damage = Mathf.Min(expectedHealth, max) - currentHealth;
             float stamp = health.lastHitTime.t;
             if (stamp > lastHitStamp) damage += Mathf.Max(0f, lastBarrier - barrier);
             // The first sample never flinches. The threshold is 1 or 0.8% of max (4 at max 500),
@@ -417,7 +417,7 @@ namespace RiftSurvivor
                 spawn = default;
                 nextFlinch = now + 0.32f;
             }
-            sampledHealth = true; lastHealth = health_now; lastMaxHealth = max; lastBarrier = barrier;
+            sampledHealth = true; lastHealth = currentHealth; lastMaxHealth = max; lastBarrier = barrier;
             lastHitStamp = stamp;
         }
 
