@@ -120,7 +120,7 @@ namespace RiftSurvivor
         /// 0 s gives 3.5, 1 s gives 8.75, and 2 s or more caps at 14.
         /// </summary>
         internal static float DamageCoefficient(float seconds)
-            => Mathf.Lerp(3.5f, 14f, Mathf.Clamp01(seconds / 2f));
+            => Mathf.Lerp(3.5f, 14f, Mathf.Clamp01(seconds / CuiChargeWindup.MaxHold));
         public override void OnEnter()
         {
             base.OnEnter();
@@ -160,7 +160,7 @@ namespace RiftSurvivor
             }
             previousCore = characterBody.corePosition;
             if (NetworkServer.active) SkillSpectacle.Emit(SpectacleKind.Slam, previousCore,
-                chargeDirection, Mathf.Lerp(1.2f, 3f, heldSeconds / 2f));
+                chargeDirection, Mathf.Lerp(1.2f, 3f, heldSeconds / CuiChargeWindup.MaxHold));
             StartAimMode(duration);
             CuiMotion.Play(characterBody, "charge", duration);
             if (isAuthority && characterMotor)
@@ -220,7 +220,7 @@ namespace RiftSurvivor
         {
             base.OnDeserialize(reader); targetReference.Read(reader);
             // Clamped to 0..2, the range DamageCoefficient and the lerps use.
-            heldSeconds = Mathf.Clamp(reader.ReadSingle(), 0f, 2f);
+            heldSeconds = Mathf.Clamp(reader.ReadSingle(), 0f, CuiChargeWindup.MaxHold);
         }
         /// <summary>
         /// Probes one fixed step of travel plus part of the body radius.
@@ -282,10 +282,10 @@ namespace RiftSurvivor
                 Vector3 direction = offset.sqrMagnitude > 1e-4f ? offset.normalized : chargeDirection;
                 MeleeCombat.Sweep(characterBody, previousCore, direction,
                     length + .95f, 1.1f,
-                    DamageCoefficient(heldSeconds), Mathf.Lerp(1000f, 2200f, heldSeconds / 2f),
+                    DamageCoefficient(heldSeconds), Mathf.Lerp(1000f, 2200f, heldSeconds / CuiChargeWindup.MaxHold),
                     DamageTypeCombo.GenericUtility, crit, victims, true, true,
-                    NarutoEffect.Roar,                    Mathf.Lerp(1f, 2f, heldSeconds / 2f),
-                    Mathf.Lerp(1f, 2.5f, heldSeconds / 2f), 0.2f);
+                    NarutoEffect.Roar,                    Mathf.Lerp(1f, 2f, heldSeconds / CuiChargeWindup.MaxHold),
+                    Mathf.Lerp(1f, 2.5f, heldSeconds / CuiChargeWindup.MaxHold), 0.2f);
             }
             previousCore = core;
             return true;

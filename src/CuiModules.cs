@@ -168,7 +168,7 @@ namespace RiftSurvivor {
             // 0.25s after it, and within 3s of the start.
             if(!NetworkServer.active||!chargePermit||!DownedRescue.IsUp(body)||((!windingUp&&Time.fixedTime-chargeExited>.25f)||Time.fixedTime-chargeBegan>3f||float.IsNaN(requested)||float.IsInfinity(requested)))return false;
             // Seconds never exceed 2, or the elapsed charge time plus 0.1.
-            chargePermit=windingUp=false;seconds=Mathf.Clamp(requested,0f,Mathf.Min(2f,Time.fixedTime-chargeBegan+.1f));return true;
+            chargePermit=windingUp=false;seconds=Mathf.Clamp(requested,0f,Mathf.Min(CuiChargeWindup.MaxHold,Time.fixedTime-chargeBegan+.1f));return true;
         }
         /// <summary>
         /// Retained guard replaces the pump reduction with a flat 30%. Pump gives 5% per stack, up
