@@ -51,7 +51,7 @@ namespace RiftSurvivor {
             // Releases on key-up, at the cap, or at once for bodies that are not player
             // controlled.
             if (!IsKeyDownAuthority() || fixedAge >= MaxHold || !characterBody.isPlayerControlled)
-                outer.SetNextState(new ShoulderCharge { heldSeconds = Mathf.Min(fixedAge, MaxHold) });
+                outer.SetNextState(new ShoulderCharge { heldSeconds = HeldSeconds });
         }
         public override void OnExit() {
             // The body may already be gone when the state exits.
