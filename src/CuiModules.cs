@@ -128,7 +128,7 @@ namespace RiftSurvivor {
         /// <summary>
         /// The check keeps this receiver from being registered twice.
         /// </summary>
-        void Start(){if(!NetworkServer.active)return;var health=body.healthComponent;if(Array.IndexOf(health.onIncomingDamageReceivers??Array.Empty<IOnIncomingDamageServerReceiver>(),(IOnIncomingDamageServerReceiver)this)<0)health.AddOnIncomingDamageServerReceiver(this);RestorePump();}
+        void Start(){if(!NetworkServer.active)return;var health=body.healthComponent;if(Array.IndexOf(health.onIncomingDamageReceivers??Array.Empty<IOnIncomingDamageServerReceiver>(),this)<0)health.AddOnIncomingDamageServerReceiver(this);RestorePump();}
         /// <summary>
         /// Pump is kept on the master so it survives a body respawn. A new memory starts from the
         /// current buff count.
