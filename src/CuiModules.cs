@@ -211,7 +211,7 @@ namespace RiftSurvivor {
         /// The kill counts only when the tracked attacker is the reported attacker and the victim
         /// is on an enemy team. The refill is deferred to LateUpdate.
         /// </summary>
-        internal static void Forget(DamageInfo info){if(info!=null)hits.Remove(info);}        static void OnDeath(DamageReport report){CharacterBody attacker;if(!NetworkServer.active||report==null||report.damageInfo==null||!hits.TryGetValue(report.damageInfo,out attacker)||!attacker||report.attackerBody!=attacker||!report.victimBody||!attacker.teamComponent||!TeamMask.GetEnemyTeams(attacker.teamComponent.teamIndex).HasTeam(report.victimTeamIndex))return;DirectSkillKillReset bank=attacker.GetComponent<DirectSkillKillReset>();if(bank)bank.pending=true;}
+        internal static void Forget(DamageInfo info){if(info!=null)hits.Remove(info);}        static void OnDeath(DamageReport report){CharacterBody attacker;if(!NetworkServer.active||report==null||report.damageInfo==null||!hits.TryGetValue(report.damageInfo,out attacker)||!attacker||report.attackerBody!=attacker||!report.victimBody||!attacker.teamComponent||!TeamMask.GetEnemyTeams(attacker.teamComponent.teamIndex).HasTeam(report.victimTeamIndex))return;DirectSkillKillReset reset=attacker.GetComponent<DirectSkillKillReset>();if(reset)reset.pending=true;}
         void LateUpdate(){if(!body||!body.healthComponent||!body.healthComponent.alive){pending=false;return;}
             // A remote owner is signalled through a hidden buff counter cycling 1..127, because
             // its own stock is set locally.
