@@ -54,7 +54,7 @@ namespace RiftSurvivor
                     rhythm.resetAt = now + 1.25f + 0.35f;
                 }
             }
-            if (step == 2) BeginStrike("uppercut", 0.48f, 0.33333334f); else BeginStrike(step == 0 ? "jab" : "cross", 0.32f, 0.28f);
+            if (step == 2) BeginStrike("uppercut", 0.48f, 1f / 3f); else BeginStrike(step == 0 ? "jab" : "cross", 0.32f, 0.28f);
         }
         sealed class Rhythm { public RemoteCadence cadence; public float resetAt; public int expected; }
         protected override void ImpactServer()
