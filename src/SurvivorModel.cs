@@ -88,7 +88,7 @@ public sealed class SurvivorModel : MonoBehaviour
         Animator componentInChildren2 = prefab.GetComponentInChildren<Animator>(includeInactive: true);
         // The host is the CharacterModel object, else the Animator object, else the prefab root.
         // CuiMotion is added first so that Bind later finds it on the same object.
-        GameObject gameObject = ((bool)componentInChildren ? componentInChildren.gameObject : ((bool)componentInChildren2 ? componentInChildren2.gameObject : prefab));
+        GameObject gameObject = componentInChildren ? componentInChildren.gameObject : (componentInChildren2 ? componentInChildren2.gameObject : prefab);
         gameObject.AddComponent<CuiMotion>();
         gameObject.AddComponent<SurvivorModel>();
     }
@@ -101,7 +101,7 @@ public sealed class SurvivorModel : MonoBehaviour
         // Prefer the renderer named CommandoMesh, then the model's main renderer, then whichever
         // skinned renderer has the most bones.
         target = Array.Find(componentsInChildren, (SkinnedMeshRenderer r) => string.Equals(r.name, "CommandoMesh", StringComparison.OrdinalIgnoreCase));
-        if (!target && (bool)model)
+        if (!target && model)
         {
             target = model.mainSkinnedMeshRenderer;
         }
@@ -119,7 +119,7 @@ public sealed class SurvivorModel : MonoBehaviour
         {
             return;
         }
-        CharacterModel.RendererInfo[] array = ((bool)model ? model.baseRendererInfos : null);
+        CharacterModel.RendererInfo[] array = model ? model.baseRendererInfos : null;
         // This stays -1 when the target is not listed in baseRendererInfos. In that case the
         // material is written straight to the renderer.
         int num = -1;
@@ -127,7 +127,7 @@ public sealed class SurvivorModel : MonoBehaviour
         {
             for (int i = 0; i < array.Length; i++)
             {
-                if ((UnityEngine.Object)array[i].renderer == (UnityEngine.Object)target)
+                if (array[i].renderer == target)
                 {
                     num = i;
                     break;
@@ -138,7 +138,7 @@ public sealed class SurvivorModel : MonoBehaviour
         {
             try
             {
-                Shader shader = FindSkinShader(target, (num >= 0) ? array[num].defaultMaterial : null);
+                Shader shader = FindSkinShader(target, num >= 0 ? array[num].defaultMaterial : null);
                 if (!shader)
                 {
                     // With no shader found, rig stays null, so the next frame tries again.
@@ -149,8 +149,8 @@ public sealed class SurvivorModel : MonoBehaviour
                 {
                     costume = BuildMesh();
                 }
-                body = (((bool)model && (bool)model.body) ? model.body : GetComponentInParent<CharacterBody>());
-                rig = new CuiRig(base.transform, target, body, pivots);
+                body = model && model.body ? model.body : GetComponentInParent<CharacterBody>();
+                rig = new CuiRig(transform, target, body, pivots);
                 HideOriginalGear();
                 AttachSkin();
                 GetComponent<CuiMotion>().Bind(rig, model, body, target);
@@ -164,24 +164,24 @@ public sealed class SurvivorModel : MonoBehaviour
                     UnityEngine.Debug.LogError("[RiftSurvivor] Could not attach Cui Ge's animated model: " + ex);
                 }
                 loggedFailure = true;
-                base.enabled = false;
+                enabled = false;
                 return;
             }
         }
         Material material = SurvivorDisplay.DisplayMaterial(paletteMaterial, body);
         // If anything swapped the mesh or root bone back, the costume is reattached.
-        if ((UnityEngine.Object)target.sharedMesh != (UnityEngine.Object)costume || (UnityEngine.Object)target.rootBone != (UnityEngine.Object)rig.Root)
+        if (target.sharedMesh != costume || target.rootBone != rig.Root)
         {
             AttachSkin();
         }
         // Listed renderers get the material through defaultMaterial plus materialsDirty, so
         // CharacterModel applies it itself.
-        if (num >= 0 && (UnityEngine.Object)array[num].defaultMaterial != (UnityEngine.Object)material)
+        if (num >= 0 && array[num].defaultMaterial != material)
         {
             array[num].defaultMaterial = material;
             model.materialsDirty = true;
         }
-        else if (num < 0 && (UnityEngine.Object)target.sharedMaterial != (UnityEngine.Object)material)
+        else if (num < 0 && target.sharedMaterial != material)
         {
             target.sharedMaterial = SurvivorDisplay.DisplayMaterial(paletteMaterial, body);
         }
@@ -192,12 +192,12 @@ public sealed class SurvivorModel : MonoBehaviour
     {
         // Order is: the slot's material shader, then CombatVisuals.TextureShader, then the
         // renderer's own material shader.
-        if ((bool)slotMaterial && (bool)slotMaterial.shader)
+        if (slotMaterial && slotMaterial.shader)
         {
             return slotMaterial.shader;
         }
         Shader textureShader = CombatVisuals.TextureShader;
-        if ((bool)textureShader)
+        if (textureShader)
         {
             return textureShader;
         }
@@ -225,7 +225,7 @@ public sealed class SurvivorModel : MonoBehaviour
         // Only plain or skinned renderers whose names contain gun, pistol or jetpack are hidden.
         // Renderers under an ItemDisplay are left alone.
         foreach (Renderer item in from r in GetComponentsInChildren<Renderer>(includeInactive: true)
-                                  where (UnityEngine.Object)r != (UnityEngine.Object)target
+                                  where r != target
                                   where r is MeshRenderer || r is SkinnedMeshRenderer
                                   where !r.GetComponentInParent<ItemDisplay>()
                                   let name = r.name.ToLowerInvariant()
@@ -299,12 +299,12 @@ public sealed class SurvivorModel : MonoBehaviour
             }
             // Texel centres sit at (i + 0.5) / count. With 7 texels, texel 0 is at about 0.071, so
             // bilinear sampling of a solid part reads only its own colour.
-            part.firstU = ((float)num2 + 0.5f) / (float)num;
+            part.firstU = (num2 + 0.5f) / num;
             part.lastU = part.firstU;
             array[num2++] = new Color(part.color[0], part.color[1], part.color[2], 1f);
             if (flag)
             {
-                part.lastU = ((float)num2 + 0.5f) / (float)num;
+                part.lastU = (num2 + 0.5f) / num;
                 array[num2++] = new Color(part.colorEnd[0], part.colorEnd[1], part.colorEnd[2], 1f);
             }
         }
@@ -355,8 +355,8 @@ public sealed class SurvivorModel : MonoBehaviour
                     // 0.39, so the arm bone keeps 0.61 in slot 0.
                     float num3 = 0.78f * (1f - Mathf.SmoothStep(0f, 1f, (Mathf.Abs(vector.x) - 0.158f) / 0.126f));
                     int pivot = 1;
-                    item.boneIndex0 = ((num3 > 0.5f) ? pivot : num);
-                    item.boneIndex1 = ((num3 > 0.5f) ? num : pivot);
+                    item.boneIndex0 = num3 > 0.5f ? pivot : num;
+                    item.boneIndex1 = num3 > 0.5f ? num : pivot;
                     item.weight0 = Mathf.Max(num3, 1f - num3);
                     item.weight1 = 1f - item.weight0;
                 }
@@ -373,7 +373,7 @@ public sealed class SurvivorModel : MonoBehaviour
         }
         Mesh mesh = new Mesh { name = "CuiGeSkin" };
         // Above 65535 vertices, 16-bit indices cannot address every vertex.
-        mesh.indexFormat = ((list.Count > 65535) ? IndexFormat.UInt32 : IndexFormat.UInt16);
+        mesh.indexFormat = list.Count > 65535 ? IndexFormat.UInt32 : IndexFormat.UInt16;
         mesh.SetVertices(list);
         mesh.SetUVs(0, list2);
         mesh.SetTriangles(list4, 0);
