@@ -100,14 +100,14 @@ public sealed class SurvivorModel : MonoBehaviour
         SkinnedMeshRenderer[] componentsInChildren = GetComponentsInChildren<SkinnedMeshRenderer>(includeInactive: true);
         // Prefer the renderer named CommandoMesh, then the model's main renderer, then whichever
         // skinned renderer has the most bones.
-        target = Array.Find(componentsInChildren, (SkinnedMeshRenderer r) => string.Equals(r.name, "CommandoMesh", StringComparison.OrdinalIgnoreCase));
+        target = Array.Find(componentsInChildren, r => string.Equals(r.name, "CommandoMesh", StringComparison.OrdinalIgnoreCase));
         if (!target && model)
         {
             target = model.mainSkinnedMeshRenderer;
         }
         if (!target)
         {
-            target = componentsInChildren.OrderByDescending((SkinnedMeshRenderer r) => r.bones.Length).FirstOrDefault();
+            target = componentsInChildren.OrderByDescending(r => r.bones.Length).FirstOrDefault();
         }
         // Running once here swaps the skin before the first rendered frame.
         LateUpdate();
@@ -284,7 +284,7 @@ public sealed class SurvivorModel : MonoBehaviour
     {
         // The palette has one texel per part, plus one more for each gradient part. For example, 5
         // parts with 2 gradients give 7 texels.
-        int num = parts.Length + parts.Count((Part part) => part.colorEnd != null && part.colorEnd.Length != 0);
+        int num = parts.Length + parts.Count(part => part.colorEnd != null && part.colorEnd.Length != 0);
         Color32[] array = new Color32[num];
         int num2 = 0;
         foreach (Part part in parts)
@@ -326,8 +326,7 @@ public sealed class SurvivorModel : MonoBehaviour
         Matrix4x4[] array = new Matrix4x4[CuiRig.Names.Length];
         // Bones without a part keep a zero pivot and a default bind pose.
         pivots = new Vector3[CuiRig.Names.Length];
-        Part[] parts = geometry.parts;
-        foreach (Part part in parts)
+        foreach (Part part in geometry.parts)
         {
             // Bone names must match an entry in CuiRig.Names exactly, or loading stops.
             int num = Array.IndexOf(CuiRig.Names, part.bone);
@@ -363,8 +362,7 @@ public sealed class SurvivorModel : MonoBehaviour
                 list3.Add(item);
                 list2.Add(part.PaletteUV(num2 / 3));
             }
-            int[] triangles = part.triangles;
-            foreach (int num5 in triangles)
+            foreach (int num5 in part.triangles)
             {
                 // Each part's triangle indices are local, so they are shifted by that part's first
                 // vertex.
