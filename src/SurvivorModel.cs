@@ -84,30 +84,30 @@ public sealed class SurvivorModel : MonoBehaviour
     internal static void Install(GameObject prefab)
     {
         OriginalModelGuard.Prepare(prefab);
-        CharacterModel componentInChildren = prefab.GetComponentInChildren<CharacterModel>(includeInactive: true);
-        Animator componentInChildren2 = prefab.GetComponentInChildren<Animator>(includeInactive: true);
+        CharacterModel characterModel = prefab.GetComponentInChildren<CharacterModel>(includeInactive: true);
+        Animator animator = prefab.GetComponentInChildren<Animator>(includeInactive: true);
         // The host is the CharacterModel object, else the Animator object, else the prefab root.
         // CuiMotion is added first so that Bind later finds it on the same object.
-        GameObject gameObject = componentInChildren ? componentInChildren.gameObject : (componentInChildren2 ? componentInChildren2.gameObject : prefab);
-        gameObject.AddComponent<CuiMotion>();
-        gameObject.AddComponent<SurvivorModel>();
+        GameObject host = characterModel ? characterModel.gameObject : (animator ? animator.gameObject : prefab);
+        host.AddComponent<CuiMotion>();
+        host.AddComponent<SurvivorModel>();
     }
 
     private void Awake()
     {
         model = GetComponent<CharacterModel>();
         body = GetComponentInParent<CharacterBody>();
-        SkinnedMeshRenderer[] componentsInChildren = GetComponentsInChildren<SkinnedMeshRenderer>(includeInactive: true);
+        SkinnedMeshRenderer[] renderers = GetComponentsInChildren<SkinnedMeshRenderer>(includeInactive: true);
         // Prefer the renderer named CommandoMesh, then the model's main renderer, then whichever
         // skinned renderer has the most bones.
-        target = Array.Find(componentsInChildren, r => string.Equals(r.name, "CommandoMesh", StringComparison.OrdinalIgnoreCase));
+        target = Array.Find(renderers, r => string.Equals(r.name, "CommandoMesh", StringComparison.OrdinalIgnoreCase));
         if (!target && model)
         {
             target = model.mainSkinnedMeshRenderer;
         }
         if (!target)
         {
-            target = componentsInChildren.OrderByDescending(r => r.bones.Length).FirstOrDefault();
+            target = renderers.OrderByDescending(r => r.bones.Length).FirstOrDefault();
         }
         // Running once here swaps the skin before the first rendered frame.
         LateUpdate();
@@ -119,17 +119,17 @@ public sealed class SurvivorModel : MonoBehaviour
         {
             return;
         }
-        CharacterModel.RendererInfo[] array = model ? model.baseRendererInfos : null;
+        CharacterModel.RendererInfo[] rendererInfos = model ? model.baseRendererInfos : null;
         // This stays -1 when the target is not listed in baseRendererInfos. In that case the
         // material is written straight to the renderer.
-        int num = -1;
-        if (array != null)
+        int rendererIndex = -1;
+        if (rendererInfos != null)
         {
-            for (int i = 0; i < array.Length; i++)
+            for (int i = 0; i < rendererInfos.Length; i++)
             {
-                if (array[i].renderer == target)
+                if (rendererInfos[i].renderer == target)
                 {
-                    num = i;
+                    rendererIndex = i;
                     break;
                 }
             }
@@ -138,7 +138,7 @@ public sealed class SurvivorModel : MonoBehaviour
         {
             try
             {
-                Shader shader = FindSkinShader(target, num >= 0 ? array[num].defaultMaterial : null);
+                Shader shader = FindSkinShader(target, rendererIndex >= 0 ? rendererInfos[rendererIndex].defaultMaterial : null);
                 if (!shader)
                 {
                     // With no shader found, rig stays null, so the next frame tries again.
@@ -176,12 +176,12 @@ public sealed class SurvivorModel : MonoBehaviour
         }
         // Listed renderers get the material through defaultMaterial plus materialsDirty, so
         // CharacterModel applies it itself.
-        if (num >= 0 && array[num].defaultMaterial != material)
+        if (rendererIndex >= 0 && rendererInfos[rendererIndex].defaultMaterial != material)
         {
-            array[num].defaultMaterial = material;
+            rendererInfos[rendererIndex].defaultMaterial = material;
             model.materialsDirty = true;
         }
-        else if (num < 0 && target.sharedMaterial != material)
+        else if (rendererIndex < 0 && target.sharedMaterial != material)
         {
             target.sharedMaterial = SurvivorDisplay.DisplayMaterial(paletteMaterial, body);
         }
@@ -224,7 +224,7 @@ public sealed class SurvivorModel : MonoBehaviour
     {
         // Only plain or skinned renderers whose names contain gun, pistol or jetpack are hidden.
         // Renderers under an ItemDisplay are left alone.
-        foreach (Renderer item in from r in GetComponentsInChildren<Renderer>(includeInactive: true)
+        foreach (Renderer renderer in from r in GetComponentsInChildren<Renderer>(includeInactive: true)
                                   where r != target
                                   where r is MeshRenderer || r is SkinnedMeshRenderer
                                   where !r.GetComponentInParent<ItemDisplay>()
@@ -232,7 +232,7 @@ public sealed class SurvivorModel : MonoBehaviour
                                   where name.Contains("gun") || name.Contains("pistol") || name.Contains("jetpack")
                                   select r)
         {
-            item.forceRenderingOff = true;
+            renderer.forceRenderingOff = true;
         }
     }
 
@@ -251,9 +251,9 @@ public sealed class SurvivorModel : MonoBehaviour
         {
             throw new InvalidDataException("Model has no geometry.");
         }
-        Texture2D texture2D = CreatePalette(loaded.parts);
+        Texture2D palette = CreatePalette(loaded.parts);
         paletteMaterial = new Material(shader) { name = "RiftRunnerCloth" };
-        paletteMaterial.SetTexture("_MainTex", texture2D);
+        paletteMaterial.SetTexture("_MainTex", palette);
         if (paletteMaterial.HasProperty("_Color"))
         {
             paletteMaterial.SetColor("_Color", Color.white);
@@ -284,99 +284,99 @@ public sealed class SurvivorModel : MonoBehaviour
     {
         // The palette has one texel per part, plus one more for each gradient part. For example, 5
         // parts with 2 gradients give 7 texels.
-        int num = parts.Length + parts.Count(part => part.colorEnd != null && part.colorEnd.Length != 0);
-        Color32[] array = new Color32[num];
-        int num2 = 0;
+        int texelCount = parts.Length + parts.Count(part => part.colorEnd != null && part.colorEnd.Length != 0);
+        Color32[] texels = new Color32[texelCount];
+        int texel = 0;
         foreach (Part part in parts)
         {
-            bool flag = part.colorEnd != null && part.colorEnd.Length != 0;
-            bool flag2 = part.shade != null && part.shade.Length != 0;
+            bool hasColorEnd = part.colorEnd != null && part.colorEnd.Length != 0;
+            bool hasShade = part.shade != null && part.shade.Length != 0;
             // Rules: color has 3 values. colorEnd and shade are both present or both absent. A
             // gradient part has 3 colorEnd values and exactly one shade per vertex.
-            if (part.color?.Length != 3 || flag != flag2 || (flag && (part.colorEnd.Length != 3 || part.vertices?.Length != 3 * part.shade.Length)))
+            if (part.color?.Length != 3 || hasColorEnd != hasShade || (hasColorEnd && (part.colorEnd.Length != 3 || part.vertices?.Length != 3 * part.shade.Length)))
             {
                 throw new InvalidDataException($"Invalid model palette or vertex shading on {part.bone}");
             }
             // Texel centres sit at (i + 0.5) / count. With 7 texels, texel 0 is at about 0.071, so
             // bilinear sampling of a solid part reads only its own colour.
-            part.firstU = (num2 + 0.5f) / num;
+            part.firstU = (texel + 0.5f) / texelCount;
             part.lastU = part.firstU;
-            array[num2++] = new Color(part.color[0], part.color[1], part.color[2], 1f);
-            if (flag)
+            texels[texel++] = new Color(part.color[0], part.color[1], part.color[2], 1f);
+            if (hasColorEnd)
             {
-                part.lastU = (num2 + 0.5f) / num;
-                array[num2++] = new Color(part.colorEnd[0], part.colorEnd[1], part.colorEnd[2], 1f);
+                part.lastU = (texel + 0.5f) / texelCount;
+                texels[texel++] = new Color(part.colorEnd[0], part.colorEnd[1], part.colorEnd[2], 1f);
             }
         }
-        Texture2D texture2D = new Texture2D(num, 1, TextureFormat.RGBA32, mipChain: false, linear: false);
-        texture2D.name = "RiftRunnerPalette";
-        texture2D.filterMode = FilterMode.Bilinear;
-        texture2D.wrapMode = TextureWrapMode.Clamp;
-        texture2D.SetPixels32(array);
-        texture2D.Apply(updateMipmaps: false, makeNoLongerReadable: false);
-        return texture2D;
+        Texture2D palette = new Texture2D(texelCount, 1, TextureFormat.RGBA32, mipChain: false, linear: false);
+        palette.name = "RiftRunnerPalette";
+        palette.filterMode = FilterMode.Bilinear;
+        palette.wrapMode = TextureWrapMode.Clamp;
+        palette.SetPixels32(texels);
+        palette.Apply(updateMipmaps: false, makeNoLongerReadable: false);
+        return palette;
     }
 
     private static Mesh BuildMesh()
     {
-        List<Vector3> list = new List<Vector3>();
-        List<Vector2> list2 = new List<Vector2>();
-        List<BoneWeight> list3 = new List<BoneWeight>();
-        List<int> list4 = new List<int>();
-        Matrix4x4[] array = new Matrix4x4[CuiRig.Names.Length];
+        List<Vector3> vertices = new List<Vector3>();
+        List<Vector2> uvs = new List<Vector2>();
+        List<BoneWeight> weights = new List<BoneWeight>();
+        List<int> triangles = new List<int>();
+        Matrix4x4[] bindposes = new Matrix4x4[CuiRig.Names.Length];
         // Bones without a part keep a zero pivot and a default bind pose.
         pivots = new Vector3[CuiRig.Names.Length];
         foreach (Part part in geometry.parts)
         {
             // Bone names must match an entry in CuiRig.Names exactly, or loading stops.
-            int num = Array.IndexOf(CuiRig.Names, part.bone);
-            if (num < 0)
+            int boneIndex = Array.IndexOf(CuiRig.Names, part.bone);
+            if (boneIndex < 0)
             {
                 throw new InvalidDataException("Unknown animated model joint: " + part.bone);
             }
-            pivots[num] = Vector(part.pivot);
-            array[num] = Matrix4x4.Translate(-pivots[num]);
-            bool flag = part.bone == "LeftUpperArm" || part.bone == "RightUpperArm";
-            int firstVertex = list.Count;
-            for (int num2 = 0; num2 < part.vertices.Length; num2 += 3)
+            pivots[boneIndex] = Vector(part.pivot);
+            bindposes[boneIndex] = Matrix4x4.Translate(-pivots[boneIndex]);
+            bool isUpperArm = part.bone == "LeftUpperArm" || part.bone == "RightUpperArm";
+            int firstVertex = vertices.Count;
+            for (int offset = 0; offset < part.vertices.Length; offset += 3)
             {
-                Vector3 vector = Vector(part.vertices, num2);
-                list.Add(vector);
-                BoneWeight item = new BoneWeight
+                Vector3 position = Vector(part.vertices, offset);
+                vertices.Add(position);
+                BoneWeight weight = new BoneWeight
                 {
-                    boneIndex0 = num,
+                    boneIndex0 = boneIndex,
                     weight0 = 1f
                 };
-                if (flag)
+                if (isUpperArm)
                 {
                     // Upper-arm vertices share weight with bone 1 near the body. The share is 0.78
                     // for |x| <= 0.158, fading to 0 at |x| >= 0.284. At |x| = 0.221 the share is
                     // 0.39, so the arm bone keeps 0.61 in slot 0.
-                    float num3 = 0.78f * (1f - Mathf.SmoothStep(0f, 1f, (Mathf.Abs(vector.x) - 0.158f) / 0.126f));
-                    int pivot = 1;
-                    item.boneIndex0 = num3 > 0.5f ? pivot : num;
-                    item.boneIndex1 = num3 > 0.5f ? num : pivot;
-                    item.weight0 = Mathf.Max(num3, 1f - num3);
-                    item.weight1 = 1f - item.weight0;
+                    float share = 0.78f * (1f - Mathf.SmoothStep(0f, 1f, (Mathf.Abs(position.x) - 0.158f) / 0.126f));
+                    int chest = 1;
+                    weight.boneIndex0 = share > 0.5f ? chest : boneIndex;
+                    weight.boneIndex1 = share > 0.5f ? boneIndex : chest;
+                    weight.weight0 = Mathf.Max(share, 1f - share);
+                    weight.weight1 = 1f - weight.weight0;
                 }
-                list3.Add(item);
-                list2.Add(part.PaletteUV(num2 / 3));
+                weights.Add(weight);
+                uvs.Add(part.PaletteUV(offset / 3));
             }
-            foreach (int num5 in part.triangles)
+            foreach (int index in part.triangles)
             {
                 // Each part's triangle indices are local, so they are shifted by that part's first
                 // vertex.
-                list4.Add(firstVertex + num5);
+                triangles.Add(firstVertex + index);
             }
         }
         Mesh mesh = new Mesh { name = "CuiGeSkin" };
         // Above 65535 vertices, 16-bit indices cannot address every vertex.
-        mesh.indexFormat = list.Count > 65535 ? IndexFormat.UInt32 : IndexFormat.UInt16;
-        mesh.SetVertices(list);
-        mesh.SetUVs(0, list2);
-        mesh.SetTriangles(list4, 0);
-        mesh.bindposes = array;
-        mesh.boneWeights = list3.ToArray();
+        mesh.indexFormat = vertices.Count > 65535 ? IndexFormat.UInt32 : IndexFormat.UInt16;
+        mesh.SetVertices(vertices);
+        mesh.SetUVs(0, uvs);
+        mesh.SetTriangles(triangles, 0);
+        mesh.bindposes = bindposes;
+        mesh.boneWeights = weights.ToArray();
         mesh.RecalculateNormals();
         mesh.RecalculateBounds();
         mesh.UploadMeshData(markNoLongerReadable: false);
