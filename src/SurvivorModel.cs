@@ -371,7 +371,7 @@ public sealed class SurvivorModel : MonoBehaviour
         }
         Mesh mesh = new Mesh { name = "CuiGeSkin" };
         // Above 65535 vertices, 16-bit indices cannot address every vertex.
-        mesh.indexFormat = vertices.Count > 65535 ? IndexFormat.UInt32 : IndexFormat.UInt16;
+        mesh.indexFormat = vertices.Count > ushort.MaxValue ? IndexFormat.UInt32 : IndexFormat.UInt16;
         mesh.SetVertices(vertices);
         mesh.SetUVs(0, uvs);
         mesh.SetTriangles(triangles, 0);
