@@ -2,18 +2,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using RoR2;
-using R2API;
 using UnityEngine;
-using UnityEngine.AddressableAssets;
-using UnityEngine.Networking;
 using System;
 using UnityEngine.Rendering;
-using EntityStates;
-using UnityEngine.UI;
-using RoR2.UI;
-using static RoR2.CameraTargetParams;
-using Rewired;
-using KinematicCharacterController;
 namespace RiftSurvivor
 {
 /// <summary>
