@@ -54,7 +54,7 @@ namespace RiftSurvivor
             EntityStateMachine entityStateMachine = body.AddComponent<EntityStateMachine>();
             entityStateMachine.customName = name;
             // The machine starts in Idle and falls back to Idle.
-            entityStateMachine.initialStateType = (entityStateMachine.mainStateType = new SerializableEntityStateType(typeof(Idle)));
+            entityStateMachine.initialStateType = entityStateMachine.mainStateType = new SerializableEntityStateType(typeof(Idle));
             // The machine joins the networked, death, vehicle and optionally hurt idle lists. With
             // resetOnHurt false, being hurt does not force it to Idle.
             Append(ref body.GetComponent<NetworkStateMachine>().stateMachines, entityStateMachine);
@@ -78,7 +78,7 @@ namespace RiftSurvivor
         {
             // One stock, needing and restoring one. A stockCost of 0 lets the skill fire without
             // spending it.
-            skill.baseMaxStock = (skill.requiredStock = (skill.rechargeStock = 1));
+            skill.baseMaxStock = skill.requiredStock = skill.rechargeStock = 1;
             skill.stockToConsume = stockCost;
             skill.baseRechargeInterval = recharge;
             skill.fullRestockOnAssign = true;
@@ -93,7 +93,7 @@ namespace RiftSurvivor
 
         internal static void Assign(GenericSkill slot, SkillDef skill, string name, string token, string icon, string machine, SerializableEntityStateType state, InterruptPriority priority)
         {
-            skill.name = (skill.skillName = name);
+            skill.name = skill.skillName = name;
             skill.skillNameToken = token + "_NAME";
             skill.skillDescriptionToken = token + "_DESC";
             skill.icon = GymIcons.Get(icon);
@@ -132,7 +132,7 @@ namespace RiftSurvivor
                 if (driver.skillSlot == SkillSlot.Primary || driver.skillSlot == SkillSlot.Secondary)
                 {
                     driver.minDistance = 0f;
-                    driver.maxDistance = ((driver.skillSlot == SkillSlot.Primary) ? 4f : 7f);
+                    driver.maxDistance = driver.skillSlot == SkillSlot.Primary ? 4f : 7f;
                 }
                 if (driver.skillSlot == SkillSlot.Special)
                 {
