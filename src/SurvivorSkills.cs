@@ -51,20 +51,20 @@ namespace RiftSurvivor
 
         internal static EntityStateMachine AddIdleMachine(GameObject body, string name, bool resetOnHurt = true)
         {
-            EntityStateMachine entityStateMachine = body.AddComponent<EntityStateMachine>();
-            entityStateMachine.customName = name;
+            EntityStateMachine machine = body.AddComponent<EntityStateMachine>();
+            machine.customName = name;
             // The machine starts in Idle and falls back to Idle.
-            entityStateMachine.initialStateType = entityStateMachine.mainStateType = new SerializableEntityStateType(typeof(Idle));
+            machine.initialStateType = machine.mainStateType = new SerializableEntityStateType(typeof(Idle));
             // The machine joins the networked, death, vehicle and optionally hurt idle lists. With
             // resetOnHurt false, being hurt does not force it to Idle.
-            Append(ref body.GetComponent<NetworkStateMachine>().stateMachines, entityStateMachine);
-            Append(ref body.GetComponent<CharacterDeathBehavior>().idleStateMachine, entityStateMachine);
+            Append(ref body.GetComponent<NetworkStateMachine>().stateMachines, machine);
+            Append(ref body.GetComponent<CharacterDeathBehavior>().idleStateMachine, machine);
             if (resetOnHurt)
             {
-                Append(ref body.GetComponent<SetStateOnHurt>().idleStateMachine, entityStateMachine);
+                Append(ref body.GetComponent<SetStateOnHurt>().idleStateMachine, machine);
             }
-            Append(ref body.GetComponent<CharacterBody>().vehicleIdleStateMachine, entityStateMachine);
-            return entityStateMachine;
+            Append(ref body.GetComponent<CharacterBody>().vehicleIdleStateMachine, machine);
+            return machine;
         }
 
         private static void Append(ref EntityStateMachine[] machines, EntityStateMachine machine)
