@@ -122,10 +122,9 @@ namespace RiftSurvivor
 
         internal static void ConfigureAI(GameObject master)
         {
-            AISkillDriver[] components = master.GetComponents<AISkillDriver>();
             // Every driver chases, and no driver is gated on a specific skill def. Primary fires
             // within 4 and secondary within 7. Special fires only at or below 75% health.
-            foreach (AISkillDriver driver in components)
+            foreach (AISkillDriver driver in master.GetComponents<AISkillDriver>())
             {
                 driver.requiredSkill = null;
                 driver.movementType = AISkillDriver.MovementType.ChaseMoveTarget;
