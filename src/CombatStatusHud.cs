@@ -57,9 +57,9 @@ namespace RiftSurvivor {
             nextPublish = Time.fixedTime + 0.1f;
             // When DownedRescue.IsUp reports false, both clocks publish zero and their labels
             // disappear.
-            bool wearingRig = DownedRescue.IsUp(body);
-            Publish(stormClock, wearingRig ? stormEnds : 0f);
-            Publish(replayClock, wearingRig ? replayEnds : 0f);
+            bool isUp = DownedRescue.IsUp(body);
+            Publish(stormClock, isUp ? stormEnds : 0f);
+            Publish(replayClock, isUp ? replayEnds : 0f);
         }
         void Publish(BuffDef buff, float ends) {
             // Rounds up, so a clock still running never shows 0.0. For example, 2.34 s left gives
