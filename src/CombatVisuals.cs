@@ -171,7 +171,7 @@ namespace RiftSurvivor {
             if (!radianceShader)
                 radianceShader = Addressables.LoadAssetAsync<Shader>("RoR2/Base/Shaders/HGCloudRemap.shader").WaitForCompletion();
             // Queue 3000 draws these after opaque geometry.
-            var material = new Material(radianceShader) { name = name, renderQueue = 3000 };
+            var material = new Material(radianceShader) { name = name, renderQueue = (int)RenderQueue.Transparent };
             // Base's additive fire ships its alpha in the textures, which multiply out as zero. White
             // cloud maps make this flat shader obey _TintColor; UVs and screen position supply transport.
             foreach (var property in new[] { "_MainTex", "_Cloud1Tex", "_Cloud2Tex" })

@@ -136,7 +136,7 @@ namespace RiftSurvivor {
                 }
                 // A _Cull value of 0 turns back-face culling off, so both sides of every face
                 // render.
-                if (Material.HasProperty("_Cull")) Material.SetFloat("_Cull", 0f);
+                if (Material.HasProperty("_Cull")) Material.SetFloat("_Cull", (float)UnityEngine.Rendering.CullMode.Off);
                 if (Material.HasProperty("_Smoothness")) Material.SetFloat("_Smoothness", 0.12f);
                 // The palette-coded cloth uses no normal map or specular highlights.
                 if (Material.HasProperty("_NormalStrength")) Material.SetFloat("_NormalStrength", 0f);

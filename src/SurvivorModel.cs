@@ -251,7 +251,7 @@ public sealed class SurvivorModel : MonoBehaviour
         }
         if (paletteMaterial.HasProperty("_Cull"))
         {
-            paletteMaterial.SetFloat("_Cull", 0f);
+            paletteMaterial.SetFloat("_Cull", (float)CullMode.Off);
         }
         if (paletteMaterial.HasProperty("_NormalStrength"))
         {
