@@ -47,8 +47,8 @@ namespace RiftSurvivor {
         /// The 6 s window is exactly 60 tenths, the cap in Publish. A longer window would show as
         /// 6.0 s until it fell below the cap.
         /// </summary>
-        internal static void Storm(CharacterBody owner) => Ensure(owner).stormEnds = Time.fixedTime + 6f;
-        internal static void Replay(CharacterBody owner) => Ensure(owner).replayEnds = Time.fixedTime + 4f;
+        internal static void Storm(CharacterBody owner) => Ensure(owner).stormEnds = Time.fixedTime + JieGoldVolley.Duration;
+        internal static void Replay(CharacterBody owner) => Ensure(owner).replayEnds = Time.fixedTime + XiaoheiReplaySentry.Duration;
 
         void Awake() => body = GetComponent<CharacterBody>();
         void FixedUpdate() {
