@@ -177,7 +177,7 @@ namespace RiftSurvivor
         /// <summary>
         /// downs lives on this component, so the fourth lethal hit on the same body kills.
         /// </summary>
-        bool CanGoDown() => downs < 3 && AnyoneElseUp();
+        bool CanGoDown() => downs < RescueClock.MaxDowns && AnyoneElseUp();
 
         bool AnyoneElseUp()
         {
