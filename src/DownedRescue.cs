@@ -400,16 +400,16 @@ namespace RiftSurvivor
             rect.pivot = new Vector2(0.5f, 0.5f);
             rect.sizeDelta = new Vector2(240f, 52f);
 
-            Text text = go.GetComponent<Text>();
-            text.font = CombatStatusHud.LabelFont();
-            text.fontSize = 18;
+            Text label = go.GetComponent<Text>();
+            label.font = CombatStatusHud.LabelFont();
+            label.fontSize = 18;
             // Player names are shown literally, never parsed as markup.
-            text.supportRichText = false;
-            text.alignment = TextAnchor.MiddleCenter;
+            label.supportRichText = false;
+            label.alignment = TextAnchor.MiddleCenter;
             // The label never blocks clicks on the HUD.
-            text.raycastTarget = false;
+            label.raycastTarget = false;
             go.GetComponent<Outline>().effectColor = new(0f, 0f, 0f, 0.9f);
-            return text;
+            return label;
         }
 
         void ClearLabels()
