@@ -135,13 +135,13 @@ internal sealed class SkillBurst : MonoBehaviour
             // to the world target.
             transform.rotation = Quaternion.identity;
             var link = gameObject.AddComponent<RadiantGeometry>(); link.Growth = 0f;
-            Color magenta = new(.25f,1.1f,2f,.8f);
+            Color cyan = new(.25f,1.1f,2f,.8f);
             link.Stroke("TelekineticSelectionLink", new(.25f,.8f,2f,.45f), .16f, Vector3.zero, data.start - data.origin);
             link.Stroke("SelectionWhiteCore", new(.8f,1.7f,2f,.7f), .035f, Vector3.zero, data.start - data.origin);
             foreach (int x in new[] { -1, 1 }) foreach (int y in new[] { -1, 1 })
-                    link.Stroke("SelectCorner", magenta, .12f, new(x*.6f,y*1.3f,0), new(x*1.3f,y*1.3f,0), new(x*1.3f,y*.6f,0));
-            link.Ring("SelectedCargoSeal", magenta, 1.5f, .09f, Quaternion.Euler(90, 0, 0), Vector3.zero, 64);
-            SkillVfxParticles.Burst(transform, magenta, 16, 1f, 2f, .55f, true); link.Expire(.7f); return;
+                    link.Stroke("SelectCorner", cyan, .12f, new(x*.6f,y*1.3f,0), new(x*1.3f,y*1.3f,0), new(x*1.3f,y*.6f,0));
+            link.Ring("SelectedCargoSeal", cyan, 1.5f, .09f, Quaternion.Euler(90, 0, 0), Vector3.zero, 64);
+            SkillVfxParticles.Burst(transform, cyan, 16, 1f, 2f, .55f, true); link.Expire(.7f); return;
         }
         if (kind == SpectacleKind.SelectAll)
         {
@@ -170,7 +170,7 @@ internal sealed class SkillBurst : MonoBehaviour
             arc.Stroke("ElectricArc", new(.8f,.5f,1f), .12f, path); arc.Stroke("ElectricCore", Color.white,.035f,path); arc.Growth = 0; arc.Expire(.2f); return;
         }
         // Clamped to 0.4–20 so every size below stays bounded.
-        float control = Mathf.Clamp(data.scale, 0.4f, 20f);
+        float scale = Mathf.Clamp(data.scale, 0.4f, 20f);
         bool melee = kind == SpectacleKind.Fist || kind == SpectacleKind.Uppercut;
         bool uppercut = kind == SpectacleKind.Uppercut;
         Color color = kind == SpectacleKind.Furniture
@@ -183,38 +183,38 @@ internal sealed class SkillBurst : MonoBehaviour
         if (melee)
         {
             // The uppercut sweep starts low (−100°) so it rises. The punch starts at 20°.
-            primitive.Arc("FistSweep", strong, control * .48f, .14f, uppercut ? -100f : 20f, 150f);
-            primitive.Arc("FistSweepCore", new(1f,.94f,.7f,.7f), control * .47f, .025f, uppercut ? -95f : 25f, 125f);
+            primitive.Arc("FistSweep", strong, scale * .48f, .14f, uppercut ? -100f : 20f, 150f);
+            primitive.Arc("FistSweepCore", new(1f,.94f,.7f,.7f), scale * .47f, .025f, uppercut ? -95f : 25f, 125f);
             Util.PlaySound("Play_loader_m1_swing", gameObject);
             fist = new GameObject("GiantGoldenFistEcho").transform; fist.SetParent(transform, false);
             baseScale = Vector3.one * (uppercut ? .82f : .58f); fist.localScale = baseScale;
             GoldenFist.Attach(fist); fistLines = fist.GetComponentsInChildren<LineRenderer>(); fistRenderer = fist.GetComponent<MeshRenderer>(); fade = new();
-            SkillVfxParticles.Burst(transform, color, uppercut ? 12 : 7, control * .22f, 2.4f, duration, false);
+            SkillVfxParticles.Burst(transform, color, uppercut ? 12 : 7, scale * .22f, 2.4f, duration, false);
         }
         else if (kind == SpectacleKind.Supply || kind == SpectacleKind.Buff)
         {
-            primitive.Ring("RecoveryWave", strong, control * .68f, .055f, Quaternion.identity, Vector3.zero, 64);
-            primitive.Ring("RecoveryInner", new(.8f,1,.9f,.5f), control*.6f, .018f, Quaternion.identity, Vector3.zero, 64);
-            SkillVfxParticles.Burst(transform, color, 20, control*.55f, 1.4f, .75f, true);
+            primitive.Ring("RecoveryWave", strong, scale * .68f, .055f, Quaternion.identity, Vector3.zero, 64);
+            primitive.Ring("RecoveryInner", new(.8f,1,.9f,.5f), scale*.6f, .018f, Quaternion.identity, Vector3.zero, 64);
+            SkillVfxParticles.Burst(transform, color, 20, scale*.55f, 1.4f, .75f, true);
         }
         else if (kind == SpectacleKind.Replay)
         {
-            for (int i = 0; i < 3; i++) primitive.Arc("ReplayLens", strong, control*(.4f+i*.12f), .045f, i*120f, 82f);
-            primitive.Arc("ReplayCore", new(.8f,.85f,1f,.7f), control*.36f, .025f, 15f, 260f);
-            SkillVfxParticles.Burst(transform, color, 14, control*.5f, .7f, .45f, true);
+            for (int i = 0; i < 3; i++) primitive.Arc("ReplayLens", strong, scale*(.4f+i*.12f), .045f, i*120f, 82f);
+            primitive.Arc("ReplayCore", new(.8f,.85f,1f,.7f), scale*.36f, .025f, 15f, 260f);
+            SkillVfxParticles.Burst(transform, color, 14, scale*.5f, .7f, .45f, true);
         }
         else if (kind == SpectacleKind.Seeker || kind == SpectacleKind.Impact)
         {
-            primitive.Ring("ImpactPulse", strong, control*.52f, .08f, Quaternion.identity, Vector3.zero, 64);
-            primitive.Arc("ImpactCore", new(1f,.94f,.7f,.8f), control*.3f, .035f, 0f, 300f);
+            primitive.Ring("ImpactPulse", strong, scale*.52f, .08f, Quaternion.identity, Vector3.zero, 64);
+            primitive.Arc("ImpactCore", new(1f,.94f,.7f,.8f), scale*.3f, .035f, 0f, 300f);
             SkillVfxParticles.Burst(transform, color, 18, .12f, 4.5f, .48f, false);
         }
         else
         {
-            primitive.Ring("GroundShockwave", strong, control * .82f, .095f, Quaternion.identity, Vector3.zero, 64);
-            primitive.Ring("GroundWaveCore", new(1f,.91f,.63f,.5f), control * .75f, .025f, Quaternion.identity, Vector3.zero, 64);
-            for (int i = 0; i < 5; i++) primitive.Arc("ImpactFragment", strong, control*(.4f+i*.07f), .04f, i*72f, 28f);
-            SkillVfxParticles.Burst(transform, color, 24, control * .35f, 3f, .5f, false);
+            primitive.Ring("GroundShockwave", strong, scale * .82f, .095f, Quaternion.identity, Vector3.zero, 64);
+            primitive.Ring("GroundWaveCore", new(1f,.91f,.63f,.5f), scale * .75f, .025f, Quaternion.identity, Vector3.zero, 64);
+            for (int i = 0; i < 5; i++) primitive.Arc("ImpactFragment", strong, scale*(.4f+i*.07f), .04f, i*72f, 28f);
+            SkillVfxParticles.Burst(transform, color, 24, scale * .35f, 3f, .5f, false);
         }
         primitive.Expire(duration);
     }
