@@ -108,10 +108,10 @@ internal sealed class XiaoheiSlideVisual : MonoBehaviour
     {
         // Removes itself after 0.22 s, or as soon as the body is gone or dead.
         if (!body || !body.healthComponent.alive || Time.time >= ends) { Destroy(this); return; }
-        var current = body.corePosition; float distance = (current - previous).sqrMagnitude;
+        var current = body.corePosition; float sqrDistance = (current - previous).sqrMagnitude;
         // Squared distances, so segments run 0.3 to 3 units. Smaller moves accumulate because
         // previous is kept. Jumps of 3 units or more are not drawn and only re-anchor.
-        if (distance > 0.09f && distance < 9f)
+        if (sqrDistance > 0.09f && sqrDistance < 9f)
         {
             var flash = new GameObject("XiaoheiSkillSlideWake").AddComponent<RadiantGeometry>();
             flash.transform.position = previous; flash.Growth = 0f;
@@ -119,6 +119,6 @@ internal sealed class XiaoheiSlideVisual : MonoBehaviour
             flash.Expire(0.24f);
             previous = current;
         }
-        else if (distance >= 9f) previous = current;
+        else if (sqrDistance >= 9f) previous = current;
     }
 }
