@@ -117,10 +117,9 @@ namespace RiftSurvivor
             // The relay is removed after 0.1 s whether or not anything spawned.
             Destroy(gameObject, 0.1f);
             if (data == null) return;
-            uint raw = data.genericUInt;
             // Scale comes from the network, so it is bounded to 0.2..12.
             float scale = Mathf.Clamp(data.scale, 0.2f, 12f);
-            var prefab = NarutoFx.Resolve((NarutoEffect)raw);
+            var prefab = NarutoFx.Resolve((NarutoEffect)data.genericUInt);
             if (prefab)
             {
                 var effect = Instantiate(prefab, data.origin, data.rotation);
