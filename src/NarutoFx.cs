@@ -124,9 +124,9 @@ namespace RiftSurvivor
             {
                 var effect = Instantiate(prefab, data.origin, data.rotation);
                 effect.transform.localScale = prefab.transform.localScale * scale;
-                var component = effect.GetComponent<EffectComponent>();
-                if (component)
-                    component.effectData = new EffectData { origin = data.origin, rotation = data.rotation, scale = scale };
+                var effectComponent = effect.GetComponent<EffectComponent>();
+                if (effectComponent)
+                    effectComponent.effectData = new EffectData { origin = data.origin, rotation = data.rotation, scale = scale };
                 Destroy(effect, 6f);
             }
             // Example: shake 1.5 lasts lerp(.12, .45, .5) = .285 s, and 3 or more lasts .45 s.
