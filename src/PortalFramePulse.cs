@@ -22,11 +22,11 @@ namespace RiftSurvivor
                 (1 - Mathf.SmoothStep(0, 1, (age - 2.7f) / .3f));
             for (int i = 0; i < lines.Length; i++)
             {
-                var value = colors[i];
+                var color = colors[i];
                 // Scales the stored base alpha, so it never compounds, with a flicker between .68
                 // and 1.
-                value.a *= opacity * (.84f + .16f * Mathf.Sin(age * 3 + i * .4f));
-                lines[i].startColor = lines[i].endColor = value;
+                color.a *= opacity * (.84f + .16f * Mathf.Sin(age * 3 + i * .4f));
+                lines[i].startColor = lines[i].endColor = color;
             }
         }
     }
