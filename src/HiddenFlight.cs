@@ -8,7 +8,7 @@ namespace RiftSurvivor
     [DefaultExecutionOrder(40)]
     public sealed class HiddenFlight : MonoBehaviour
     {
-        RoR2.LocalUser owner;
+        LocalUser owner;
         CharacterBody body;
         CharacterMotor motor;
         RigidbodyMotor rigidMotor;
