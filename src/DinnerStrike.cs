@@ -1,9 +1,4 @@
 using System;
-using RoR2;
-using RoR2.Projectile;
-using UnityEngine;
-using UnityEngine.Networking;
-using R2API.Networking.Interfaces;
 
 namespace RiftSurvivor {
   /// <summary>

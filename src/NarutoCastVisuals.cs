@@ -1,17 +1,3 @@
-using System;
-using R2API;
-using R2API.Networking;
-using R2API.Networking.Interfaces;
-using RoR2;
-using RoR2.Audio;
-using EntityStates;
-using UnityEngine;
-using UnityEngine.Audio;
-using Object = UnityEngine.Object;
-using UnityEngine.ResourceManagement.AsyncOperations;
-using UnityEngine.AddressableAssets;
-using RoR2.ContentManagement;
-
 namespace RiftSurvivor {
   enum RescueStep {
     Waiting,
