@@ -137,15 +137,15 @@ internal sealed class XiaoheiMarkNotice : MonoBehaviour
 {
     /// <summary>
     /// Only carries the mark event to each client, then removes itself at once. Missing effect data
-    /// or an unresolved shooter shows nothing.
+    /// or an unresolved target shows nothing.
     /// </summary>
     private void Start()
     {
         var data = GetComponent<EffectComponent>().effectData;
-        var shooter = data?.ResolveNetworkedObjectReference();
-        if (shooter)
+        var target = data?.ResolveNetworkedObjectReference();
+        if (target)
         {
-            XiaoheiCombat.ShowMark(shooter.GetComponent<CharacterBody>(),
+            XiaoheiCombat.ShowMark(target.GetComponent<CharacterBody>(),
                 data.origin);
         }
         Destroy(gameObject);
