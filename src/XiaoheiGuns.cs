@@ -531,7 +531,7 @@ public abstract class XiaoheiGunState : EntityStates.BaseSkillState
     private Vector3 aimDirection;
     private float duration;
 
-    protected abstract RoR2.SkillSlot Slot { get; }
+    protected abstract SkillSlot Slot { get; }
     protected abstract float Recovery { get; }
 
     protected abstract void Cast(XiaoheiCombat combat, Ray aim);
@@ -558,7 +558,7 @@ public abstract class XiaoheiGunState : EntityStates.BaseSkillState
         }
         if (NetworkServer.active)
         {
-            if (Slot == RoR2.SkillSlot.Primary)
+            if (Slot == SkillSlot.Primary)
             {
                 // Primaries from remote clients are checked by the server. Other slots spend their
                 // charge on the server.
@@ -636,7 +636,7 @@ public abstract class XiaoheiGunState : EntityStates.BaseSkillState
 
 public sealed class XiaoheiPrimary : XiaoheiGunState
 {
-    protected override RoR2.SkillSlot Slot => RoR2.SkillSlot.Primary;
+    protected override SkillSlot Slot => SkillSlot.Primary;
     protected override float Recovery => 0.33333334f;
 
     protected override void Cast(XiaoheiCombat combat, Ray aim)
@@ -656,7 +656,7 @@ public sealed class XiaoheiPrimary : XiaoheiGunState
 
 public sealed class XiaoheiSecondary : XiaoheiGunState
 {
-    protected override RoR2.SkillSlot Slot => RoR2.SkillSlot.Secondary;
+    protected override SkillSlot Slot => SkillSlot.Secondary;
     protected override float Recovery => 0.24f;
 
     protected override void Cast(XiaoheiCombat combat, Ray aim)
@@ -681,7 +681,7 @@ public sealed class XiaoheiSecondary : XiaoheiGunState
 
 public sealed class XiaoheiReplay : XiaoheiGunState
 {
-    protected override RoR2.SkillSlot Slot => RoR2.SkillSlot.Special;
+    protected override SkillSlot Slot => SkillSlot.Special;
     protected override float Recovery => 0.12f;
 
     protected override void Cast(XiaoheiCombat combat, Ray aim)
