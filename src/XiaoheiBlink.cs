@@ -148,12 +148,12 @@ namespace RiftSurvivor {
         slot.rechargeStopwatch += 1f;
         return;
       }
-      float linkElapsed = slot.rechargeStopwatch;
+      float elapsed = slot.rechargeStopwatch;
       // A whole charge keeps the running reload clock; a shortened one restarts it.
       slot.AddOneStock();
       // Once stock reaches max, the clock always restarts at 0.
       slot.rechargeStopwatch = wholeCharge && slot.stock < slot.maxStock
-        ? linkElapsed : 0f;
+        ? elapsed : 0f;
     }
 
     private void Receive(BuffDef receipt, ref int previous, bool wholeCharge) {
@@ -233,7 +233,7 @@ namespace RiftSurvivor {
       Vector3 bottom = center - capsule.transform.up * shortfall;
       // Shrinks the query capsule by Skin, never below 1 cm, so touching surfaces do not count as
       // hits.
-      float range = Mathf.Max(.01f, radius - Skin);
+      float queryRadius = Mathf.Max(.01f, radius - Skin);
       Vector3 destination = origin, direction;
       if (!recall) {
         Vector3 move = body.inputBank.moveVector;
@@ -244,7 +244,7 @@ namespace RiftSurvivor {
         if (direction.sqrMagnitude < .001f) return false;
         float distance = BlinkDistance;
         RaycastHit wall;
-        if (Physics.CapsuleCast(top, bottom, range, direction, out wall,
+        if (Physics.CapsuleCast(top, bottom, queryRadius, direction, out wall,
             BlinkDistance + Skin, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
           distance = Mathf.Min(distance, wall.distance - Skin);
         // Blinks under 5 cm are refused and keep their stock.
@@ -253,7 +253,7 @@ namespace RiftSurvivor {
       }
       Vector3 offset = destination - departure;
       // The overlap check also covers Recall, so a blocked origin refuses travel.
-      if (Physics.CheckCapsule(top + offset, bottom + offset, range,
+      if (Physics.CheckCapsule(top + offset, bottom + offset, queryRadius,
           LayerIndex.world.mask, QueryTriggerInteraction.Ignore)) return false;
 
       travel = new XiaoheiBlinkTravel { departure = departure, destination = destination,
