@@ -238,8 +238,7 @@ namespace RiftSurvivor {
       if (!recall) {
         Vector3 move = body.inputBank.moveVector;
         if (move.sqrMagnitude <= .001f) {
-          direction = body.inputBank.aimDirection;
-          direction = direction.normalized;
+          direction = body.inputBank.aimDirection.normalized;
         } else direction = TravelDirection(move);
         if (direction.sqrMagnitude < .001f) return false;
         float distance = BlinkDistance;
