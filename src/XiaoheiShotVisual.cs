@@ -36,7 +36,7 @@ namespace RiftSurvivor {
     private float began, duration, span;
 
     private void Start() {
-      var data = base.GetComponent<EffectComponent>().effectData;
+      var data = GetComponent<EffectComponent>().effectData;
       muzzle = data.start;
       endpoint = data.origin;
       began = Time.time;
