@@ -103,10 +103,10 @@ namespace RiftSurvivor {
       if (target) endpoint = target.position;   // follow the target while it moves
       // This is the path's derivative, so the round faces its direction of travel. The offset
       // 4t(1-t) peaks at exactly arc when t is 0.5.
-      var home = endpoint - muzzle + arc * (4f - 8f * t);
+      var heading = endpoint - muzzle + arc * (4f - 8f * t);
       transform.position = Vector3.Lerp(muzzle, endpoint, t)
         + arc * (4f * t * (1f - t));
-      if (home.sqrMagnitude > 0.000001f) transform.rotation = Util.QuaternionSafeLookRotation(home);
+      if (heading.sqrMagnitude > 0.000001f) transform.rotation = Util.QuaternionSafeLookRotation(heading);
     }
     private void DrawStreak(float t) {
       Vector3 d = endpoint - muzzle;
