@@ -169,17 +169,17 @@ public sealed class XiaoheiModel : MonoBehaviour
         gait += dt * Mathf.Lerp(5.5f, 11f, stride) * walkDirection;
         float step = Mathf.Sin(gait) * stride;
         float breath = Mathf.Sin(time * 2.2f);
-        float x = 0f, y = 0f;
+        float targetPitch = 0f, targetYaw = 0f;
         if (body && body.inputBank)
         {
-            Vector3 bodyForward = rig.Root.InverseTransformDirection(body.inputBank.aimDirection);
-            x = -Mathf.Asin(Mathf.Clamp(bodyForward.y, -1f, 1f)) * Mathf.Rad2Deg;
-            y = Mathf.Clamp(Mathf.Atan2(bodyForward.x, bodyForward.z) * Mathf.Rad2Deg, -65f, 65f);
+            Vector3 localAim = rig.Root.InverseTransformDirection(body.inputBank.aimDirection);
+            targetPitch = -Mathf.Asin(Mathf.Clamp(localAim.y, -1f, 1f)) * Mathf.Rad2Deg;
+            targetYaw = Mathf.Clamp(Mathf.Atan2(localAim.x, localAim.z) * Mathf.Rad2Deg, -65f, 65f);
         }
         // Frame-rate-independent smoothing: about 0.23 of the gap closes per frame at 60 fps.
         float response = 1f - Mathf.Exp(-16f * dt);
-        pitch = Mathf.Lerp(pitch, x, response);
-        yaw = Mathf.Lerp(yaw, y, response);
+        pitch = Mathf.Lerp(pitch, targetPitch, response);
+        yaw = Mathf.Lerp(yaw, targetYaw, response);
         // A recoil kick of 1 decays to 0 in about 0.13 s.
         recoil = Mathf.MoveTowards(recoil, 0f, dt * 7.5f);
 
