@@ -255,17 +255,17 @@ public sealed class XiaoheiModel : MonoBehaviour
         Mesh mesh = UnityEngine.Object.Instantiate(skin);
         mesh.name = "XiaoheiGiantReplayPose";
         Vector2[] uvs = mesh.uv;
-        Color[] palette = new Color[mesh.vertexCount];
-        for (int i = 0; i < palette.Length; i++)
+        Color[] colors = new Color[mesh.vertexCount];
+        for (int i = 0; i < colors.Length; i++)
         {
             // The palette is read along row 0 by uv.x, clamped to the strip width.
             float luma = echoPalette.GetPixel(
                 Mathf.Clamp((int)(uvs[i].x * echoPalette.width), 0, echoPalette.width - 1), 0).grayscale;
             // Channels above 1 push the figure into bloom, with alpha between 0.30 and 0.48.
-            palette[i] = Color.Lerp(new Color(0.28f, 0.38f, 1.5f, 0.30f),
+            colors[i] = Color.Lerp(new Color(0.28f, 0.38f, 1.5f, 0.30f),
                                     new Color(0.70f, 1.8f, 2.3f, 0.48f), luma);
         }
-        mesh.colors = palette;
+        mesh.colors = colors;
         if (!echoCloth) echoCloth = CombatVisuals.Radiance("XiaoheiSpectralEcho");
         var ghost = new GameObject("XiaoheiGiantReplayBody");
         float scale = height / mesh.bounds.size.y;
@@ -297,14 +297,14 @@ public sealed class XiaoheiModel : MonoBehaviour
         live.BakeMesh(snapshot);
         if (!echoCloth) echoCloth = CombatVisuals.Radiance("XiaoheiSpectralEcho");
         Vector2[] uvs = snapshot.uv;
-        Color[] palette = new Color[snapshot.vertexCount];
-        for (int i = 0; i < palette.Length; i++)
+        Color[] colors = new Color[snapshot.vertexCount];
+        for (int i = 0; i < colors.Length; i++)
         {
             Color swatch = echoPalette.GetPixel(
                 Mathf.Clamp((int)(uvs[i].x * echoPalette.width), 0, echoPalette.width - 1), 0);
-            palette[i] = new Color(swatch.r, swatch.g, swatch.b, 0.22f);
+            colors[i] = new Color(swatch.r, swatch.g, swatch.b, 0.22f);
         }
-        snapshot.colors = palette;
+        snapshot.colors = colors;
         var replica = new GameObject("XiaoheiEcho");
         replica.transform.SetPositionAndRotation(live.transform.position + offset,
             live.transform.rotation);
