@@ -342,12 +342,12 @@ public sealed class XiaoheiEchoMesh : MonoBehaviour
     {
         // An echo that was never initialized keeps the material's own tint.
         if (!view || duration <= 0f) return;
-        float whole = Time.time - began;
+        float age = Time.time - began;
         // Fades in over 0.10 s and out over min(0.28 s, 30% of the lifetime). A 3 s echo fades out
         // over 0.28 s, a 0.5 s echo over 0.15 s.
-        float hold = Mathf.SmoothStep(0f, 1f, whole / 0.10f) * Mathf.SmoothStep(
-                     0f, 1f, (duration - whole) / Mathf.Min(0.28f, duration * 0.3f));
-        fade.SetColor("_TintColor", new Color(1f, 1f, 1f, hold));
+        float alpha = Mathf.SmoothStep(0f, 1f, age / 0.10f) * Mathf.SmoothStep(
+                     0f, 1f, (duration - age) / Mathf.Min(0.28f, duration * 0.3f));
+        fade.SetColor("_TintColor", new Color(1f, 1f, 1f, alpha));
         view.SetPropertyBlock(fade);
     }
 
