@@ -43,9 +43,9 @@ internal sealed class XiaoheiReplayAvatar : MonoBehaviour {
     wheel.SetParent(transform,false);
     wheel.localPosition=new Vector3(0f,8.5f,-2.1f);
     RadiantGeometry crown=wheel.gameObject.AddComponent<RadiantGeometry>();
-    Color white=new Color(0.8f,0.3f,2f,0.75f),white2=new Color(0.8f,1.7f,2f,0.85f),rune=new Color(0.3f,1.4f,2f,0.8f);
-    crown.Ring("HeavenOuterHalo",white,6.1f,0.22f,Quaternion.identity,Vector3.zero,96);
-    crown.Ring("HeavenWhiteRim",white2,5.85f,0.055f,Quaternion.identity,Vector3.zero,96);
+    Color violet=new Color(0.8f,0.3f,2f,0.75f),white=new Color(0.8f,1.7f,2f,0.85f),rune=new Color(0.3f,1.4f,2f,0.8f);
+    crown.Ring("HeavenOuterHalo",violet,6.1f,0.22f,Quaternion.identity,Vector3.zero,96);
+    crown.Ring("HeavenWhiteRim",white,5.85f,0.055f,Quaternion.identity,Vector3.zero,96);
     crown.Ring("HeavenInnerHalo",rune,4.7f,0.12f,Quaternion.identity,Vector3.zero,80);
     for(int i=0;i<12;i++){
       crown.Arc("OrbitRunes",rune,5.3f,0.16f,i*30f,16f);
@@ -53,13 +53,13 @@ internal sealed class XiaoheiReplayAvatar : MonoBehaviour {
       // of 6.8.
       float angle=i*Mathf.PI/6f;
       Vector3 outward=new Vector3(Mathf.Cos(angle),Mathf.Sin(angle),0f);
-      crown.Stroke("HaloCrownRay",white,0.095f,new[]{
+      crown.Stroke("HaloCrownRay",violet,0.095f,new[]{
         outward*6.35f,
         outward*(i%3==0?7.4f:6.8f)});
     }
     //Seal around the feet with rising light.
     RadiantGeometry earth=gameObject.AddComponent<RadiantGeometry>();
-    earth.Ring("EarthSeal",white,4.1f,0.18f,Quaternion.Euler(90f,0f,0f),Vector3.up*0.15f,64);
+    earth.Ring("EarthSeal",violet,4.1f,0.18f,Quaternion.Euler(90f,0f,0f),Vector3.up*0.15f,64);
     earth.Ring("EarthCore",rune,3.6f,0.065f,Quaternion.Euler(90f,0f,0f),Vector3.up*0.18f,64);
     for(int i=0;i<6;i++){
       float angle=i*Mathf.PI/3f;
