@@ -18,7 +18,7 @@ internal sealed class XiaoheiReplayAvatar : MonoBehaviour {
   Vector3 worldPosition;
   Quaternion worldRotation;
   internal static GameObject Show(CharacterBody body,Vector3 offset,Vector3 direction){
-    GameObject echo=XiaoheiModel.CreateReplayFigure(Height,4f);
+    GameObject echo=XiaoheiModel.CreateReplayFigure(Height,XiaoheiReplaySentry.Duration);
     if(!echo) return null;
     GameObject result=new GameObject("XiaoheiHeavenAndEarthAvatar");
     XiaoheiReplayAvatar behaviour=result.AddComponent<XiaoheiReplayAvatar>();
@@ -73,7 +73,7 @@ internal sealed class XiaoheiReplayAvatar : MonoBehaviour {
     colors=new Color[lines.Length];
     // Base colours are stored once so alpha scaling does not compound from frame to frame.
     for(int i=0;i<lines.Length;i++) colors[i]=lines[i].startColor;
-    Destroy(gameObject,4f);
+    Destroy(gameObject,XiaoheiReplaySentry.Duration);
     // This runs once now so the first drawn frame already uses the faded-in alpha of 0 rather than
     // full colour.
     LateUpdate();
