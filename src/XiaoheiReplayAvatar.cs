@@ -249,9 +249,9 @@ static class XiaoheiRoundArt{
     // each UV read exactly one texel.
     Texture2D palette=new Texture2D(colors.Length,Sides,TextureFormat.RGBA32,false){name="XiaoheiRoundPalette",filterMode=FilterMode.Point,wrapMode=TextureWrapMode.Clamp};
     palette.SetPixels32(pixels);palette.Apply(false,false);
-    Texture2D glow=new Texture2D(colors.Length,Sides,TextureFormat.RGBA32,false){name="XiaoheiRoundEmission",filterMode=FilterMode.Point,wrapMode=TextureWrapMode.Clamp};
-    glow.SetPixels32(emission);glow.Apply(false,false);
-    return CombatVisuals.Surface("XiaoheiSeekerJacket",palette,.58f,glow,1.2f);
+    Texture2D glowMap=new Texture2D(colors.Length,Sides,TextureFormat.RGBA32,false){name="XiaoheiRoundEmission",filterMode=FilterMode.Point,wrapMode=TextureWrapMode.Clamp};
+    glowMap.SetPixels32(emission);glowMap.Apply(false,false);
+    return CombatVisuals.Surface("XiaoheiSeekerJacket",palette,.58f,glowMap,1.2f);
   }
   static Mesh BuildRound(){
     List<Vector3> points=new List<Vector3>();List<Vector2> uvs=new List<Vector2>();List<int> triangles=new List<int>();
