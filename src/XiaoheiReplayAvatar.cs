@@ -242,8 +242,8 @@ static class XiaoheiRoundArt{
     for(int angle=0;angle<Sides;angle++)for(int i=0;i<colors.Length;i++){
       // Indices 3 and 4 are Core and Amber. They are darkened less by the side shading so they
       // still read as glowing.
-      float light=0.73f+0.27f*Mathf.Cos((angle+.5f)*(Mathf.PI/16f)-2.1f);bool glowing=i==3 || i==4; Color color=colors[i]*(glowing ? Mathf.Lerp(.76f,1f,light) : light);color.a=1f;
-      pixels[angle*colors.Length+i]=color;emission[angle*colors.Length+i]=glowing?(Color32)(colors[i]*(i==3?1f:.48f)):new Color32(0,0,0,255);
+      float light=0.73f+0.27f*Mathf.Cos((angle+.5f)*(Mathf.PI/16f)-2.1f);bool glowing=i==(int)Finish.Core || i==(int)Finish.Amber; Color color=colors[i]*(glowing ? Mathf.Lerp(.76f,1f,light) : light);color.a=1f;
+      pixels[angle*colors.Length+i]=color;emission[angle*colors.Length+i]=glowing?(Color32)(colors[i]*(i==(int)Finish.Core?1f:.48f)):new Color32(0,0,0,255);
     }
     // The texture is 5 wide by 32 high, with row angle and column finish. Point filtering makes
     // each UV read exactly one texel.
@@ -270,8 +270,8 @@ static class XiaoheiRoundArt{
         points.Add(Vector3.forward*nextZ+directions[angle]*nextRadius);
         // Two of every eight sides take the Core colour, giving four windows.
         Finish shade=windows&&angle%8<2?Finish.Core:finish;
-        // The 5 and 32 must match the palette size. The +.5 centres each UV on its texel.
-        Vector2 uv=new Vector2(((int)shade+.5f)/5f,(angle+.5f)/32f);
+        // The 5 must match the palette width. The +.5 centres each UV on its texel.
+        Vector2 uv=new Vector2(((int)shade+.5f)/5f,(angle+.5f)/Sides);
         for(int i=0;i<4;i++)uvs.Add(uv);
         // A ring of radius 0 collapses one triangle of the quad, so it is skipped. This closes
         // both tips.
