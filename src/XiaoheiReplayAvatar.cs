@@ -261,7 +261,7 @@ static class XiaoheiRoundArt{
     //The round is turned from rings of (z, radius) along +Z, each band
     //joining the previous ring to the next one.
     float z=-.4f,radius=0f;
-    void Cap(float nextZ,float nextRadius,Finish finish,bool windows=false){
+    void Band(float nextZ,float nextRadius,Finish finish,bool windows=false){
       for(int angle=0;angle<Sides;angle++){
         int next=(angle+1)%Sides,origin=points.Count;
         points.Add(Vector3.forward*z+directions[angle]*radius);
@@ -280,27 +280,27 @@ static class XiaoheiRoundArt{
       }
       radius=nextRadius;z=nextZ;
     }
-    Cap(-.4f,.068f,Finish.Core);
-    Cap(-.385f,.098f,Finish.Teal);
-    Cap(-.39f,.128f,Finish.Graphite);
-    Cap(-.366f,.145f,Finish.Titanium);
-    Cap(-.323f,.145f,Finish.Graphite);
-    Cap(-.305f,.12f,Finish.Graphite);
-    Cap(-.264f,.12f,Finish.Teal);
-    Cap(-.244f,.146f,Finish.Titanium);
-    Cap(.032f,.151f,Finish.Graphite,true);
-    Cap(.064f,.146f,Finish.Titanium);
-    Cap(.082f,.163f,Finish.Titanium);
-    Cap(.092f,.177f,Finish.Amber);
-    Cap(.126f,.177f,Finish.Amber);
-    Cap(.139f,.163f,Finish.Titanium);
-    Cap(.155f,.139f,Finish.Amber);
-    Cap(.207f,.13f,Finish.Teal);
-    Cap(.278f,.113f,Finish.Teal);
-    Cap(.343f,.084f,Finish.Core);
-    Cap(.382f,.055f,Finish.Core);
-    Cap(.401f,.031f,Finish.Core);
-    Cap(.408f,0f,Finish.Core);
+    Band(-.4f,.068f,Finish.Core);
+    Band(-.385f,.098f,Finish.Teal);
+    Band(-.39f,.128f,Finish.Graphite);
+    Band(-.366f,.145f,Finish.Titanium);
+    Band(-.323f,.145f,Finish.Graphite);
+    Band(-.305f,.12f,Finish.Graphite);
+    Band(-.264f,.12f,Finish.Teal);
+    Band(-.244f,.146f,Finish.Titanium);
+    Band(.032f,.151f,Finish.Graphite,true);
+    Band(.064f,.146f,Finish.Titanium);
+    Band(.082f,.163f,Finish.Titanium);
+    Band(.092f,.177f,Finish.Amber);
+    Band(.126f,.177f,Finish.Amber);
+    Band(.139f,.163f,Finish.Titanium);
+    Band(.155f,.139f,Finish.Amber);
+    Band(.207f,.13f,Finish.Teal);
+    Band(.278f,.113f,Finish.Teal);
+    Band(.343f,.084f,Finish.Core);
+    Band(.382f,.055f,Finish.Core);
+    Band(.401f,.031f,Finish.Core);
+    Band(.408f,0f,Finish.Core);
     Mesh result=new Mesh{name="XiaoheiSeekerRound"};
     result.SetVertices(points);result.SetUVs(0,uvs);result.SetTriangles(triangles,0);
     CombatVisuals.SmoothNormals(result,48f);
