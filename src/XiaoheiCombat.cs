@@ -11,7 +11,7 @@ namespace RiftSurvivor {
   public sealed class XiaoheiCombat : MonoBehaviour {
     private static BuffDef highlight, marked, hitProgress;
     private static GameObject markNotice;
-    internal static GameObject PistolTracer, EchoTracer;
+    internal static GameObject PistolTracer, ReplayTracer;
     internal static GameObject Impact, SeekerEffect, MuzzleFlash;
     private CharacterBody body;
     private readonly XiaoheiStreak streak = new XiaoheiStreak();
@@ -37,7 +37,7 @@ namespace RiftSurvivor {
       hitProgress.ignoreGrowthNectar = true;
       PistolTracer = XiaoheiShotVisual.Prefab("XiaoheiPistolStreak",
         XiaoheiShotKind.Pistol);
-      EchoTracer = XiaoheiShotVisual.Prefab("XiaoheiReplayStreak",
+      ReplayTracer = XiaoheiShotVisual.Prefab("XiaoheiReplayStreak",
         XiaoheiShotKind.Replay);
       Impact = Load("Common/VFX/OmniImpactVFX");
       SeekerEffect = XiaoheiShotVisual.Prefab("XiaoheiAmberRound",

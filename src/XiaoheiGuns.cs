@@ -469,7 +469,7 @@ internal sealed class XiaoheiReplayVolley : MonoBehaviour
     {
         var direction = XiaoheiBallistics.ReplayDirection(body, aim, origin);
         XiaoheiBallistics.Fire(body, new Ray(origin, direction), origin, 2.5f,
-            DamageTypeCombo.GenericSpecial, XiaoheiCombat.EchoTracer,
+            DamageTypeCombo.GenericSpecial, XiaoheiCombat.ReplayTracer,
             false, false, NarutoEffect.Chidori, 0.9f, 0.5f, 0.08f);
         fired++;
     }

@@ -167,7 +167,7 @@ public sealed class XiaoheiReplaySentry:NetworkBehaviour{
       Vector3 center=target.transform.position;transform.rotation=Facing(center-transform.position);
       Vector3 muzzle=Muzzle,direction=(center-muzzle).normalized;
       XiaoheiBallistics.Fire(owner,new Ray(muzzle,direction),muzzle,2.5f,DamageTypeCombo.GenericSpecial,
-        XiaoheiCombat.EchoTracer,false,false,NarutoEffect.BoltImpact,1.4f,1f,0.05f);
+        XiaoheiCombat.ReplayTracer,false,false,NarutoEffect.BoltImpact,1.4f,1f,0.05f);
       if(XiaoheiCombat.MuzzleFlash)EffectManager.SpawnEffect(XiaoheiCombat.MuzzleFlash,new EffectData{origin=muzzle,rotation=Util.QuaternionSafeLookRotation(direction),scale=2f},true);
       // With a send interval of 0, every dirty bit is sent at once, so clients see each shot
       // count.
