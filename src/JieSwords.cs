@@ -135,8 +135,8 @@ namespace RiftSurvivor
     {
       if (!report.victim)
         return;
-      foreach (JieSwords sword in owners)
-        foreach (JieAzureSword planted in sword.planted)
+      foreach (JieSwords rack in owners)
+        foreach (JieAzureSword planted in rack.planted)
           if (planted)
             planted.FreezeAtDeath(report.victim);
     }
@@ -188,29 +188,29 @@ namespace RiftSurvivor
     {
       if (!NetworkServer.active || !victim)
         return null;
-      CharacterBody hostile = null;
-      foreach (JieSwords sword in owners)
+      CharacterBody owner = null;
+      foreach (JieSwords rack in owners)
       {
-        CharacterBody claimant = sword.body;
+        CharacterBody claimant = rack.body;
         if (!claimant || !claimant.healthComponent || !claimant.healthComponent.alive || claimant.teamComponent.teamIndex != team)
           continue;
         // Without a match list, owners whose netId is not below the current pick are skipped, so
         // the lowest netId always wins.
-        if (matches == null && hostile && claimant.netId.Value >= hostile.netId.Value)
+        if (matches == null && owner && claimant.netId.Value >= owner.netId.Value)
           continue;
-        foreach (JieAzureSword planted in sword.planted)
+        foreach (JieAzureSword planted in rack.planted)
           if (planted && planted.AttachedHealth == victim)
           {
             // With a match list, every live same-team owner holding a blade in the victim is
             // collected, while the return value is still the lowest netId.
             matches?.Add(claimant);
-            if (hostile && claimant.netId.Value >= hostile.netId.Value)
+            if (owner && claimant.netId.Value >= owner.netId.Value)
               break;
-            hostile = claimant;
+            owner = claimant;
             break;
           }
       }
-      return hostile;
+      return owner;
     }
 
     internal void Recall(Vector3 destination)
@@ -220,16 +220,16 @@ namespace RiftSurvivor
         return;
       // planted is cleared before any hit, so Forget and FreezeSockets no longer see these blades
       // if a hit kills the victim.
-      JieAzureSword[] orbiting = planted.ToArray();
+      JieAzureSword[] recalled = planted.ToArray();
       planted.Clear();
       PublishCount();
       if (!body.hasEffectiveAuthority)
         body.SetBuffCount(recallReceipt.buffIndex, body.GetBuffCount(recallReceipt) % 127 + 1);
       // Every blade starts returning before any attachment hit is applied.
-      foreach (JieAzureSword sword in orbiting)
+      foreach (JieAzureSword sword in recalled)
         if (sword)
           sword.BeginReturn(destination);
-      foreach (JieAzureSword sword in orbiting)
+      foreach (JieAzureSword sword in recalled)
         if (sword)
           sword.HitAttachment();
     }
