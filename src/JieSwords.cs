@@ -160,11 +160,9 @@ namespace RiftSurvivor
 
     internal void Forget(JieAzureSword sword)
     {
-      bool removedPlanted = planted.Remove(sword);
-      if (removedPlanted && body && NetworkServer.active)
+      if (planted.Remove(sword) && body && NetworkServer.active)
         PublishCount();
-      bool removedDeployed = deployed.Remove(sword);
-      if (removedDeployed && body && NetworkServer.active)
+      if (deployed.Remove(sword) && body && NetworkServer.active)
         PublishDeployed();
     }
 
