@@ -17,12 +17,12 @@ namespace RiftSurvivor {
       JieStorm.Register();
       JieBondEffect.Register();
       var body = PrefabAPI.InstantiateClone(SurvivorContent.LoadPrefab("CommandoBody"), "JieGeBody", true);
-      var chart = body.GetComponent<CharacterBody>();
-      chart.baseNameToken = "JIEGE_NAME";
-      chart.subtitleNameToken = "JIEGE_SUBTITLE";
-      chart.bodyColor = new Color32(137, 225, 194, 255);
-      chart.portraitIcon = JieModel.Portrait;
-      SurvivorContent.ConfigureRangedStats(chart, 100f, 30f, 7f);
+      var characterBody = body.GetComponent<CharacterBody>();
+      characterBody.baseNameToken = "JIEGE_NAME";
+      characterBody.subtitleNameToken = "JIEGE_SUBTITLE";
+      characterBody.bodyColor = new Color32(137, 225, 194, 255);
+      characterBody.portraitIcon = JieModel.Portrait;
+      SurvivorContent.ConfigureRangedStats(characterBody, 100f, 30f, 7f);
       JieSwords.Install(body);
       body.AddComponent<DirectSkillKillReset>();
       JieFlight.Install(body);
@@ -33,7 +33,7 @@ namespace RiftSurvivor {
       var master = PrefabAPI.InstantiateClone(SurvivorContent.LoadPrefab("CommandoMonsterMaster"),
                                               "JieGeMonsterMaster", true);
       var display = SurvivorDisplay.Create("JieGeDisplay", JieModel.Install);
-      SurvivorContent.RegisterRangedSurvivor("JieGe", "JIEGE", 102f, chart, master, display);
+      SurvivorContent.RegisterRangedSurvivor("JieGe", "JIEGE", 102f, characterBody, master, display);
     }
 
     static void ConfigureSkills(SkillLocator slots) {
