@@ -42,9 +42,9 @@ namespace RiftSurvivor {
 
     internal static void Install(GameObject prefab) {
       OriginalModelGuard.Prepare(prefab);
-      var renderer = prefab.GetComponentInChildren<CharacterModel>(true);
+      var characterModel = prefab.GetComponentInChildren<CharacterModel>(true);
       var animator = prefab.GetComponentInChildren<Animator>(true);
-      var host = renderer ? renderer.gameObject : animator ? animator.gameObject : prefab;
+      var host = characterModel ? characterModel.gameObject : animator ? animator.gameObject : prefab;
       host.AddComponent<JieModel>();
     }
 
@@ -63,12 +63,12 @@ namespace RiftSurvivor {
 
     void LateUpdate() {
       if (!target) return;
-      var infos = model ? model.baseRendererInfos : null;  int ri = -1;
+      var infos = model ? model.baseRendererInfos : null;  int rendererIndex = -1;
       for (int i = 0; infos != null && i < infos.Length; i++)
-        if (infos[i].renderer == target) { ri = i; break; }
+        if (infos[i].renderer == target) { rendererIndex = i; break; }
       if (rig == null) {
         try {
-          var shader = SurvivorModel.FindSkinShader(target, ri >= 0 ? infos[ri].defaultMaterial : null);
+          var shader = SurvivorModel.FindSkinShader(target, rendererIndex >= 0 ? infos[rendererIndex].defaultMaterial : null);
           // With no shader yet, rig stays null and setup is retried next frame.
           if (!shader) return;
           // The skin is static, built once and shared by every instance.
@@ -96,9 +96,9 @@ namespace RiftSurvivor {
       }
       // When listed in baseRendererInfos, the material goes through CharacterModel so its own
       // refresh does not revert it.
-      if (ri >= 0 && infos[ri].defaultMaterial != mat) {
-        infos[ri].defaultMaterial = mat;  model.materialsDirty = true;
-      } else if (ri < 0 && target.sharedMaterial != mat) target.sharedMaterial = mat;
+      if (rendererIndex >= 0 && infos[rendererIndex].defaultMaterial != mat) {
+        infos[rendererIndex].defaultMaterial = mat;  model.materialsDirty = true;
+      } else if (rendererIndex < 0 && target.sharedMaterial != mat) target.sharedMaterial = mat;
       OriginalModelGuard.Reveal(target);
       // The display has no body, so it uses unscaled time and still animates when time scale is
       // zero.
