@@ -119,7 +119,7 @@ namespace RiftSurvivor
             CharacterBody owner = null;
             HealthComponent nearestTarget = null;
             float nearest = float.PositiveInfinity;
-            var stormTargets = new System.Collections.Generic.List<(XiaoheiMarks marks, CharacterBody owner, Vector3 position, Vector3 reference)>();
+            var stormTargets = new System.Collections.Generic.List<(XiaoheiMarks marks, CharacterBody owner, Vector3 position, Vector3 framePosition)>();
             foreach (var victim in directHits)
             {
                 if (!victim || !victim.body) continue;
@@ -163,7 +163,7 @@ namespace RiftSurvivor
             foreach (var target in stormTargets)
                 if (target.marks && target.owner)
                     target.marks.SwordBond(target.owner, JieBondTrigger.HeavySlam,
-                        target.position, target.reference);
+                        target.position, target.framePosition);
         }
         static Vector3 Above(CharacterBody body) =>
             body.corePosition + Vector3.up * (body.radius + 0.8f);
