@@ -96,7 +96,7 @@ namespace RiftSurvivor
       JieFlight flight = GetComponent<JieFlight>();
       // During a dash recall window the allowance is at least 16 + radius.
       if (flight && flight.dashRecallUntil >= Time.fixedTime)
-        allowance = Mathf.Max(allowance, 16f + characterBody.radius);
+        allowance = Mathf.Max(allowance, JieDash.Distance + characterBody.radius);
       return (castCore - ownerCore).sqrMagnitude <= allowance * allowance &&
         !Physics.Linecast(ownerCore, castCore, LayerIndex.world.mask,
         QueryTriggerInteraction.Ignore) ? castCore : ownerCore;
