@@ -175,7 +175,7 @@ namespace RiftSurvivor
             // When muzzle and contact are within 0.01 units of each other, the direction cannot be
             // normalized, so the aim direction is used instead.
             if (direction.sqrMagnitude < 0.0001f) direction = shooter.inputBank.aimDirection;
-            Vector3 end = PierceLine(shooter, origin, direction, 300f,
+            Vector3 end = PierceLine(shooter, origin, direction, XiaoheiBallistics.Range,
                 4.5f, null, XiaoheiCombat.Impact);
             XiaoheiBallistics.Trace(XiaoheiCombat.PistolTracer, origin, end);
         }
