@@ -261,7 +261,7 @@ namespace RiftSurvivor
             // Fades in over 0.26 s and out over the 0.42 s before age 6 s; alpha stays 0 after
             // that. For example, age 5.79 gives leave = SmoothStep(0.5) = 0.5.
             float enter = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(age / 0.26f));
-            float leave = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((6f - age) / 0.42f));
+            float leave = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((JieGoldVolley.Duration - age) / 0.42f));
             float alpha = enter * leave;
             // A settling presence rather than a freeze-frame zoom.
             transform.localScale = Vector3.one * Mathf.Lerp(0.94f, 1.0f, alpha);

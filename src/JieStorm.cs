@@ -49,7 +49,7 @@ namespace RiftSurvivor {
             if (castDirection.sqrMagnitude < 0.5f) CaptureAim(characterBody, aim);
             aim.direction = castDirection;
             // Hides the targeting preview for as long as the volley runs.
-            if (isAuthority && characterBody.isPlayerControlled) GetComponent<JieStormSight>().HidePreview(6f);
+            if (isAuthority && characterBody.isPlayerControlled) GetComponent<JieStormSight>().HidePreview(JieGoldVolley.Duration);
             // Only the server spends the charge and runs the volley. A failed spend ends the cast
             // here.
             if (!NetworkServer.active || !CuiServerCharges.TrySpend(characterBody, special, true)) return;
@@ -144,7 +144,7 @@ namespace RiftSurvivor {
             // damage of 12 gives 216.
             damage = owner.damage * coefficient;
             crit = owner.RollCrit();
-            arrives = Time.fixedTime + 0.19f;
+            arrives = Time.fixedTime + JieStormEffects.DropTime;
         }
 
         private void FixedUpdate() {

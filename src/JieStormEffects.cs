@@ -186,14 +186,14 @@ internal sealed class JieStormVisual : MonoBehaviour
             // This back-dates the start by the network delay, so a late arrival joins
             // mid-animation. The clamp to 0..6 matches the 6 s lifespan and ignores negative clock
             // differences.
-            began -= Mathf.Clamp(Run.FixedTimeStamp.now.t - data.genericFloat, 0f, 6f);
+            began -= Mathf.Clamp(Run.FixedTimeStamp.now.t - data.genericFloat, 0f, JieGoldVolley.Duration);
         }
 
         switch (kind)
         {
         case JieStormVisualKind.Fan:
             // This count must match the twelve slots laid out by FanPose.
-            blades = new Transform[12];
+            blades = new Transform[JieGoldVolley.FanBlades];
             for (var i = 0; i < blades.Length; i++)
             {
                 blades[i] = Sword(1.65f);
@@ -262,7 +262,7 @@ internal sealed class JieStormVisual : MonoBehaviour
         switch (kind)
         {
         case JieStormVisualKind.Fan:
-            if (!DownedRescue.IsUp(reference) || age >= 6f)
+            if (!DownedRescue.IsUp(reference) || age >= JieGoldVolley.Duration)
             {
                 Destroy(gameObject);
                 return;
@@ -332,7 +332,7 @@ internal sealed class JieStormVisual : MonoBehaviour
 
             break;
         case JieStormVisualKind.Seal:
-            if (!DownedRescue.IsUp(reference) || age >= 6f)
+            if (!DownedRescue.IsUp(reference) || age >= JieGoldVolley.Duration)
             {
                 Destroy(gameObject);
                 return;
