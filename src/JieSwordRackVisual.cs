@@ -16,8 +16,8 @@ internal sealed class JieSwordRackVisual : MonoBehaviour
     /// <summary>
     /// Both arrays are indexed together, one slot per reserve sword.
     /// </summary>
-    private readonly Transform[] swords = new Transform[9];
-    private readonly float[] reveal = new float[9];
+    private readonly Transform[] swords = new Transform[JieSwords.Capacity];
+    private readonly float[] reveal = new float[JieSwords.Capacity];
 
     private void Awake()
     {
