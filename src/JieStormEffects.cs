@@ -200,11 +200,9 @@ internal sealed class JieStormVisual : MonoBehaviour
             }
 
             var celestialRoot = new GameObject("CelestialAvatarPresentation");
-            var celestialTransform = celestialRoot.transform;
-            celestialTransform.SetParent(transform, false);
-            var celestialAvatar = celestialRoot.AddComponent<JieCelestialAvatar>();
+            celestialRoot.transform.SetParent(transform, false);
             // The avatar gets the back-dated start so both parts stay in step.
-            celestialAvatar.Initialize(reference, began);
+            celestialRoot.AddComponent<JieCelestialAvatar>().Initialize(reference, began);
             break;
         case JieStormVisualKind.Bolt:
             var source = data.ResolveHurtBoxReference();
@@ -279,7 +277,7 @@ internal sealed class JieStormVisual : MonoBehaviour
                 forward = reference.transform.forward;
             }
 
-            base.transform.SetPositionAndRotation(reference.corePosition - forward.normalized * 3.5f - Vector3.up, Quaternion.LookRotation(forward));
+            transform.SetPositionAndRotation(reference.corePosition - forward.normalized * 3.5f - Vector3.up, Quaternion.LookRotation(forward));
             // The loop hides several blades in one frame when a stall or the back-dated start has
             // skipped past their release times. Blades are always hidden in index order.
             while (discharged < blades.Length && age >= JieGoldVolley.ReleaseAt(88 + discharged))
