@@ -157,7 +157,7 @@ internal static class JieStormEffects
 internal sealed class JieStormVisual : MonoBehaviour
 {
     [SerializeField] internal JieStormVisualKind kind;
-    private CharacterBody reference;
+    private CharacterBody followed;
     private HurtBox target;
     private Transform[] blades;
     private Transform prop;
@@ -176,8 +176,8 @@ internal sealed class JieStormVisual : MonoBehaviour
         if (kind is JieStormVisualKind.Fan or JieStormVisualKind.Seal)
         {
             var source = data.ResolveNetworkedObjectReference();
-            reference = source ? source.GetComponent<CharacterBody>() : null;
-            if (!reference)
+            followed = source ? source.GetComponent<CharacterBody>() : null;
+            if (!followed)
             {
                 Destroy(gameObject);
                 return;
@@ -202,7 +202,7 @@ internal sealed class JieStormVisual : MonoBehaviour
             var celestialRoot = new GameObject("CelestialAvatarPresentation");
             celestialRoot.transform.SetParent(transform, false);
             // The avatar gets the back-dated start so both parts stay in step.
-            celestialRoot.AddComponent<JieCelestialAvatar>().Initialize(reference, began);
+            celestialRoot.AddComponent<JieCelestialAvatar>().Initialize(followed, began);
             break;
         case JieStormVisualKind.Bolt:
             var source = data.ResolveHurtBoxReference();
@@ -238,7 +238,7 @@ internal sealed class JieStormVisual : MonoBehaviour
         Animate();
     }
 
-    private static void SkillSpectacleLocalDrop(Vector3 point, float radius)
+    private static void ImpactFlash(Vector3 point, float radius)
     {
         RadiantGeometry.Flash(point, Quaternion.LookRotation(Vector3.up), JieStormEffects.Gold, radius, .75f);
     }
@@ -260,7 +260,7 @@ internal sealed class JieStormVisual : MonoBehaviour
         switch (kind)
         {
         case JieStormVisualKind.Fan:
-            if (!DownedRescue.IsUp(reference) || age >= JieGoldVolley.Duration)
+            if (!DownedRescue.IsUp(followed) || age >= JieGoldVolley.Duration)
             {
                 Destroy(gameObject);
                 return;
@@ -271,13 +271,13 @@ internal sealed class JieStormVisual : MonoBehaviour
                 return;
             }
 
-            var forward = reference.inputBank ? Vector3.ProjectOnPlane(reference.inputBank.aimDirection, Vector3.up) : reference.transform.forward;
+            var forward = followed.inputBank ? Vector3.ProjectOnPlane(followed.inputBank.aimDirection, Vector3.up) : followed.transform.forward;
             if (forward.sqrMagnitude < .001f)
             {
-                forward = reference.transform.forward;
+                forward = followed.transform.forward;
             }
 
-            transform.SetPositionAndRotation(reference.corePosition - forward.normalized * 3.5f - Vector3.up, Quaternion.LookRotation(forward));
+            transform.SetPositionAndRotation(followed.corePosition - forward.normalized * 3.5f - Vector3.up, Quaternion.LookRotation(forward));
             // The loop hides several blades in one frame when a stall or the back-dated start has
             // skipped past their release times. Blades are always hidden in index order.
             while (discharged < blades.Length && age >= JieGoldVolley.ReleaseAt(88 + discharged))
@@ -287,7 +287,7 @@ internal sealed class JieStormVisual : MonoBehaviour
 
             for (var i = discharged; i < blades.Length; i++)
             {
-                JieStormEffects.FanPose(reference, i, out var bladePosition, out var bladeRotation);
+                JieStormEffects.FanPose(followed, i, out var bladePosition, out var bladeRotation);
                 blades[i].SetPositionAndRotation(bladePosition, bladeRotation);
             }
 
@@ -330,13 +330,13 @@ internal sealed class JieStormVisual : MonoBehaviour
 
             break;
         case JieStormVisualKind.Seal:
-            if (!DownedRescue.IsUp(reference) || age >= JieGoldVolley.Duration)
+            if (!DownedRescue.IsUp(followed) || age >= JieGoldVolley.Duration)
             {
                 Destroy(gameObject);
                 return;
             }
 
-            transform.position = JieStormEffects.SealPoint(reference);
+            transform.position = JieStormEffects.SealPoint(followed);
             break;
         case JieStormVisualKind.Heaven:
             if (!prop)
@@ -347,7 +347,7 @@ internal sealed class JieStormVisual : MonoBehaviour
             if (!impactShown && age >= JieStormEffects.DropTime)
             {
                 impactShown = true;
-                SkillSpectacleLocalDrop(start, duration);
+                ImpactFlash(start, duration);
             }
 
             var fall = Mathf.Clamp01(age / JieStormEffects.DropTime);
