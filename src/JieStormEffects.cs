@@ -91,13 +91,13 @@ internal static class JieStormEffects
         var right = Vector3.Cross(Vector3.up, forward);
         // Twelve slots form four angles times three rings. Ring 0 sits .58 back at radius 3.1;
         // ring 2 sits .9 back at radius 5.2.
-        var side = index % 3;
+        var ring = index % 3;
         // The angle is measured from straight up and changes every three slots: indices 0-2 sit at
         // -15°, 3-5 at +15°, 6-8 at -45° and 9-11 at +45°.
-        var orbit = (index / 3 % 2 == 0 ? -1f : 1f) * (index / 6 + .5f) * 30f * Mathf.Deg2Rad;
-        var bloom = right * Mathf.Sin(orbit) + Vector3.up * Mathf.Cos(orbit);
-        position = body.corePosition - forward * (.58f + .16f * side) + Vector3.up +
-                   bloom * (3.1f + 1.05f * side);
+        var angle = (index / 3 % 2 == 0 ? -1f : 1f) * (index / 6 + .5f) * 30f * Mathf.Deg2Rad;
+        var bloom = right * Mathf.Sin(angle) + Vector3.up * Mathf.Cos(angle);
+        position = body.corePosition - forward * (.58f + .16f * ring) + Vector3.up +
+                   bloom * (3.1f + 1.05f * ring);
         // Each blade points outward along its ray, tilted slightly forward.
         rotation = Quaternion.LookRotation((bloom + forward * .17f).normalized, forward);
     }
@@ -116,10 +116,10 @@ internal static class JieStormEffects
         Stroke(root.transform, .028f, false, new(-.13f, -.04f), new(.13f, -.04f), new(.018f, -.15f), new(.06f, -.21f));
         foreach (var side in new float[] { -1f, 1f })
         {
-            foreach (var orbit in new float[] { -1f, 1f })
+            foreach (var vertical in new float[] { -1f, 1f })
             {
-                Stroke(root.transform, .012f, false, new(side * .25f, orbit * .37f),
-                    new(side * .33f, orbit * .30f), new(side * .37f, orbit * .23f));
+                Stroke(root.transform, .012f, false, new(side * .25f, vertical * .37f),
+                    new(side * .33f, vertical * .30f), new(side * .37f, vertical * .23f));
             }
         }
 
