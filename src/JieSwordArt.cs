@@ -124,24 +124,24 @@ namespace RiftSurvivor
                 Section(.39f, .043f, .018f),
                 Section(.61f, .025f, .011f), Section(.79f, 0f, 0f),
             };
-            var furnishings = new[]{new Color(.91f,.99f,1f),new Color(.39f,.56f,.63f),
+            var faceColors = new[]{new Color(.91f,.99f,1f),new Color(.39f,.56f,.63f),
                 new Color(.66f,.82f,.88f),new Color(.96f,1f,1f)};
-            // The furnishings must stay at indices 0-3 and the inlay at index 4, because Attach
+            // The face colours must stay at indices 0-3 and the inlay at index 4, because Attach
             // tints by those indices.
-            foreach (Color swatch in furnishings) swatches.Add(swatch);
-            Color elevenStar = new Color(.22f, .91f, .81f);
-            swatches.Add(elevenStar);
-            // Face n uses furnishings[n]. The last section has zero width, so the final segment
+            foreach (Color swatch in faceColors) swatches.Add(swatch);
+            Color inlay = new Color(.22f, .91f, .81f);
+            swatches.Add(inlay);
+            // Face n uses faceColors[n]. The last section has zero width, so the final segment
             // closes to the point.
             for (int face = 0; face < 4; face++)
                 for (int section = 0; section < sections.Length - 1; section++)
-                    Quad(t, furnishings[face], sections[section][face],
+                    Quad(t, faceColors[face], sections[section][face],
                         sections[section + 1][face], sections[section + 1][(face + 1) % 4],
                         sections[section][(face + 1) % 4]);
             // A jade inlay rib on each face of the blade, crossed by four chevron strokes.
             foreach (int side in new[] { -1, 1 })
             {
-                Quad(t,elevenStar,new Vector3(-.007f,side*.025f,-.12f),new Vector3(.007f,side*.025f,-.12f),
+                Quad(t,inlay,new Vector3(-.007f,side*.025f,-.12f),new Vector3(.007f,side*.025f,-.12f),
                     new Vector3(.005f,side*.019f,.38f),new Vector3(0,side*.013f,.58f),new Vector3(-.005f,side*.019f,.38f));
                 for (int stroke = 0; stroke < 4; stroke++)
                 {
@@ -150,7 +150,7 @@ namespace RiftSurvivor
                     // Height drops slightly along the blade, for example about ±0.0238 at z =
                     // 0.015.
                     float y = side*(.025f - .009f*(z + .12f));
-                    Quad(t, elevenStar,new Vector3(-.016f,y,z),new Vector3(0,y+.001f*side,z+.024f),
+                    Quad(t, inlay,new Vector3(-.016f,y,z),new Vector3(0,y+.001f*side,z+.024f),
                         new Vector3(.016f,y,z),new Vector3(0,y+.001f*side,z+.041f));
                 }
             }
@@ -159,10 +159,10 @@ namespace RiftSurvivor
             var gilt = new Color(.98f, .78f, .36f);
             var lapis = new Color(.045f, .12f, .14f);
             Prism(-.59f, -.29f, .024f, .029f, lapis);
-            for (int link = 0; link < 8; link++)
+            for (int band = 0; band < 8; band++)
             {
                 // Eight 6 mm bands spaced 34 mm apart, from z = -0.572 to -0.334.
-                float z = -.572f + link*.034f;
+                float z = -.572f + band*.034f;
                 Prism(z, z + .006f, .028f, .028f, garnet);
             }
             Prism(-.325f, -.215f, .035f, .037f, gilt);
@@ -193,7 +193,7 @@ namespace RiftSurvivor
                 // Set at ±0.027, just outside the horn faces at ±0.025, so the inlays sit on top
                 // of them.
                 foreach (int lobe in new[] { -1, 1 })
-                    Quad(t, elevenStar, new Vector3(side * .064f, lobe * .027f, -.244f),
+                    Quad(t, inlay, new Vector3(side * .064f, lobe * .027f, -.244f),
                         new Vector3(side * .090f, lobe * .027f, -.231f),
                         new Vector3(side * .131f, lobe * .027f, -.203f),
                         new Vector3(side * .105f, lobe * .027f, -.244f));
