@@ -39,8 +39,8 @@ internal sealed class JieSwordRackVisual : MonoBehaviour
         var orientation = Quaternion.LookRotation(forward.normalized, Vector3.up);
         // Indices fan out alternately: 0 to 0, 1 to -1, 2 to +1, 3 to -2, and so on. Nine swords
         // span -48° to +48° in 12° steps.
-        var sign = index == 0 ? 0 : (index + 1) / 2 * (index % 2 == 0 ? 1 : -1);
-        var angle = sign * 12f * Mathf.Deg2Rad;
+        var step = index == 0 ? 0 : (index + 1) / 2 * (index % 2 == 0 ? 1 : -1);
+        var angle = step * 12f * Mathf.Deg2Rad;
         var bead = new Vector3(Mathf.Sin(angle), Mathf.Cos(angle), 0f);
         var local = new Vector3(0f, -.16f, -.66f) + bead * .74f;
         // A per-index phase offset keeps the swords from bobbing in unison.
