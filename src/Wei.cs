@@ -246,7 +246,7 @@ namespace RiftSurvivor
             WeiThrowActor.MakeFurnitureKind(body, hand, (FurnitureKind)nextFurniture)
                 .Launch(body, aim, speed, DamageTypeCombo.GenericPrimary, false, 0u, null);
             // Furniture kinds cycle through six in order.
-            nextFurniture = (nextFurniture + 1) % 6;
+            nextFurniture = (nextFurniture + 1) % FurnitureCatalog.Count;
             return true;
         }
 
@@ -337,7 +337,7 @@ namespace RiftSurvivor
             swarmCredit += Time.fixedDeltaTime * SwarmPerSecond;
             while (swarmCredit >= 1f && swarmLeft > 0)
             {
-                FurnitureKind kind = (FurnitureKind)(swarmIndex % 6);
+                FurnitureKind kind = (FurnitureKind)(swarmIndex % FurnitureCatalog.Count);
                 // Steps of 137.508 degrees spread the spawn points around the caster without
                 // lining up. Radius goes 2.5 to 6.1 and height 1.5 to 5.1 as the index cycles.
                 Vector3 desired = Quaternion.AngleAxis(swarmIndex * 137.508f, Vector3.up) *
