@@ -57,9 +57,9 @@ namespace RiftSurvivor
         internal static void TryCatch(CharacterBody shooter, HealthComponent victim, Vector3 point)
         {
             if (!NetworkServer.active || !shooter || !victim) return;
-            XiaoheiCombat wei = shooter.GetComponent<XiaoheiCombat>();
-            if (!wei || !WeiThrowActor.TryIntercept(shooter, victim, point)) return;
-            wei.AddHighlight();
+            XiaoheiCombat xiaohei = shooter.GetComponent<XiaoheiCombat>();
+            if (!xiaohei || !WeiThrowActor.TryIntercept(shooter, victim, point)) return;
+            xiaohei.AddHighlight();
             XiaoheiCombat.Speak("WEIGE_PASS");
             XiaoheiCombat.Speak("WEIGE_CATCH");
         }
