@@ -48,11 +48,11 @@ sealed class WeiBanquet : MonoBehaviour
     }
     internal static void Drop(DinnerCredit credit, Vector3 point)
     {
-        WeiBanquet eff = new GameObject("WeiBanquetLanding").AddComponent<WeiBanquet>();
+        WeiBanquet landing = new GameObject("WeiBanquetLanding").AddComponent<WeiBanquet>();
         // Damage is 10x the owner's current damage, or 10x the captured value if the owner is
         // gone. It never crits without an owner.
-        eff.transform.position = point; eff.credit = credit; eff.damage = (credit.Wei ? credit.Wei.damage : credit.Damage) * 10f; eff.crit = credit.Wei && credit.Wei.RollCrit();
-        eff.landsAt = Time.fixedTime + FallTime; EffectManager.SpawnEffect(effect, new EffectData { origin = point }, true);
+        landing.transform.position = point; landing.credit = credit; landing.damage = (credit.Wei ? credit.Wei.damage : credit.Damage) * 10f; landing.crit = credit.Wei && credit.Wei.RollCrit();
+        landing.landsAt = Time.fixedTime + FallTime; EffectManager.SpawnEffect(effect, new EffectData { origin = point }, true);
     }
     void FixedUpdate()
     {
