@@ -130,7 +130,7 @@ namespace RiftSurvivor {
       }
       if (!NetworkServer.active) return;
       var motor = body.characterMotor; var input = body.inputBank;
-      Vector3 now = transform.position;
+      Vector3 position = transform.position;
       // Locally controlled bodies read their own grounding; the server reads the replicated flag
       // for remote players.
       bool grounded = motor && (body.hasEffectiveAuthority
@@ -141,7 +141,7 @@ namespace RiftSurvivor {
       Vector3 intent = rawIntent.sqrMagnitude > .001f ? rawIntent : lastIntent;
       bool counted = grounded && wasGrounded && intent.sqrMagnitude > .001f
         && Time.fixedTime > ignoreUntil;
-      Vector3 delta = now - lastPosition;
+      Vector3 delta = position - lastPosition;
       if (counted && delta.sqrMagnitude > .000001f) {
         // Elapsed time is at least one tick and at most 0.25 s, so a long idle gap cannot excuse a
         // large jump.
@@ -161,7 +161,7 @@ namespace RiftSurvivor {
       // A counted tick with no motion keeps sampledAt, so the next move is judged against the
       // whole idle span.
       if (!counted || delta.sqrMagnitude > .000001f) sampledAt = Time.fixedTime;
-      lastPosition = now;
+      lastPosition = position;
       // Stores the raw input, so the fallback above bridges only a single empty tick.
       lastIntent = rawIntent;
       // The landing tick itself never counts, because wasGrounded is still false there.
