@@ -114,13 +114,12 @@ namespace RiftSurvivor
 
         private void Animate()
         {
-            // This local shadows the door field, which is reached as this.door below. The value is
-            // drop progress from 0 to 1.
-            float door = Mathf.Clamp01(age / 0.36f);
+            // The value is drop progress from 0 to 1.
+            float drop = Mathf.Clamp01(age / 0.36f);
             // The fall eases in: at progress 0.5 the height is 7 × 0.75 = 5.25.
-            table.localPosition = Vector3.up * 7f * (1f - door * door);
-            table.localRotation = Quaternion.Euler(0f, -10f + 10f * door, (1f - door) * 12f);
-            this.door.enabled = door < 1f;
+            table.localPosition = Vector3.up * 7f * (1f - drop * drop);
+            table.localRotation = Quaternion.Euler(0f, -10f + 10f * drop, (1f - drop) * 12f);
+            door.enabled = drop < 1f;
             float shockTime = Mathf.Max(0f, age - 0.36f);
             shock.enabled = shockTime > 0f && shockTime < 0.33f;
             // The growth eases out: at pulse 0.5 the lerp factor is 0.75, giving a scale of 6.025.
@@ -129,10 +128,10 @@ namespace RiftSurvivor
             shock.startColor = shock.endColor = new Color(0.35f, 0.85f, 1f, (1f - pulse) * (1f - pulse));
             // The door fades over the last 40% of the drop and is disabled when the drop
             // completes.
-            var c = new Color(0.25f, 0.83f, 1f, 1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.6f, 1f, door)));
+            var c = new Color(0.25f, 0.83f, 1f, 1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.6f, 1f, drop)));
             // The table shrinks to zero over shockTime 0.42 to 0.67, which is age 0.78 to 1.03,
             // just before the destroy at 1.05.
-            this.door.startColor = this.door.endColor = c; table.localScale = Vector3.one * (1f - Mathf.Clamp01((shockTime - 0.42f) / 0.25f));
+            door.startColor = door.endColor = c; table.localScale = Vector3.one * (1f - Mathf.Clamp01((shockTime - 0.42f) / 0.25f));
         }
 
         /// <summary>
