@@ -115,12 +115,12 @@ namespace RiftSurvivor
         private void Animate()
         {
             // The value is drop progress from 0 to 1.
-            float drop = Mathf.Clamp01(age / 0.36f);
+            float drop = Mathf.Clamp01(age / WeiBanquet.FallTime);
             // The fall eases in: at progress 0.5 the height is 7 × 0.75 = 5.25.
             table.localPosition = Vector3.up * 7f * (1f - drop * drop);
             table.localRotation = Quaternion.Euler(0f, -10f + 10f * drop, (1f - drop) * 12f);
             door.enabled = drop < 1f;
-            float shockTime = Mathf.Max(0f, age - 0.36f);
+            float shockTime = Mathf.Max(0f, age - WeiBanquet.FallTime);
             shock.enabled = shockTime > 0f && shockTime < 0.33f;
             // The growth eases out: at pulse 0.5 the lerp factor is 0.75, giving a scale of 6.025.
             // The alpha below falls as (1 - pulse)², so it is 0.25 at that point.
