@@ -40,8 +40,8 @@ namespace RiftSurvivor
                 case FurnitureKind.Chair:
                 case FurnitureKind.Wardrobe:
                     // Only stun what can be stunned: chair 0.45s, wardrobe 1s.
-                    SetStateOnHurt component = body.GetComponent<SetStateOnHurt>();
-                    if (component && component.canBeStunned) component.SetStun(kind == FurnitureKind.Wardrobe ? 1f : 0.45f);
+                    SetStateOnHurt stun = body.GetComponent<SetStateOnHurt>();
+                    if (stun && stun.canBeStunned) stun.SetStun(kind == FurnitureKind.Wardrobe ? 1f : 0.45f);
                     break;
                 case FurnitureKind.Fridge: body.AddTimedBuff(RoR2Content.Buffs.Slow80, 2f); break; // 2s -80% speed.
                 case FurnitureKind.Table: // 0.5× bleed over 3s.
