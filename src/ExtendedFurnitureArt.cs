@@ -71,15 +71,15 @@ namespace RiftSurvivor
                     Box(ref parts, new Vector3(0f, -0.85f, -0.37f), new Vector3(1.1f, 0.07f, 0.04f), new Color(0.8f, 0.62f, 0.28f));
                 }
                 // The mesh is named "Wei" plus the kind, and the material name adds "Finish".
-                var result = new Mesh { name = "Wei" + kind.ToString() }; mesh = result;
+                mesh = new Mesh { name = "Wei" + kind.ToString() };
                 // Vertices are set before triangles because the triangle indices must refer to
                 // vertices that already exist.
-                result.SetVertices(parts.v); result.SetColors(parts.colors); result.SetTriangles(parts.tris, 0);
+                mesh.SetVertices(parts.v); mesh.SetColors(parts.colors); mesh.SetTriangles(parts.tris, 0);
                 // Each quad has its own vertices, so the recalculated normals give flat shading
                 // per face and per bevel strip.
-                result.RecalculateNormals(); result.RecalculateBounds();
-                meshes.Add(kind, result);
-                materials.Add(kind, CombatVisuals.PaletteSurface(result, "Wei" + kind.ToString() + "Finish", 0.3f));
+                mesh.RecalculateNormals(); mesh.RecalculateBounds();
+                meshes.Add(kind, mesh);
+                materials.Add(kind, CombatVisuals.PaletteSurface(mesh, "Wei" + kind.ToString() + "Finish", 0.3f));
             }
             // Every object of a kind shares the cached mesh and material, so changing either one
             // changes all of them.
