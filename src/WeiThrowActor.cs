@@ -428,16 +428,16 @@ namespace RiftSurvivor
             a.mode = Mode.Done;  a.RestorePassenger();
             // Seeding the victim means each health component is hit once, even when it has several
             // hurtboxes in range.
-            var hit = new HashSet<HealthComponent> { victim };  var bodies = new List<HurtBox>();
+            var hit = new HashSet<HealthComponent> { victim };  var hurtBoxes = new List<HurtBox>();
             foreach (var col in Physics.OverlapSphere(point, 6f, LayerIndex.entityPrecise.mask, QueryTriggerInteraction.Collide))
             {
-                var body = col.GetComponent<HurtBox>();
-                if (XiaoheiBallistics.IsLiveEnemy(a.owner, body) && hit.Add(body.healthComponent)) bodies.Add(body);
+                var hurtBox = col.GetComponent<HurtBox>();
+                if (XiaoheiBallistics.IsLiveEnemy(a.owner, hurtBox) && hit.Add(hurtBox.healthComponent)) hurtBoxes.Add(hurtBox);
             }
             if (victim.alive) XiaoheiBallistics.HitTarget(a.owner, victim, victim.body.mainHurtBox, a.damage, a.crit, a.damageType, false);
-            foreach (var body in bodies)
-                if (body && body.healthComponent.alive)
-                    XiaoheiBallistics.HitTarget(a.owner, body.healthComponent, body, a.damage, a.crit, a.damageType, false);
+            foreach (var hurtBox in hurtBoxes)
+                if (hurtBox && hurtBox.healthComponent.alive)
+                    XiaoheiBallistics.HitTarget(a.owner, hurtBox.healthComponent, hurtBox, a.damage, a.crit, a.damageType, false);
             if (JieSwords.Impact) EffectManager.SpawnEffect(JieSwords.Impact,
                 new EffectData { origin = point, scale = 4f }, true);
             NetworkServer.Destroy(a.gameObject);
