@@ -295,7 +295,7 @@ namespace RiftSurvivor
         private void Travel(float step)
         {
             var start = transform.position;
-            WeiThrowActor.Contact impact = Sweep(start, heading, step);
+            Contact impact = Sweep(start, heading, step);
             // A portal is taken only if its crossing comes no later than the first contact (0.001
             // tolerance). Otherwise the hit wins.
             if (WeiPortal.TryTransit(owner, start, start + heading * step, ref blockedUntil, out var portalPos,
