@@ -171,9 +171,9 @@ namespace RiftSurvivor
         {
             if (!target) return;
             RoR2.CharacterModel.RendererInfo[] infos = model ? model.baseRendererInfos : null;
-            int info = -1;
+            int rendererIndex = -1;
             for (int i = 0; infos != null && i < infos.Length; i++)
-                if (infos[i].renderer == target) { info = i; break; }
+                if (infos[i].renderer == target) { rendererIndex = i; break; }
             // The rig is built lazily. If no skin shader is found yet, this returns and tries
             // again on the next frame.
             if (rig == null)
@@ -181,7 +181,7 @@ namespace RiftSurvivor
                 try
                 {
                     Shader commando = SurvivorModel.FindSkinShader(
-                        target, info >= 0 ? infos[info].defaultMaterial : null);
+                        target, rendererIndex >= 0 ? infos[rendererIndex].defaultMaterial : null);
                     if (!commando) return;
                     skin ??= new FriendSkin("WeiGe", commando, CuiRig.Names);
                     rig = new CuiRig(transform, target, body, skin.Pivots);
@@ -224,12 +224,12 @@ namespace RiftSurvivor
             // A renderer listed in baseRendererInfos is recoloured through its defaultMaterial and
             // materialsDirty, so the CharacterModel applies the material. Any other renderer gets
             // the material directly.
-            if (info >= 0 && infos[info].defaultMaterial != displayMaterial)
+            if (rendererIndex >= 0 && infos[rendererIndex].defaultMaterial != displayMaterial)
             {
-                infos[info].defaultMaterial = displayMaterial;
+                infos[rendererIndex].defaultMaterial = displayMaterial;
                 model.materialsDirty = true;
             }
-            else if (info < 0 && target.sharedMaterial != displayMaterial)
+            else if (rendererIndex < 0 && target.sharedMaterial != displayMaterial)
                 target.sharedMaterial = displayMaterial;
             OriginalModelGuard.Reveal(target);
             Pose(body ? Time.deltaTime : Time.unscaledDeltaTime, pulse);
