@@ -180,10 +180,10 @@ namespace RiftSurvivor
             {
                 try
                 {
-                    Shader commando = SurvivorModel.FindSkinShader(
+                    Shader shader = SurvivorModel.FindSkinShader(
                         target, rendererIndex >= 0 ? infos[rendererIndex].defaultMaterial : null);
-                    if (!commando) return;
-                    skin ??= new FriendSkin("WeiGe", commando, CuiRig.Names);
+                    if (!shader) return;
+                    skin ??= new FriendSkin("WeiGe", shader, CuiRig.Names);
                     rig = new CuiRig(transform, target, body, skin.Pivots);
                     rig.Root.name = "WeiGeRig";
                     previousPosition = transform.position;
