@@ -1,10 +1,8 @@
-using R2API;
 using RoR2;
 using System;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Rendering;
-using UnityEngine.UI;
 
 namespace RiftSurvivor {
 [DisallowMultipleComponent]

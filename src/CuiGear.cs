@@ -3,7 +3,6 @@ namespace RiftSurvivor {
 using System;
 using System.Collections.Generic;
 using System.IO;
-using R2API;
 using RoR2;
 using UnityEngine;
 using RR = UnityEngine.Rendering;

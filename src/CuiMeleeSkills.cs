@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
-using BepInEx.Configuration;
 using EntityStates;
-using R2API;
 using RoR2;
 using RoR2.Skills;
 using UnityEngine;

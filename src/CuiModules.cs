@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using R2API;
 using RoR2;
-using RoR2.Networking;
-using RoR2.Skills;
 using UnityEngine;
 using UnityEngine.Networking;
 

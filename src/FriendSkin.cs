@@ -1,6 +1,4 @@
-using RoR2;
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace RiftSurvivor {
     /// <summary>

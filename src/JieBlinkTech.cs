@@ -1,7 +1,5 @@
-using System;
 using UnityEngine;
 using RoR2;
-using EntityStates;
 
 namespace RiftSurvivor
 {

@@ -1,11 +1,4 @@
 using System;
-using R2API;
-using R2API.Networking;
-using R2API.Networking.Interfaces;
-using RoR2;
-using RoR2.Networking;
-using UnityEngine;
-using UnityEngine.Networking;
 
 namespace RiftSurvivor {
   enum JieStormVisualKind {

@@ -1,9 +1,7 @@
 using RoR2;
 using EntityStates;
 using System;
-using R2API;
 using UnityEngine;
-using Object = UnityEngine.Object;
 
 namespace RiftSurvivor {
   /// <summary>

@@ -1,4 +1,3 @@
-using RoR2;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Rendering;

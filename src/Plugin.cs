@@ -1,9 +1,6 @@
 using System;
 using BepInEx;
-using EntityStates;
-using R2API;
 using R2API.Utils;
-using RoR2;
 
 namespace RiftSurvivor
 {

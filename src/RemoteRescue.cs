@@ -1,6 +1,4 @@
 using System;
-using RoR2;
-using UnityEngine;
 
 namespace RiftSurvivor
 {

@@ -1,25 +1,8 @@
-using HG;
-using System;
 using System.Collections.Generic;
-using R2API;
-using RoR2.ConVar;
 using RoR2;
-using RoR2.Skills;
 using EntityStates;
-using KinematicCharacterController;
-using RoR2.Projectile;
-using System.Linq;
-using UnityEngine.SceneManagement;
-using System.Runtime.CompilerServices;
-using BepInEx.Bootstrap;
-using BepInEx.Configuration;
-using BepInEx;
 using UnityEngine.Networking;
-using RoR2.HudOverlay;
-using Object = UnityEngine.Object;
 using UnityEngine;
-using RoR2.Items;
-using UnityEngine.AddressableAssets;
 
 namespace RiftSurvivor
 {

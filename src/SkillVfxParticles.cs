@@ -1,6 +1,5 @@
 namespace RiftSurvivor;
 
-using RoR2;
 using UnityEngine;
 using UnityEngine.Rendering;
 

@@ -1,8 +1,6 @@
 namespace RiftSurvivor;
 
 using System.IO;
-using System.Reflection;
-using RoR2;
 using UnityEngine;
 
 internal static class SurvivorArt

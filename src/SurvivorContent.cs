@@ -4,7 +4,6 @@ using System;
 using R2API;
 using RoR2;
 using RoR2.CharacterAI;
-using RoR2.ContentManagement;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Reflection;
 using EntityStates;
-using R2API;
 using RoR2;
 using RoR2.CharacterAI;
 using RoR2.Skills;

@@ -1,15 +1,7 @@
-using System;
 using EntityStates;
-using R2API;
 using RoR2;
-using RoR2.Networking;
-using RoR2.UI;
-using RoR2.WwiseUtils;
-using RoR2.Skills;
 using UnityEngine;
-using UnityEngine.UI;
 using UnityEngine.Networking;
-using Rewired;
 namespace RiftSurvivor
 {
 /// <summary>

@@ -1,13 +1,7 @@
 using System.Collections.Generic;
-using EntityStates;
-using R2API;
 using RoR2;
-using RoR2.Skills;
-using RoR2.UI;
 using UnityEngine;
-using UnityEngine.AddressableAssets;
 using UnityEngine.Networking;
-using UnityEngine.Rendering;
 namespace RiftSurvivor
 {
 /// <summary>

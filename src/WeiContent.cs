@@ -1,7 +1,6 @@
 using EntityStates;
 using R2API;
 using RoR2;
-using RoR2.Projectile;
 using RoR2.Skills;
 using UnityEngine;
 

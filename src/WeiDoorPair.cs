@@ -1,7 +1,4 @@
 using System.Collections.Generic;
-using BepInEx;
-using BepInEx.Configuration;
-using R2API;
 using RoR2;
 using UnityEngine;
 using UnityEngine.Networking;

@@ -1,11 +1,9 @@
-using System;
 using System.Collections.Generic;
 using R2API;
 using RoR2;
 using RoR2.CharacterAI;
 using UnityEngine;
 using UnityEngine.Networking;
-using KinematicCharacterController;
 
 namespace RiftSurvivor
 {

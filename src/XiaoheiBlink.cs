@@ -3,7 +3,6 @@ using EntityStates;
 using RoR2;
 using RoR2.Skills;
 using UnityEngine;
-using UnityEngine.AddressableAssets;
 using UnityEngine.Networking;
 
 namespace RiftSurvivor {

@@ -1,6 +1,5 @@
 using System;
 using RoR2;
-using RoR2.Projectile;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.Networking;

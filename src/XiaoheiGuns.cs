@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using RoR2;
-using RoR2.HudOverlay;
 using RoR2.Orbs;
-using RoR2.UI;
 using UnityEngine;
 using UnityEngine.Networking;
 

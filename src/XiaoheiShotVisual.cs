@@ -2,7 +2,6 @@ using System;
 using R2API;
 using RoR2;
 using UnityEngine;
-using UnityEngine.Networking;
 
 namespace RiftSurvivor {
   enum XiaoheiShotKind {
